@@ -21,9 +21,9 @@ public sealed class Empresa : Entidade
     public RegimeApuracaoSimples? RegimeApuracaoSimples { get; set; }
     public RegimeEspecialTributacao RegimeEspecial { get; set; }
     /// <summary>
-    /// New companies start in ProducaoRestrita, not production.
+    /// New companies start in Homologacao (produção restrita), not production.
     /// </summary>
-    public AmbienteFiscal Ambiente { get; set; } = AmbienteFiscal.ProducaoRestrita;
+    public AmbienteFiscal Ambiente { get; set; } = AmbienteFiscal.Homologacao;
     public bool Ativa { get; set; } = true;
 
     /// <summary>

@@ -72,23 +72,23 @@ public sealed class FiscalErrorTranslator
                 return porCodigo with { DetalheTecnico = tecnico };
         }
 
-        // Comunicacao/LimiteConsumo/Certificado: mensagem clara, sem heurística.
+        // Serviço indisponível/limite diário/certificado: mensagem clara, sem heurística.
         switch (falha)
         {
             // Codes found in the catalogue still take precedence over these fixed messages.
-            case TipoFalhaFiscal.Comunicacao:
+            case TipoFalhaFiscal.ServicoIndisponivel:
                 return new MensagemAmigavel(
                     "Sem resposta do governo",
                     "O sistema nacional não respondeu (internet instável ou instabilidade da SEFIN).",
                     "Não emita de novo. O sistema confere sozinho se a nota foi gerada e avisa você.",
                     tecnico, false);
-            case TipoFalhaFiscal.LimiteConsumo:
+            case TipoFalhaFiscal.LimiteDiarioAtingido:
                 return new MensagemAmigavel(
                     "Muitas consultas seguidas",
                     "O governo pediu para o sistema aguardar antes de novas consultas.",
                     "Aguarde cerca de 1 hora; a sincronização continua automaticamente.",
                     tecnico, false);
-            case TipoFalhaFiscal.Certificado:
+            case TipoFalhaFiscal.CertificadoInvalido:
                 return new MensagemAmigavel(
                     "Certificado digital indisponível",
                     "Não foi possível usar o certificado digital da empresa.",
@@ -116,7 +116,7 @@ public sealed class FiscalErrorTranslator
 
         // This applies only to ValidacaoSchema. Other failure types with similar text go on to the
         // keyword rules.
-        if (falha == TipoFalhaFiscal.ValidacaoSchema
+        if (falha == TipoFalhaFiscal.DadosInvalidos
             && (texto.Contains("validar schema", StringComparison.Ordinal)
                 || texto.Contains("datatype", StringComparison.Ordinal)))
         {
@@ -142,7 +142,7 @@ public sealed class FiscalErrorTranslator
         // Reached only when no code, schema check or keyword rule matched.
         return falha switch
         {
-            TipoFalhaFiscal.ValidacaoSchema => new MensagemAmigavel(
+            TipoFalhaFiscal.DadosInvalidos => new MensagemAmigavel(
                 "Dados incompletos na nota",
                 "A nota tem algum campo faltando ou em formato inválido." ,
                 "Envie esta mensagem ao escritório.",

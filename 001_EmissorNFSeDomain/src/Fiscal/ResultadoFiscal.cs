@@ -1,7 +1,7 @@
 namespace EmissorNFSe.Domain.Fiscal;
 
 /// <summary>Uma mensagem de retorno do governo (erro ou aviso).</summary>
-public sealed record MensagemFiscal(string Codigo, string Descricao, string? Complemento);
+public sealed record MensagemFiscal(string Codigo, string Descricao, string? Complemento = null);
 
 /// <summary>
 /// Resultado de uma chamada ao portal SEFIN Nacional. Modelo fechado (Result):
@@ -23,7 +23,7 @@ public sealed record ResultadoFiscal<T>
     public string? XmlEnviado { get; init; }
     /// <summary>XML do retorno do governo.</summary>
     public string? XmlRetorno { get; init; }
-    /// <summary>Quando a falha for <see cref="TipoFalhaFiscal.LimiteConsumo"/>: tempo sugerido antes de nova consulta.</summary>
+    /// <summary>Quando a falha for <see cref="TipoFalhaFiscal.LimiteDiarioAtingido"/>: tempo sugerido antes de nova consulta.</summary>
     public TimeSpan? AguardarAntesDeRetentar { get; init; }
 
     public static ResultadoFiscal<T> Ok(T valor, string? xmlEnviado = null, string? xmlRetorno = null)

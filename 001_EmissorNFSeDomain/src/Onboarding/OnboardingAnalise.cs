@@ -12,9 +12,9 @@ public sealed record OnboardingAnalise
     public required IReadOnlyList<SerieObservada> SeriesObservadas { get; init; }
     public SugestaoSerieDps? SugestaoSerie { get; init; }
     /// <summary>
-    /// True only when Empresa is set and no alert is Bloqueante; an empty Alertas list passes
+    /// True only when Empresa is set and no alert is Erro; an empty Alertas list passes
     /// because All returns true.
     /// </summary>
     public bool PodeAplicar => Empresa is not null
-        && Alertas.All(a => a.Severidade != SeveridadeAlerta.Bloqueante);
+        && Alertas.All(a => a.Severidade != SeveridadeAlerta.Erro);
 }

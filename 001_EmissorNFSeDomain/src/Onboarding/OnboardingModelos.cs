@@ -16,7 +16,7 @@ public sealed record OnboardingConfirmacao {
     /// <summary>Proximo numero dos RPS (a partir do sugerido na planilha ou 1).</summary>
     public required long ProximoNumeroDps { get; init; }
     /// <summary>Ambiente (padrao prod restrita; append de producao so com confirmacao).</summary>
-    public AmbienteFiscal Ambiente { get; init; } = AmbienteFiscal.ProducaoRestrita;
+    public AmbienteFiscal Ambiente { get; init; } = AmbienteFiscal.Homologacao;
     /// <summary>Modo (padrao 'cliente' - 'proprio' so por admin).</summary>
     public ModoOperacao Modo { get; init; } = ModoOperacao.Cliente;
     /// <summary>Senha do certificado (nunca gravada no banco; so usada para criptografar).</summary>

@@ -61,8 +61,8 @@ internal static class ConversoresOpenAc
         => opcao switch
         {
             Domain.Enums.OpcaoSimplesNacional.NaoOptante => OpenAC.Net.NFSe.Nacional.Common.Types.OptanteSimplesNacional.NaoOptante,
-            Domain.Enums.OpcaoSimplesNacional.MicroempresaEpp => OpenAC.Net.NFSe.Nacional.Common.Types.OptanteSimplesNacional.MicroempresaEpp,
-            Domain.Enums.OpcaoSimplesNacional.MicroempreendedorIndividual => OpenAC.Net.NFSe.Nacional.Common.Types.OptanteSimplesNacional.MicroempreendedorIndividual,
+            Domain.Enums.OpcaoSimplesNacional.MeEpp => OpenAC.Net.NFSe.Nacional.Common.Types.OptanteSimplesNacional.MicroempresaEpp,
+            Domain.Enums.OpcaoSimplesNacional.Mei => OpenAC.Net.NFSe.Nacional.Common.Types.OptanteSimplesNacional.MicroempreendedorIndividual,
             _ => throw new ArgumentOutOfRangeException(nameof(opcao), opcao, null)
         };
 
@@ -146,11 +146,11 @@ internal static class ConversoresOpenAc
     public static Domain.Enums.TipoEventoFiscal? Evento(OpenAC.Net.NFSe.Nacional.Common.Types.TipoEvento? tipo)
         => tipo switch
         {
-            OpenAC.Net.NFSe.Nacional.Common.Types.TipoEvento.Cancelamento => Domain.Enums.TipoEventoFiscal.CancelamentoPorEmissor,
-            OpenAC.Net.NFSe.Nacional.Common.Types.TipoEvento.SolicitacaoCancelamentoAnaliseFiscal => Domain.Enums.TipoEventoFiscal.SolicitacaoAnaliseFiscalCancelamento,
+            OpenAC.Net.NFSe.Nacional.Common.Types.TipoEvento.Cancelamento => Domain.Enums.TipoEventoFiscal.Cancelamento,
+            OpenAC.Net.NFSe.Nacional.Common.Types.TipoEvento.SolicitacaoCancelamentoAnaliseFiscal => Domain.Enums.TipoEventoFiscal.SolicitacaoAnaliseCancelamento,
             OpenAC.Net.NFSe.Nacional.Common.Types.TipoEvento.CancelamentoPorSubstituicao => Domain.Enums.TipoEventoFiscal.CancelamentoPorSubstituicao,
-            OpenAC.Net.NFSe.Nacional.Common.Types.TipoEvento.CancelamentoDeferidoAnaliseFiscal => Domain.Enums.TipoEventoFiscal.CancelamentoDeferidoAnaliseFiscal,
-            OpenAC.Net.NFSe.Nacional.Common.Types.TipoEvento.CancelamentoIndeferidoAnaliseFiscal => Domain.Enums.TipoEventoFiscal.CancelamentoIndeferidoAnaliseFiscal,
+            OpenAC.Net.NFSe.Nacional.Common.Types.TipoEvento.CancelamentoDeferidoAnaliseFiscal => Domain.Enums.TipoEventoFiscal.CancelamentoDeferido,
+            OpenAC.Net.NFSe.Nacional.Common.Types.TipoEvento.CancelamentoIndeferidoAnaliseFiscal => Domain.Enums.TipoEventoFiscal.CancelamentoIndeferido,
             OpenAC.Net.NFSe.Nacional.Common.Types.TipoEvento.ConfirmacaoPrestador => Domain.Enums.TipoEventoFiscal.ConfirmacaoPrestador,
             OpenAC.Net.NFSe.Nacional.Common.Types.TipoEvento.RejeicaoPrestador => Domain.Enums.TipoEventoFiscal.RejeicaoPrestador,
             OpenAC.Net.NFSe.Nacional.Common.Types.TipoEvento.ConfirmacaoTomador => Domain.Enums.TipoEventoFiscal.ConfirmacaoTomador,
@@ -159,9 +159,9 @@ internal static class ConversoresOpenAc
             OpenAC.Net.NFSe.Nacional.Common.Types.TipoEvento.RejeicaoIntermediario => Domain.Enums.TipoEventoFiscal.RejeicaoIntermediario,
             OpenAC.Net.NFSe.Nacional.Common.Types.TipoEvento.ConfirmacaoTacita => Domain.Enums.TipoEventoFiscal.ConfirmacaoTacita,
             OpenAC.Net.NFSe.Nacional.Common.Types.TipoEvento.AnulacaoRejeicao => Domain.Enums.TipoEventoFiscal.AnulacaoRejeicao,
-            OpenAC.Net.NFSe.Nacional.Common.Types.TipoEvento.CancelamentoPorOficio => Domain.Enums.TipoEventoFiscal.CancelamentoPorOficio,
-            OpenAC.Net.NFSe.Nacional.Common.Types.TipoEvento.BloqueioPorOficio => Domain.Enums.TipoEventoFiscal.BloqueioPorOficio,
-            OpenAC.Net.NFSe.Nacional.Common.Types.TipoEvento.DesbloqueioPorOficio => Domain.Enums.TipoEventoFiscal.DesbloqueioPorOficio,
+            OpenAC.Net.NFSe.Nacional.Common.Types.TipoEvento.CancelamentoPorOficio => Domain.Enums.TipoEventoFiscal.CancelamentoOficio,
+            OpenAC.Net.NFSe.Nacional.Common.Types.TipoEvento.BloqueioPorOficio => Domain.Enums.TipoEventoFiscal.BloqueioOficio,
+            OpenAC.Net.NFSe.Nacional.Common.Types.TipoEvento.DesbloqueioPorOficio => Domain.Enums.TipoEventoFiscal.DesbloqueioOficio,
             _ => null
         };
 

@@ -41,9 +41,9 @@ internal static class DpsMapper
             Regime = new RegimeTributario
             {
                 OptanteSimplesNacional = ConversoresOpenAc.Optante(empresa.OpcaoSimplesNacional),
-                RegimeApuracao = empresa.OpcaoSimplesNacional == OpcaoSimplesNacional.Simples
+                RegimeApuracao = empresa.OpcaoSimplesNacional == OpcaoSimplesNacional.MeEpp
                     ? ConversoresOpenAc.Apuracao(empresa.RegimeApuracaoSimples ??
-                                                 RegimeApuracaoSimples.ApuracaoPorCompetencia)
+                                                 RegimeApuracaoSimples.Apuracao)
                     : null,
                 RegimeEspecial = ConversoresOpenAc.Especial(empresa.RegimeEspecial)
             }
@@ -64,9 +64,9 @@ internal static class DpsMapper
         var emiteApuracaoIss = empresa.OpcaoSimplesNacional == OpcaoSimplesNacional.NaoOptante ||
                                regra.IssRetido ||
                                empresa.RegimeApuracaoSimples ==
-                               RegimeApuracaoSimples.DebitoExigibilidadeSuspensaDecisaoJudicial ||
+                               RegimeApuracaoSimples.Fixo ||
                                empresa.RegimeApuracaoSimples ==
-                               RegimeApuracaoSimples.DebitoExigibilidadeSuspensaProcessoAdministrativo;
+                               RegimeApuracaoSimples.Sublimite;
 
         var municipal = new TributoMunicipal
         {
@@ -116,7 +116,7 @@ internal static class DpsMapper
 
         // No Simples com percentual informado, o total vai como percentual do
         // Simples; nos demais casos, como indicador.
-        var totalTributos = empresa.OpcaoSimplesNacional == OpcaoSimplesNacional.Simples &&
+        var totalTributos = empresa.OpcaoSimplesNacional == OpcaoSimplesNacional.MeEpp &&
                             regra.PercentualTotalTributosSimples is { } percentualSimples
             ? new TotalTributos { PercetualSimples = percentualSimples }
             : new TotalTributos { IndicadorTotal = 0 };
@@ -308,13 +308,13 @@ internal static class DpsMapper
         // Any other identification type leaves all three document fields empty.
         switch (tomador.TipoIdentificacao)
         {
-            case TipoIdentificacaoPessoa.CNPJ:
+            case TipoIdentificacaoPessoa.Cnpj:
                 pessoa.CNPJ = tomador.Documento;
                 break;
-            case TipoIdentificacaoPessoa.CPF:
+            case TipoIdentificacaoPessoa.Cpf:
                 pessoa.CPF = tomador.Documento;
                 break;
-            case TipoIdentificacaoPessoa.NIF:
+            case TipoIdentificacaoPessoa.Estrangeiro:
                 pessoa.Nif = tomador.Documento;
                 break;
         }

@@ -381,13 +381,13 @@ public sealed class OpenAcNfseNacionalGateway : INfseNacionalGateway
     /// </summary>
     internal static IEventoNFSe MontarEvento(PedidoEvento p) => p.Tipo switch
     {
-        TipoEventoFiscal.CancelamentoNfse => new EventoCancelamento
+        TipoEventoFiscal.Cancelamento => new EventoCancelamento
         {
             CodMotivo = ConversoresOpenAc.ParaMotivoCancelamento(p.CodigoMotivo),
             Motivo = p.Justificativa,
         },
 
-        TipoEventoFiscal.CancelamentoNfseSubstituicao => new EventoCancelamentoPorSubstituicao
+        TipoEventoFiscal.CancelamentoPorSubstituicao => new EventoCancelamentoPorSubstituicao
         {
             CodMotivo = ConversoresOpenAc.ParaMotivoSubstituicao(p.CodigoMotivo),
             Motivo = p.Justificativa,
@@ -402,21 +402,21 @@ public sealed class OpenAcNfseNacionalGateway : INfseNacionalGateway
             Motivo = p.Justificativa,
         },
 
-        TipoEventoFiscal.ConfirmacaoPrestadorNfse => new EventoConfirmacaoPrestador(),
-        TipoEventoFiscal.ConfirmacaoTomadorNfse => new EventoConfirmacaoTomador(),
-        TipoEventoFiscal.ConfirmacaoIntermediarioNfse => new EventoConfirmacaoIntermediario(),
+        TipoEventoFiscal.ConfirmacaoPrestador => new EventoConfirmacaoPrestador(),
+        TipoEventoFiscal.ConfirmacaoTomador => new EventoConfirmacaoTomador(),
+        TipoEventoFiscal.ConfirmacaoIntermediario => new EventoConfirmacaoIntermediario(),
 
-        TipoEventoFiscal.RejeicaoPrestadorNfse => new EventoRejeicaoPrestador
+        TipoEventoFiscal.RejeicaoPrestador => new EventoRejeicaoPrestador
         {
             CodMotivo = ConversoresOpenAc.ParaMotivoRejeicao(p.CodigoMotivo),
             Motivo = p.Justificativa,
         },
-        TipoEventoFiscal.RejeicaoTomadorNfse => new EventoRejeicaoTomador
+        TipoEventoFiscal.RejeicaoTomador => new EventoRejeicaoTomador
         {
             CodMotivo = ConversoresOpenAc.ParaMotivoRejeicao(p.CodigoMotivo),
             Motivo = p.Justificativa,
         },
-        TipoEventoFiscal.RejeicaoIntermediarioNfse => new EventoRejeicaoIntermediario
+        TipoEventoFiscal.RejeicaoIntermediario => new EventoRejeicaoIntermediario
         {
             CodMotivo = ConversoresOpenAc.ParaMotivoRejeicao(p.CodigoMotivo),
             Motivo = p.Justificativa,
@@ -534,7 +534,7 @@ public sealed class OpenAcNfseNacionalGateway : INfseNacionalGateway
 
         // An A1 file certificate hands its PFX bytes back for zeroing. Otherwise the thumbprint
         // names an installed certificate and null is returned.
-        if (contexto.Certificado.Tipo == TipoCertificado.A1Arquivo)
+        if (contexto.Certificado.Tipo == TipoCertificado.A1Importado)
         {
             MaterialA1 material = _certificados.ObterMaterialA1(contexto.Certificado);
             cfg.Certificados.CertificadoBytes = material.Pfx;

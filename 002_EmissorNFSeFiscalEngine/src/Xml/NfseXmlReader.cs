@@ -296,7 +296,7 @@ public static class NfseXmlReader
         // through DocumentoFederal.Normalizar.
         string? documento = cnpj ?? cpf ?? p.Valor("NIF");
         var tipo = cnpj is null
-            ? (cpf is null ? (p.Valor("NIF") is null ? TipoIdentificacaoPessoa.SemIdentificacao : TipoIdentificacaoPessoa.Estrangeiro) : TipoIdentificacaoPessoa.Cpf)
+            ? (cpf is null ? (p.Valor("NIF") is null ? TipoIdentificacaoPessoa.NaoInformado : TipoIdentificacaoPessoa.Estrangeiro) : TipoIdentificacaoPessoa.Cpf)
             : TipoIdentificacaoPessoa.Cnpj;
         if (documento is not null)
             documento = tipo == TipoIdentificacaoPessoa.Estrangeiro ? documento.Trim() : DocumentoFederal.Normalizar(documento);

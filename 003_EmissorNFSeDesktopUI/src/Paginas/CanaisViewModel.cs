@@ -25,8 +25,8 @@ public sealed partial class CanaisViewModel(
     public IReadOnlyList<OpcaoModoEmail> ModosEmail { get; } = new List<OpcaoModoEmail>
     {
         new(ModoEnvioEmail.Imediato, "Imediato (um e-mail por nota)"),
-        new(ModoEnvioEmail.MaloteSemanal, "Malote semanal (.zip)"),
-        new(ModoEnvioEmail.MaloteMensal, "Malote mensal (.zip)"),
+        new(ModoEnvioEmail.EmailMaloteSemanal, "Malote semanal (.zip)"),
+        new(ModoEnvioEmail.EmailMaloteMensal, "Malote mensal (.zip)"),
     };
 
     // Nuvem
@@ -124,13 +124,13 @@ public sealed partial class CanaisViewModel(
 
         // A status with no rows counts as 0. "Na fila" adds Pendente and Enviando.
         int Cont(StatusFila s) => porStatus.FirstOrDefault(x => x.Status == s)?.N ?? 0;
-        FilaResumo = $"Enviados: {Cont(StatusFila.Enviado)} · Na fila: {Cont(StatusFila.Pendente) + Cont(StatusFila.Enviando)} · Tentando de novo: {Cont(StatusFila.Falhou)} · Precisam de ação: {Cont(StatusFila.Erro)}";
+        FilaResumo = $"Enviados: {Cont(StatusFila.Enviado)} · Na fila: {Cont(StatusFila.Pendente) + Cont(StatusFila.Processando)} · Tentando de novo: {Cont(StatusFila.FalhaTemporaria)} · Precisam de ação: {Cont(StatusFila.FalhaDefinitiva)}";
 
         // The list holds at most the 50 most recently updated errors, while the summary counts all
         // of them.
         Falhas.Clear();
         var erros = await db.AccountingSyncQueue.AsNoTracking()
-            .Where(i => i.EmpresaId == empresaId && i.Status == StatusFila.Erro)
+            .Where(i => i.EmpresaId == empresaId && i.Status == StatusFila.FalhaDefinitiva)
             .OrderByDescending(i => i.AtualizadoEmUtc)
             .Take(50)
             .ToListAsync();
@@ -229,7 +229,7 @@ public sealed partial class CanaisViewModel(
         // ExecuteUpdateAsync goes straight to the database without the change tracker. Only Erro
         // items are reset. Falhou items keep their own retry schedule.
         await db.AccountingSyncQueue
-            .Where(i => i.EmpresaId == empresa.Id && i.Status == StatusFila.Erro)
+            .Where(i => i.EmpresaId == empresa.Id && i.Status == StatusFila.FalhaDefinitiva)
             .ExecuteUpdateAsync(s => s
                 .SetProperty(i => i.Status, StatusFila.Pendente)
                 .SetProperty(i => i.Tentativas, 0)

@@ -91,7 +91,7 @@ public sealed partial class EmitidasViewModel : NotasViewModelBase
 
 	/// <summary>Pode-se editar a nota (antes de aprovada)?</summary>
 	internal static bool EmEdicao(NotaFiscalBase? nota) => nota is NotaEmitida e
-		&& e.StatusTransmissao == StatusTransmissao.Pendente
+		&& e.StatusTransmissao == StatusTransmissao.Rejeitada
 		&& e.ChaveAcesso is null
 		&& e.NumeroNFSe is null
 		&& e.Situacao is not (SituacaoNFSe.Cancelada or SituacaoNFSe.Substituida or SituacaoNFSe.Denegada);
@@ -176,7 +176,7 @@ public sealed partial class EmitidasViewModel : NotasViewModelBase
 		// loaded matches nothing and is left in place.
 		await db.NotasEmitidas
 			.Where(x => x.Id == nota.Id
-				&& x.StatusTransmissao == StatusTransmissao.Pendente
+				&& x.StatusTransmissao == StatusTransmissao.Rejeitada
 				&& x.ChaveAcesso == null && x.NumeroNFSe == null
 				&& x.Situacao != SituacaoNFSe.Cancelada && x.Situacao != SituacaoNFSe.Substituida)
 			.ExecuteDeleteAsync();

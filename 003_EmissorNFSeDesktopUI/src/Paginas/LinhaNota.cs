@@ -66,11 +66,11 @@ public sealed partial class LinhaNota(NotaFiscalBase n) : ObservableObject
 
     /// Situação técnica da nota — para emitidas ainda não transmitidas mostra o status da transmissão;
     /// nos demais casos, a situação da NFS-e.
-    public string Situacao => Nota is NotaEmitida em && em.StatusTransmissao != StatusTransmissao.Transmitida
+    public string Situacao => Nota is NotaEmitida em && em.StatusTransmissao != StatusTransmissao.Autorizada
         ? em.StatusTransmissao switch
         {
             StatusTransmissao.Rejeitada     => "Rejeitada",
-            StatusTransmissao.Enviando or StatusTransmissao.TentandoNovamente => "Aguardando governo",
+            StatusTransmissao.ProntaParaEnvio or StatusTransmissao.PendenteComunicacao => "Aguardando governo",
             _                               => em.StatusTransmissao.ToString(),
         }
         : Nota.Situacao switch
@@ -93,7 +93,7 @@ public sealed partial class LinhaNota(NotaFiscalBase n) : ObservableObject
         : string.Empty;
 
     /// <summary>Último motivo de rejeição/falha — só faz sentido para emitidas não transmitidas; vazio nos demais casos.</summary>
-    public string Motivo => Nota is NotaEmitida em && em.StatusTransmissao is StatusTransmissao.Rejeitada or StatusTransmissao.TentandoNovamente
+    public string Motivo => Nota is NotaEmitida em && em.StatusTransmissao is StatusTransmissao.Rejeitada or StatusTransmissao.PendenteComunicacao
         ? em.UltimaMensagemRejeicao ?? string.Empty
         : string.Empty;
 

@@ -141,7 +141,7 @@ public sealed partial class LoteViewModel(
         if (empresa is null) return;
         // Items in Erro count as pending alongside Pendente. The count covers only the items
         // loaded on screen.
-        var pendentes = Itens.Count(i => i.Status is StatusItemLote.Pendente or StatusItemLote.Erro);
+        var pendentes = Itens.Count(i => i.Status is StatusItemLote.Rascunho or StatusItemLote.Falhou);
         if (pendentes == 0 || !await dialogos.ConfirmarAsync("Emitir lote",
             $"Emitir {pendentes} nota(s) pendente(s) de {empresa.RazaoSocial}{(Estado.IsHomologacao ? " (HOMOLOGAÇÃO)" : "")}?",
             "Emitir lote")) return;

@@ -233,7 +233,7 @@ public sealed partial class OnboardingViewModel : ObservableObject
   {
     CertificadoResumo = Certificado is null
         ? "Nenhum certificado selecionado."
-        : $"{(Certificado.Tipo == TipoCertificado.A1 ? "A1" : "A3/Windows")} · {Certificado.Titular} · válido até {Certificado.ValidoAteUtc.ToLocalTime():dd/MM/yyyy}";
+        : $"{(Certificado.Tipo == TipoCertificado.A1Importado ? "A1" : "A3/Windows")} · {Certificado.Titular} · válido até {Certificado.ValidoAteUtc.ToLocalTime():dd/MM/yyyy}";
   }
 
   public async Task AnalisarArquivosAsync(IReadOnlyCollection<string> caminhos)
@@ -346,12 +346,12 @@ public sealed partial class OnboardingViewModel : ObservableObject
     var e = analise.Empresa;
     EmpresaResumo = e is null
         ? "Empresa não identificada."
-        : $"{e.RazaoSocial}\n{e.Documento.Formatado()} · IM {e.InscricaoMunicipal ?? "—"} · {(e.OpcaoSimplesNacional == OpcaoSimplesNacional.Mei ? "MEI" : e.OpcaoSimplesNacional == OpcaoSimplesNacional.Simples ? "Simples Nacional" : "Regime Normal")}\n{e.Endereco.Logradouro}, {e.Endereco.Numero} — {e.Endereco.Bairro} — IBGE {e.CodigoMunicipioEmissor}";
+        : $"{e.RazaoSocial}\n{e.Documento.Formatado()} · IM {e.InscricaoMunicipal ?? "—"} · {(e.OpcaoSimplesNacional == OpcaoSimplesNacional.Mei ? "MEI" : e.OpcaoSimplesNacional == OpcaoSimplesNacional.MeEpp ? "Simples Nacional" : "Regime Normal")}\n{e.Endereco.Logradouro}, {e.Endereco.Numero} — {e.Endereco.Bairro} — IBGE {e.CodigoMunicipioEmissor}";
 
     // Invalid, refused and unreadable files are all counted as ignored.
-    ArquivosResumo = $"{analise.Arquivos.Count(x => x.Status == StatusArquivoOnboarding.Aceito)} aceito(s) · " +
+    ArquivosResumo = $"{analise.Arquivos.Count(x => x.Status == StatusArquivoOnboarding.Importado)} aceito(s) · " +
         $"{analise.Arquivos.Count(x => x.Status == StatusArquivoOnboarding.Duplicado)} duplicado(s) · " +
-        $"{analise.Arquivos.Count(x => x.Status is StatusArquivoOnboarding.Invalido or StatusArquivoOnboarding.Recusado or StatusArquivoOnboarding.Ilegivel)} ignorado(s) · " +
+        $"{analise.Arquivos.Count(x => x.Status is StatusArquivoOnboarding.Inválido or StatusArquivoOnboarding.OutroEmitente or StatusArquivoOnboarding.NaoReconhecido)} ignorado(s) · " +
         $"{analise.Tomadores.Count} cliente(s) encontrado(s)";
   }
 

@@ -20,8 +20,8 @@ public sealed partial class AppState : ObservableObject
     {
         _fabrica = fabrica;
         Empresas = [];
-        // A new instance starts in MIEI mode until RecarregarAsync reads the stored mode.
-        Modo = ModoOperacao.Miei;
+        // A new instance starts in Cliente mode until RecarregarAsync reads the stored mode.
+        Modo = ModoOperacao.Cliente;
     }
 
     public ObservableCollection<Empresa> Empresas { get; }

@@ -94,8 +94,8 @@ public static class VerificacaoTelas
         PresentationTraceSources.DataBindingSource.Listeners.Add(new OuvinteBinding());
         PresentationTraceSources.DataBindingSource.Switch.Level = SourceLevels.Error;
 
-        // Every screen is opened and captured in production mode.
-        estado.Modo = Domain.Enums.ModoOperacao.Producao;
+        // Every screen is opened and captured in office mode, which shows every page.
+        estado.Modo = Domain.Enums.ModoOperacao.Escritorio;
         await Ocioso();
         var linhas = new List<string>();
 

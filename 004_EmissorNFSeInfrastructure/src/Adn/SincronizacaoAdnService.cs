@@ -118,7 +118,7 @@ public sealed class SincronizacaoAdnService
 
         // Without a usable certificate no query is made. All controls are marked and blocked for
         // 15 minutes.
-        if (disponibilidade != DisponibilidadeCertificado.OperacaoDisponivel)
+        if (disponibilidade != DisponibilidadeCertificado.Disponivel)
         {
             var motivoCert = disponibilidade switch
             {
@@ -192,7 +192,7 @@ public sealed class SincronizacaoAdnService
             if (!r.Sucesso || r.Valor is null)
             {
                 var msg = string.Join(" | ", r.Mensagens.Select(m => $"{m.Codigo}: {m.Descricao}"));
-                if (r.Falha == TipoFalhaFiscal.BloqueadoLimiteDiario)
+                if (r.Falha == TipoFalhaFiscal.LimiteDiarioAtingido)
                 {
                     controle.UltimoStatus = StatusSincronizacao.BloqueadoPorLimiteDiario;
                     // Falls back to one hour when the server gives no wait time.
@@ -278,7 +278,7 @@ public sealed class SincronizacaoAdnService
             return;
         }
 
-        if (lida.Tipo == TipoDocumentoXml.EventoNota)
+        if (lida.Tipo == TipoDocumentoXml.Evento)
         {
             // The key from the distribution envelope wins over the parsed one. A missing sequence
             // number defaults to 1.
@@ -443,7 +443,7 @@ public sealed class SincronizacaoAdnService
         if (tomada is not null) AplicarEfeito(tomada, evento);
         cont.Eventos++;
 
-        await MaloteEnfileirador.EnfileirarDocumentoAsync(db, empresa.Id, TipoItemMalote.Evento,
+        await MaloteEnfileirador.EnfileirarDocumentoAsync(db, empresa.Id, TipoItemMalote.EventoNota,
             evento.Id, chave, competencia, hashXml, ct).ConfigureAwait(false);
     }
 
@@ -452,8 +452,8 @@ public sealed class SincronizacaoAdnService
         // Once a note is Cancelada or SubstituidaPorRetificacao, only another of those two states
         // can replace it, so an older event applied later cannot revert it.
         if (e.EfeitoSobreSituacao is { } situacao
-            && (nota.Situacao is not (SituacaoNFSe.Cancelada or SituacaoNFSe.SubstituidaPorRetificacao)
-                || situacao is SituacaoNFSe.Cancelada or SituacaoNFSe.SubstituidaPorRetificacao))
+            && (nota.Situacao is not (SituacaoNFSe.Cancelada or SituacaoNFSe.Substituida)
+                || situacao is SituacaoNFSe.Cancelada or SituacaoNFSe.Substituida))
         {
             nota.Situacao = situacao;
         }
@@ -574,14 +574,14 @@ public sealed class SincronizacaoAdnService
         candidatas.AddRange(await db.NotasEmitidas
             .Where(n => n.EmpresaId == empresa.Id && n.ChaveAcesso != null && n.Competencia >= janela
                         && n.Situacao != SituacaoNFSe.Cancelada
-                        && n.Situacao != SituacaoNFSe.SubstituidaPorRetificacao
+                        && n.Situacao != SituacaoNFSe.Substituida
                         && (n.EventosVerificadosEmUtc == null || n.EventosVerificadosEmUtc < corte))
             .OrderBy(n => n.EventosVerificadosEmUtc).Take(MaximoVerificacoesEventosPorCiclo)
             .ToListAsync(ct).ConfigureAwait(false));
         candidatas.AddRange(await db.NotasTomadas
             .Where(n => n.EmpresaId == empresa.Id && n.ChaveAcesso != null && n.Competencia >= janela
                         && n.Situacao != SituacaoNFSe.Cancelada
-                        && n.Situacao != SituacaoNFSe.SubstituidaPorRetificacao
+                        && n.Situacao != SituacaoNFSe.Substituida
                         && (n.EventosVerificadosEmUtc == null || n.EventosVerificadosEmUtc < corte))
             .OrderBy(n => n.EventosVerificadosEmUtc).Take(MaximoVerificacoesEventosPorCiclo)
             .ToListAsync(ct).ConfigureAwait(false));
@@ -598,7 +598,7 @@ public sealed class SincronizacaoAdnService
             {
                 // A daily-limit block ends the lookup. Other failures skip the note without
                 // updating its check time, so it stays a candidate.
-                if (r.Falha == TipoFalhaFiscal.BloqueadoLimiteDiario) return;
+                if (r.Falha == TipoFalhaFiscal.LimiteDiarioAtingido) return;
                 continue;
             }
 

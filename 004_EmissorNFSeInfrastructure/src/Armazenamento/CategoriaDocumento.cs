@@ -2,7 +2,6 @@ using EmissorNFSe.Domain.Entities;
 using EmissorNFSe.Domain.Enums;
 using EmissorNFSe.Infrastructure.Certificados;
 using EmissorNFSe.Infrastructure.Persistence;
-using EmissorNFSe.Domain.Models;
 using FiscalEngine;
 
 namespace EmissorNFSe.Infrastructure.Armazenamento;

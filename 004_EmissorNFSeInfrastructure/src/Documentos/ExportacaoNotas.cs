@@ -10,7 +10,7 @@ public static class ExportacaoNotas
 {
     /// <summary>Monta uma linha pelo mesmo critério do malote/resumo: a tomada em que a empresa é intermediária vai como "Intermediada".</summary>
     private static ResumoCompetenciaService.Linha Linha(NotaFiscalBase n)
-        => new((n is NotaEmitida ? "Emitida" : n is NotaTomada { Papel: PapelRecebimento.Intermediada } ? "Intermediada" : "Tomada"), n);
+        => new((n is NotaEmitida ? "Emitida" : n is NotaTomada { Papel: PapelRecebimento.Intermediario } ? "Intermediada" : "Tomada"), n);
 
     /// <summary>Planilha (.xlsx) com as notas dadas, nas mesmas colunas da importação. Com retenção: fundo amarelo; não escriturável: riscada; cancelada: fonte vermelha. No fim, a linha de totais das válidas.</summary>
     public static byte[] GerarPlanilha(string titulo, IReadOnlyList<NotaFiscalBase> notas)
@@ -49,7 +49,7 @@ public static class ExportacaoNotas
                 ws.Range(linha, 1, linha, cab.Length).Style.Fill.BackgroundColor = XLColor.LightYellow;
             if (!n.Escrituravel)
                 ws.Range(linha, 1, linha, cab.Length).Style.Font.Strikethrough = true;
-            if (n.Situacao is SituacaoNFSe.Cancelada or SituacaoNFSe.CancelamentoHomologado)
+            if (n.Situacao is SituacaoNFSe.Cancelada)
                 ws.Range(linha, 1, linha, cab.Length).Style.Font.FontColor = XLColor.FromHtml("#C00000");
             linha++;
         }

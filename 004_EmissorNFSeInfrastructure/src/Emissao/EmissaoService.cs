@@ -212,7 +212,7 @@ public sealed class EmissaoService
         // consumes no numbering.
         if (certificado is null || _certificados.VerificarDisponibilidade(certificado) != DisponibilidadeCertificado.Disponivel)
         {
-            return new ResultadoEmissao(false, false, null, _tradutor.Traduzir(TipoFalhaFiscal.CertificadoIndisponivel, []));
+            return new ResultadoEmissao(false, false, null, _tradutor.Traduzir(TipoFalhaFiscal.CertificadoInvalido, []));
         }
 
         SerieDps? serie = await db.SeriesDps
@@ -250,7 +250,7 @@ public sealed class EmissaoService
             IdDps = idDps,
             SerieDps = serie.Serie,
             NumeroDps = numero,
-            ProcessoEmissao = ProcessoEmissao.AplicativoContribuinte,
+            ProcessoEmissao = ProcessoEmissao.ViaContribuinte,
             DataEmissaoUtc = agora,
             Competencia = pedido.Competencia ?? new DateOnly(hoje.Year, hoje.Month, 1),
             PrestadorDocumento = empresa.Documento,
@@ -306,7 +306,7 @@ public sealed class EmissaoService
             return new ResultadoEmissao(true, false, nota, null);
         }
 
-        if (resultado.Falha == TipoFalhaFiscal.ComunicacaoIncerta)
+        if (resultado.Falha == TipoFalhaFiscal.ServicoIndisponivel)
         {
             // A DPS saiu mas a confirmação não voltou: a consulta pelo ID da DPS descobre se o governo registrou a nota.
             nota.StatusTransmissao = StatusTransmissao.PendenteComunicacao;
@@ -424,7 +424,7 @@ public sealed class EmissaoService
         DateOnly compXml = new DateOnly(nota.Competencia.Year, nota.Competencia.Month, 1);
         NotaFiscalPreenchimento.Preencher(nota, lido, lido.Competencia ?? compXml);
         nota.StatusTransmissao = StatusTransmissao.Autorizada;
-        nota.Situacao = SituacaoNFSe.Normal;
+        nota.Situacao = SituacaoNFSe.Autorizada;
         nota.UltimoCodigoRejeicao = null;
         nota.UltimaMensagemRejeicao = null;
 
@@ -435,7 +435,7 @@ public sealed class EmissaoService
         byte[] pdf = DanfseLocal.Gerar(xml);
         nota.CaminhoPdf = await _armazenamento.SalvarBytesAsync(pasta, ArmazenamentoDocumentos.NomeArquivoNota(nota.ChaveAcesso, "pdf"), pdf, ct).ConfigureAwait(false);
 
-        await MaloteEnfileirador.EnfileirarDocumentoAsync(db, empresa.Id, TipoItemMalote.DocumentoNacional, nota.Id, nota.ChaveAcesso, nota.Competencia, nota.HashXmlSha256, ct).ConfigureAwait(false);
+        await MaloteEnfileirador.EnfileirarDocumentoAsync(db, empresa.Id, TipoItemMalote.NotaEmitida, nota.Id, nota.ChaveAcesso, nota.Competencia, nota.HashXmlSha256, ct).ConfigureAwait(false);
         // Nothing is saved here. Every caller calls SaveChangesAsync right after, which persists
         // the note, queue item and audit record together.
         db.Auditoria.Add(new RegistroAuditoria

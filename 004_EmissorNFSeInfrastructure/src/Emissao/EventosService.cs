@@ -116,7 +116,7 @@ public sealed class EventosService
         };
         db.EventosFiscais.Add(evento);
         SincronizacaoAdnService.AplicarEfeito(nota, evento); // o reflexo na nota já no registro do evento
-        await MaloteEnfileirador.EnfileirarDocumentoAsync(db, empresa.Id, TipoItemMalote.Evento, evento.Id, nota.ChaveAcesso, nota.Competencia, hash, ct).ConfigureAwait(false);
+        await MaloteEnfileirador.EnfileirarDocumentoAsync(db, empresa.Id, TipoItemMalote.EventoNota, evento.Id, nota.ChaveAcesso, nota.Competencia, hash, ct).ConfigureAwait(false);
         db.Auditoria.Add(new RegistroAuditoria
         {
             EmpresaId = empresa.Id,

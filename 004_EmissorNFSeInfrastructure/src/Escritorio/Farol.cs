@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using EmissorNFSe.Domain.Entities;
-using EmissorNFSe.Domain.Models;
 using EmissorNFSe.Infrastructure.Malote;
 using EmissorNFSe.Infrastructure.Saude;
 using EmissorNFSe.Infrastructure.Seguranca;

@@ -67,7 +67,7 @@ public sealed class LoteEmissaoService(
             db.LoteEmissao.Add(new ItemLoteEmissao
             {
                 EmpresaId = empresaId,
-                Origem = OrigemItemLote.Contrato,
+                Origem = OrigemItemLote.Recorrencia,
                 ContratoId = c.Id,
                 ChaveIdempotencia = chave,
                 Lote = $"Recorrente {competencia:MM/yyyy}",
@@ -162,7 +162,7 @@ public sealed class LoteEmissaoService(
                 tomador = new Tomador
                 {
                     EmpresaId = empresaId,
-                    TipoIdentificacao = doc.IsCnpj ? TipoIdentificacaoPessoa.Juridica : TipoIdentificacaoPessoa.Fisica,
+                    TipoIdentificacao = doc.IsCnpj ? TipoIdentificacaoPessoa.Cnpj : TipoIdentificacaoPessoa.Cpf,
                     Documento = doc.Valor,
                     Nome = nome,
                     Email = Col("email"),

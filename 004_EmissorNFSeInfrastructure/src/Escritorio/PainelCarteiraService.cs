@@ -2,7 +2,6 @@ using EmissorNFSe.Domain.Enums;
 using Microsoft.EntityFrameworkCore;
 using EmissorNFSe.Domain.Abstractions;
 using EmissorNFSe.Domain.Entities;
-using EmissorNFSe.Domain.Io;
 using EmissorNFSe.Infrastructure.Armazenamento;
 using EmissorNFSe.Infrastructure.Malote;
 using EmissorNFSe.Infrastructure.Persistence;
@@ -42,13 +41,13 @@ public sealed class PainelCarteiraService
         // Only notes with an access key are counted. Cancelled or replaced ones also go into Canc,
         // which feeds the pending-issues count.
         var emitidas = await db.NotasEmitidas.AsNoTracking().Where(n => n.Competencia == comp && n.ChaveAcesso != null)
-            .GroupBy(n => n.EmpresaId).Select(g => new { Key = g.Key, Total = g.Count(), Canc = g.Count(n => n.Situacao == NotaEmitidaSituacao.Cancelada || n.Situacao == NotaEmitidaSituacao.SubstituidaPor) }).ToListAsync(ct).ConfigureAwait(false);
+            .GroupBy(n => n.EmpresaId).Select(g => new { Key = g.Key, Total = g.Count(), Canc = g.Count(n => n.Situacao == SituacaoNFSe.Cancelada || n.Situacao == SituacaoNFSe.Substituida) }).ToListAsync(ct).ConfigureAwait(false);
         var tomadas = await db.NotasTomadas.AsNoTracking().Where(n => n.Competencia == comp).ToListAsync(ct).ConfigureAwait(false);
 
         // Fila por empresa, contada por condição — uma agregação só.
-        var falhas = await db.AccountingSyncQueue.AsNoTracking().Where(i => i.Status == FilaContabilidadeStatus.Falha)
+        var falhas = await db.AccountingSyncQueue.AsNoTracking().Where(i => i.Status == StatusFila.FalhaDefinitiva)
             .GroupBy(i => i.EmpresaId).Select(g => new { Key = g.Key, N = g.Count() }).ToListAsync(ct).ConfigureAwait(false);
-        var lote = await db.LoteEmissao.AsNoTracking().Where(i => i.Status == ItemLoteStatus.Falhou || i.Status == ItemLoteStatus.AguardandoRetencao || i.Status == ItemLoteStatus.AguardandoContingencia)
+        var lote = await db.LoteEmissao.AsNoTracking().Where(i => i.Status == StatusItemLote.Falhou || i.Status == StatusItemLote.Aguardando)
             .GroupBy(i => i.EmpresaId).Select(g => new { Key = g.Key, N = g.Count() }).ToListAsync(ct).ConfigureAwait(false);
 
         return empresas.Select(e =>
@@ -71,7 +70,7 @@ public sealed class PainelCarteiraService
                 e.Id, e.RazaoSocial, e.Documento, e.Ambiente,
                 Certificado: dias,
                 FarolCertificado: FarolCertificado(dias),
-                TextoCertificado: cert is null ? "Sem certificado" : dias < 0 ? $"VENCIDO em {cert.ValidoAteUtc.ToLocalTime():dd/MM/yyyy}" : $"{(cert.Tipo == TipoCertificado.A1 ? "A1" : "A3")} · {dias} dia(s)",
+                TextoCertificado: cert is null ? "Sem certificado" : dias < 0 ? $"VENCIDO em {cert.ValidoAteUtc.ToLocalTime():dd/MM/yyyy}" : $"{(cert.Tipo == TipoCertificado.A1Importado ? "A1" : "A3")} · {dias} dia(s)",
                 UltimaConsultaSefaz: ctrl?.UltimaConsultaUtc, StatusSefaz: ctrl?.UltimoStatus ?? StatusSincronizacao.NuncaSincronizado, FarolSefaz: farolSefaz,
                 NotasEmitidasNoMes: em?.Total ?? 0, NotasTomadasNoMes: tom.Count,
                 PendenciasFiscais: (em?.Canc ?? 0) + tom.Count(t => !t.Escrituravel),

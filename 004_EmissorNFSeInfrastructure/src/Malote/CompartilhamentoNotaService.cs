@@ -124,7 +124,7 @@ public sealed class CompartilhamentoNotaService
         await using EmissorDbContext ctx = await _fabrica.CreateDbContextAsync(ct).ConfigureAwait(false);
         // SingleAsync throws if the note's company is not in the database.
         Empresa empresa = await ctx.Empresas.AsNoTracking().SingleAsync(e => e.Id == nota.EmpresaId, ct).ConfigureAwait(false);
-        var canais = await ctx.CanaisEntrega.AsNoTracking().Where(c => c.Canal == EmissorNFSe.Domain.Entities.CanalEntrega.Webhook && (c.EmpresaId == empresa.Id || c.EmpresaId == null)).ToListAsync(ct).ConfigureAwait(false);
+        var canais = await ctx.CanaisEntrega.AsNoTracking().Where(c => c.Canal == EmissorNFSe.Domain.Enums.CanalEntrega.Webhook && (c.EmpresaId == empresa.Id || c.EmpresaId == null)).ToListAsync(ct).ConfigureAwait(false);
         // A channel for this company wins over a shared one (EmpresaId null).
         CanalEntregaConfig canal = canais.FirstOrDefault(c => c.EmpresaId == empresa.Id) ?? canais.FirstOrDefault();
         Uri url = canal == null ? null : EnderecoCompartilhar(CanalConfigSerializer.Ler<ConfigWebhook>(canal).Url);

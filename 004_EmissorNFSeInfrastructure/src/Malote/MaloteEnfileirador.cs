@@ -39,7 +39,7 @@ public static class MaloteEnfileirador
         string? hashConteudo,
         CancellationToken ct = default)
     {
-        if (tipo is not (TipoItemMalote.Nfse or TipoItemMalote.NfseTomada or TipoItemMalote.EventoFiscal))
+        if (tipo is not (TipoItemMalote.NotaEmitida or TipoItemMalote.NotaTomada or TipoItemMalote.EventoNota))
             throw new ArgumentOutOfRangeException(nameof(tipo), tipo,
                 "Use EnfileirarPeriodoAsync para resumo/ZIP.");
 
@@ -49,7 +49,7 @@ public static class MaloteEnfileirador
         {
             // Email channels in daily or monthly summary mode get no per-document entry. They are
             // queued through EnfileirarPeriodoAsync instead.
-            if (c.Canal == CanalEntrega.Email && c.ModoEmail is (ModoEnvioEmail.ResumoDiario or ModoEnvioEmail.ResumoMensal))
+            if (c.Canal == CanalEntrega.Email && c.ModoEmail is (ModoEnvioEmail.EmailMaloteSemanal or ModoEnvioEmail.EmailMaloteMensal))
                 continue;
 
             // The key holds up to 16 characters of the content hash, so changed XML for the same
@@ -104,7 +104,7 @@ public static class MaloteEnfileirador
                 .Take(limite).ToListAsync(ct).ConfigureAwait(false);
             // The limit applies per company and per document kind, not to the whole sweep.
             foreach (var n in emit)
-                criados += await EnfileirarDocumentoAsync(db, empresaId, TipoItemMalote.Nfse, n.Id,
+                criados += await EnfileirarDocumentoAsync(db, empresaId, TipoItemMalote.NotaEmitida, n.Id,
                         n.ChaveAcesso, n.Competencia, n.HashXmlSha256, ct).ConfigureAwait(false);
 
             // TOMADA
@@ -115,7 +115,7 @@ public static class MaloteEnfileirador
                 .Select(n => new { n.Id, n.ChaveAcesso, n.Competencia, n.HashXmlSha256 })
                 .Take(limite).ToListAsync(ct).ConfigureAwait(false);
             foreach (var n in tom)
-                criados += await EnfileirarDocumentoAsync(db, empresaId, TipoItemMalote.NfseTomada, n.Id,
+                criados += await EnfileirarDocumentoAsync(db, empresaId, TipoItemMalote.NotaTomada, n.Id,
                         n.ChaveAcesso, n.Competencia, n.HashXmlSha256, ct).ConfigureAwait(false);
 
             // EVENTO FISCAL — competência da nota relacionada; se ausente, do mês do evento
@@ -136,7 +136,7 @@ public static class MaloteEnfileirador
                 var dia = ev.Competencia
                           ?? DateOnly.FromDateTime(ev.DataHoraEventoUtc ?? DateTime.UtcNow);
                 // Competence is set to the first of the month, so day 17 becomes day 1.
-                criados += await EnfileirarDocumentoAsync(db, empresaId, TipoItemMalote.EventoFiscal, ev.Id,
+                criados += await EnfileirarDocumentoAsync(db, empresaId, TipoItemMalote.EventoNota, ev.Id,
                         ev.ChaveAcesso, new DateOnly(dia.Year, dia.Month, 1), ev.HashXmlSha256, ct)
                     .ConfigureAwait(false);
             }
@@ -158,7 +158,7 @@ public static class MaloteEnfileirador
         string periodo,
         CancellationToken ct = default)
     {
-        if (tipo is not (TipoItemMalote.ResumoDiario or TipoItemMalote.ResumoMensal))
+        if (tipo is not (TipoItemMalote.ResumoCompetencia or TipoItemMalote.MaloteMensal))
             throw new ArgumentOutOfRangeException(nameof(tipo), tipo, null);
 
         // The invariant culture keeps the key text the same on any machine locale.

@@ -57,7 +57,7 @@ public sealed class MaloteProcessador
             // out, such as those left by a pass that was cancelled or stopped. At most 20 are
             // taken, oldest due first.
             var elegiveis = await db.AccountingSyncQueue
-                .Where(i => ((i.Status == StatusFila.Pendente || i.Status == StatusFila.Falhou) && i.ProximaTentativaUtc <= agora)
+                .Where(i => ((i.Status == StatusFila.Pendente || i.Status == StatusFila.FalhaTemporaria) && i.ProximaTentativaUtc <= agora)
                          || (i.Status == StatusFila.Processando && i.BloqueadoAteUtc < agora))
                 .OrderBy(i => i.ProximaTentativaUtc).Take(TamanhoLote).ToListAsync(ct).ConfigureAwait(false);
             foreach (var i in elegiveis)
@@ -313,7 +313,7 @@ public sealed class MaloteProcessador
     {
         CanalEntrega.Email => "e-mail",
         CanalEntrega.Nuvem => "pasta na nuvem",
-        CanalEntrega.Api => "API do escritório",
+        CanalEntrega.Webhook => "API do escritório",
         _ => c.ToString()
     };
 

@@ -244,7 +244,7 @@ public sealed class ResumoCompetenciaService
         SituacaoNFSe.Cancelada => "Cancelada",
         SituacaoNFSe.Substituida => "Substituída",
         SituacaoNFSe.Bloqueada => "Bloqueada",
-        SituacaoNFSe.EmCancelamento => "Cancelamento em análise",
+        SituacaoNFSe.CancelamentoEmAnalise => "Cancelamento em análise",
         _ => s.ToString()
     };
 

@@ -263,7 +263,7 @@ public sealed partial class XmlOnboardingService : IXmlOnboardingService
         HashSet<string?> canceladas = eventos
             .Where(e => e.Nota.TipoEvento is TipoEventoFiscal.Cancelamento
                 or TipoEventoFiscal.CancelamentoPorSubstituicao
-                or TipoEventoFiscal.CancelamentoPorSubstituicaoContribuinte)
+                or TipoEventoFiscal.CancelamentoPorSubstituicao)
             .Select(e => e.Nota.ChaveAcesso).ToHashSet();
         int canceladasNaAmostra = doEmitente.Count(i => i.Nota.ChaveAcesso is not null && canceladas.Contains(i.Nota.ChaveAcesso));
         if (canceladasNaAmostra > 0)
@@ -282,7 +282,7 @@ public sealed partial class XmlOnboardingService : IXmlOnboardingService
         // Séries que aparecem nas notas já emitidas.
         List<SerieObservada> seriesObservadas = [.. doEmitente
             .Where(i => i.Nota.Serie is not null)
-            .GroupBy(i => (i.Nota.Serie!, i.Nota.ProcessoEmissao ?? ProcessoEmissao.AplicacaoContribuinte))
+            .GroupBy(i => (i.Nota.Serie!, i.Nota.ProcessoEmissao ?? ProcessoEmissao.ViaContribuinte))
             .Select(g => new SerieObservada(g.Key.Item1, g.Key.Item2, g.Max(i => i.Nota.NumeroDps!.Value), g.Count(), g.Max(i => i.Nota.DataEmissaoUtc)))];
 
         return new OnboardingAnalise
@@ -338,7 +338,7 @@ public sealed partial class XmlOnboardingService : IXmlOnboardingService
 
         // Production is assumed when the newest note does not state an environment.
         AmbienteFiscal ambiente = maisRecente.Ambiente ?? AmbienteFiscal.Producao;
-        if (doEmitente.Any(i => i.Nota.Ambiente == AmbienteFiscal.ProducaoRestrita))
+        if (doEmitente.Any(i => i.Nota.Ambiente == AmbienteFiscal.Homologacao))
         {
             alertas.Add(new OnboardingAlerta(SeveridadeAlerta.Aviso, CodigoAlertaOnboarding.AmbienteRestrito,
                 "Há notas de Produção Restrita (homologação) entre os arquivos."));

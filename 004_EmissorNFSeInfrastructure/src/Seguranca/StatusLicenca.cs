@@ -4,7 +4,6 @@ using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using EmissorNFSe.Domain.Enums;
 using EmissorNFSe.Domain.Entities;
-using EmissorNFSe.Domain.Models;
 using EmissorNFSe.Infrastructure.Persistence;
 using EmissorNFSe.Infrastructure.Seguranca;
 

@@ -10,7 +10,7 @@ namespace EmissorNFSe.Infrastructure.Malote.Canais;
 /// e nunca sai dela.</summary>
 public sealed class PastaNuvemCanal : ICanalEntrega
 {
-    public CanalEntrega Canal => CanalEntrega.PastaNuvem;
+    public CanalEntrega Canal => CanalEntrega.Nuvem;
 
     public async Task<string> EnviarAsync(PacoteEntrega pacote, CanalEntregaConfig config, CancellationToken ct)
     {
