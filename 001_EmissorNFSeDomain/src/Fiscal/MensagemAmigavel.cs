@@ -11,5 +11,5 @@ public sealed record MensagemAmigavel(
     string Titulo,
     string Explicacao,
     string? OQueFazer,
-    string? DetalheTecnico, // para o log/painel, nunca para o cliente final
-    bool ProcurarContador);
+    string? DetalheTecnico = null, // para o log/painel, nunca para o cliente final
+    bool ProcurarContador = false);

@@ -283,7 +283,7 @@ public sealed class OpenAcNfseNacionalGateway : INfseNacionalGateway
         DocumentoFederal doc = contexto.Empresa.DocumentoFederal;
         var info = new InfPedReg
         {
-            Id = IdPedidoEvento(pedido.ChaveAcesso, pedido.Tipo),
+            Id = IdPedidoEvento(pedido.ChaveAcesso, pedido.Tipo, pedido.NumeroSequencial),
             TipoAmbiente = ConversoresOpenAc.Ambiente(contexto.Ambiente),
             VersaoAplicacao = VersaoAplicacao,
             DhEvento = HoraEvento(DateTime.UtcNow),
@@ -349,10 +349,10 @@ public sealed class OpenAcNfseNacionalGateway : INfseNacionalGateway
     // ---------------------------------------------------------------------
 
     /// <summary>
-    /// Monta o Id do pedido de evento: <c>"PRE" + chave + tipo com 6 dígitos</c>.
+    /// Monta o Id do pedido de evento: <c>"PRE" + chave + tipo com 6 dígitos + sequencial com 3 dígitos</c> (62 posições).
     /// </summary>
-    internal static string IdPedidoEvento(string chaveAcesso, TipoEventoFiscal tipo) =>
-        "PRE" + chaveAcesso + ((int)tipo).ToString(CultureInfo.InvariantCulture);
+    internal static string IdPedidoEvento(string chaveAcesso, TipoEventoFiscal tipo, int sequencial) =>
+        "PRE" + chaveAcesso + ((int)tipo).ToString(CultureInfo.InvariantCulture) + sequencial.ToString("000", CultureInfo.InvariantCulture);
 
     /// <summary>
     /// Hora do evento no fuso de Brasília, com <b>dois minutos a menos</b> que o

@@ -1,8 +1,6 @@
 using EmissorNFSe.Domain.Entities;
 using EmissorNFSe.Domain.Enums;
-using EmissorNFSe.Infrastructure.Certificados;
 using EmissorNFSe.Infrastructure.Persistence;
-using FiscalEngine;
 
 namespace EmissorNFSe.Infrastructure.Armazenamento;
 

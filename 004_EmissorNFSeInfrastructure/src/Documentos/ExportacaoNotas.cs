@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using ClosedXML.Excel;
 using EmissorNFSe.Domain.Entities;
 using EmissorNFSe.Domain.Enums;

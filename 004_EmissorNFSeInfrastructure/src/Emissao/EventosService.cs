@@ -67,12 +67,12 @@ public sealed class EventosService
         // Cancelamento e rejeição exigem justificativa com pelo menos 15 caracteres.
         if (tipo is TipoEventoFiscal.Cancelamento or TipoEventoFiscal.RejeicaoTomador or TipoEventoFiscal.RejeicaoIntermediario && justificativa.Trim().Length < 15)
         {
-            return new MensagemAmigavel(Titulo: "Justificativa curta", Detalhe: "O governo exige uma justificativa com pelo menos 15 caracteres.", Acao: "Descreva o motivo com mais detalhes.");
+            return new MensagemAmigavel(Titulo: "Justificativa curta", Explicacao: "O governo exige uma justificativa com pelo menos 15 caracteres.", OQueFazer: "Descreva o motivo com mais detalhes.");
         }
 
         if (nota.ChaveAcesso is null)
         {
-            return new MensagemAmigavel(Titulo: "Nota sem chave de acesso", Detalhe: "Esta nota ainda não foi autorizada.", Acao: "Aguarde a autorização antes do evento.");
+            return new MensagemAmigavel(Titulo: "Nota sem chave de acesso", Explicacao: "Esta nota ainda não foi autorizada.", OQueFazer: "Aguarde a autorização antes do evento.");
         }
 
         var empresa = await db.Empresas.SingleAsync(e => e.Id == nota.EmpresaId, ct).ConfigureAwait(false);

@@ -1,11 +1,8 @@
 using System.Security.Cryptography;
 using EmissorNFSe.Domain.Entities;
 using EmissorNFSe.Infrastructure.Malote;
-using EmissorNFSe.Infrastructure.Saude;
 using EmissorNFSe.Infrastructure.Seguranca;
 using EmissorNFSe.Domain.Enums;
-using EmissorNFSe.Infrastructure.Certificados;
-using EmissorNFSe.Infrastructure.Deteccao;
 using EmissorNFSe.Infrastructure.Persistence;
 
 namespace EmissorNFSe.Infrastructure.Escritorio;

@@ -68,14 +68,14 @@ public sealed class PainelCarteiraService
             var tom = tomadas.Where(t => t.EmpresaId == e.Id).ToList();
             return new LinhaCarteira(
                 e.Id, e.RazaoSocial, e.Documento, e.Ambiente,
-                Certificado: dias,
+                DiasCertificado: dias,
                 FarolCertificado: FarolCertificado(dias),
-                TextoCertificado: cert is null ? "Sem certificado" : dias < 0 ? $"VENCIDO em {cert.ValidoAteUtc.ToLocalTime():dd/MM/yyyy}" : $"{(cert.Tipo == TipoCertificado.A1Importado ? "A1" : "A3")} · {dias} dia(s)",
-                UltimaConsultaSefaz: ctrl?.UltimaConsultaUtc, StatusSefaz: ctrl?.UltimoStatus ?? StatusSincronizacao.NuncaSincronizado, FarolSefaz: farolSefaz,
-                NotasEmitidasNoMes: em?.Total ?? 0, NotasTomadasNoMes: tom.Count,
-                PendenciasFiscais: (em?.Canc ?? 0) + tom.Count(t => !t.Escrituravel),
-                RetencoesFederaisPendentes: tom.Where(t => t.Escrituravel).Sum(t => t.TotalRetido),
-                FalhasNaFila: falhas.FirstOrDefault(f => f.Key == e.Id)?.N ?? 0, Contingencia: lote.FirstOrDefault(l => l.Key == e.Id)?.N ?? 0);
+                Certificado: cert is null ? "Sem certificado" : dias < 0 ? $"VENCIDO em {cert.ValidoAteUtc.ToLocalTime():dd/MM/yyyy}" : $"{(cert.Tipo == TipoCertificado.A1Importado ? "A1" : "A3")} · {dias} dia(s)",
+                UltimaSincronizacaoUtc: ctrl?.UltimaConsultaUtc, StatusSincronizacao: ctrl?.UltimoStatus ?? StatusSincronizacao.NuncaSincronizado, FarolSincronizacao: farolSefaz,
+                Emitidas: em?.Total ?? 0, Tomadas: tom.Count,
+                Canceladas: (em?.Canc ?? 0) + tom.Count(t => !t.Escrituravel),
+                RetencoesTomadas: tom.Where(t => t.Escrituravel).Sum(t => t.TotalRetido),
+                FalhasMalote: falhas.FirstOrDefault(f => f.Key == e.Id)?.N ?? 0, PendentesLote: lote.FirstOrDefault(l => l.Key == e.Id)?.N ?? 0);
         }).ToList();
     }
 

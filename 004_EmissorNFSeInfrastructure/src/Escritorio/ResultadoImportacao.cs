@@ -9,6 +9,6 @@ public sealed record ResultadoImportacao(
     int TomadoresCriados,
     IReadOnlyList<ErroImportacao> Erros);
 
-public sealed record ProgressoLote(int Processados, int Total, string Atual);
+public sealed record ProgressoLote(int Processados, int Total, string? Atual);
 
 public sealed record ResultadoLote(int Emitidas, int AguardandoGoverno, int Rejeitadas);

@@ -29,8 +29,6 @@ public sealed record DadosLicenca
     public DateTime UltimaValidacaoUtc { get; init; }
 }
 
-public enum StatusLicenca { Ativa, AtivaSemConexao, SemConexaoPrazoVencido, Bloqueada, Revogada, NaoAtivada }
-
 public sealed record ResultadoLicenca(StatusLicenca Status, string? Mensagem);
 
 /// <summary>
@@ -116,7 +114,8 @@ public sealed class LicencaService
                 .OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
             guid = chave?.GetValue("MachineGuid") as string ?? Environment.MachineName;
         }
-        catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException or IOException)
+        catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException or IOException
+            or PlatformNotSupportedException)
         {
             guid = Environment.MachineName;
         }

@@ -1,0 +1,19 @@
+// Stands in for the WPF-UI library: {ui:SymbolIcon Nome} in XAML gives a new SymbolIcon.
+using System.Windows.Markup;
+using Wpf.Ui.Controls;
+
+namespace Wpf.Ui.Markup;
+
+[MarkupExtensionReturnType(typeof(SymbolIcon))]
+public class SymbolIconExtension : MarkupExtension
+{
+    public SymbolIconExtension(SymbolRegular symbol)
+    {
+        Symbol = symbol;
+    }
+
+    [ConstructorArgument("symbol")]
+    public SymbolRegular Symbol { get; set; }
+
+    public override object ProvideValue(IServiceProvider serviceProvider) => new SymbolIcon(Symbol);
+}
