@@ -86,7 +86,7 @@ public class ContentDialogHost : System.Windows.Controls.Control
             Visibility = Visibility.Visible;
 
             // O foco vai para o primeiro campo do conteúdo (ou para um botão do diálogo).
-            Dispatcher.BeginInvoke(DispatcherPriority.Input, () =>
+            _ = Dispatcher.BeginInvoke(DispatcherPriority.Input, () =>
                 _conteudo.MoveFocus(new TraversalRequest(FocusNavigationDirection.First)));
 
             var resultado = await _resposta.Task;
