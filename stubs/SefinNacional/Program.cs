@@ -32,16 +32,25 @@ static async Task<string?> CampoJson(HttpRequest req, string nome)
 static IResult Json(Resposta r) => Results.Json(r.Corpo, statusCode: r.Status);
 
 // 1. Issue: the note is stored before the optional delay, so a client that gives up still leaves it authorised.
+// While that answer is held back the service is slow for the key queries too.
+var lentoAte = DateTime.MinValue;
 app.MapPost("/SefinNacional/nfse", async (HttpRequest req, Estado estado) =>
 {
     var resposta = estado.Emitir(await CampoJson(req, "dpsXmlGZipB64"));
     if (resposta.Status == StatusCodes.Status201Created && atrasoMs > 0)
+    {
+        lentoAte = DateTime.UtcNow.AddMilliseconds(atrasoMs);
         await Task.Delay(atrasoMs);
+    }
     return Json(resposta);
 });
 
 // 2-3. Key by DPS Id, and whether the DPS exists.
-app.MapGet("/SefinNacional/dps/{idDps}", (string idDps, Estado estado) => Json(estado.ChavePorDps(idDps)));
+app.MapGet("/SefinNacional/dps/{idDps}", async (string idDps, Estado estado) =>
+{
+    if (lentoAte > DateTime.UtcNow) await Task.Delay(lentoAte - DateTime.UtcNow);
+    return Json(estado.ChavePorDps(idDps));
+});
 app.MapMethods("/SefinNacional/dps/{idDps}", ["HEAD"], (string idDps, Estado estado)
     => Results.StatusCode(estado.ChavePorDps(idDps).Status));
 
