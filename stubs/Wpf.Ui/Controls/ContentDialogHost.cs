@@ -4,7 +4,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using System.Windows.Input;
+using System.Windows.Media;
 using System.Windows.Threading;
 
 namespace Wpf.Ui.Controls;
@@ -85,9 +85,11 @@ public class ContentDialogHost : System.Windows.Controls.Control
             _resposta = new TaskCompletionSource<ContentDialogResult>();
             Visibility = Visibility.Visible;
 
-            // O foco vai para o primeiro campo do conteúdo (ou para um botão do diálogo).
+            // Depois do layout, o foco vai para o primeiro campo do conteúdo ou, sem campo, para o
+            // botão de fechar, e sai da página que ficou por baixo.
+            var fechar = _fechar;
             _ = Dispatcher.BeginInvoke(DispatcherPriority.Input, () =>
-                _conteudo.MoveFocus(new TraversalRequest(FocusNavigationDirection.First)));
+                (PrimeiroFocavel(_conteudo) ?? fechar).Focus());
 
             var resultado = await _resposta.Task;
 
@@ -100,6 +102,25 @@ public class ContentDialogHost : System.Windows.Controls.Control
         {
             minhaVez.SetResult();
         }
+    }
+
+    private static UIElement? PrimeiroFocavel(DependencyObject raiz)
+    {
+        for (var i = 0; i < VisualTreeHelper.GetChildrenCount(raiz); i++)
+        {
+            var filho = VisualTreeHelper.GetChild(raiz, i);
+            if (filho is UIElement { Focusable: true, IsEnabled: true, IsVisible: true } elemento)
+            {
+                return elemento;
+            }
+
+            if (PrimeiroFocavel(filho) is { } achado)
+            {
+                return achado;
+            }
+        }
+
+        return null;
     }
 
     private void Responder(ContentDialogResult resultado)
