@@ -449,7 +449,7 @@ public sealed class SincronizacaoAdnService
 
     internal static void AplicarEfeito(NotaFiscalBase nota, EventoFiscal e)
     {
-        // Once a note is Cancelada or SubstituidaPorRetificacao, only another of those two states
+        // Once a note is Cancelada or Substituida, only another of those two states
         // can replace it, so an older event applied later cannot revert it.
         if (e.EfeitoSobreSituacao is { } situacao
             && (nota.Situacao is not (SituacaoNFSe.Cancelada or SituacaoNFSe.Substituida)
@@ -463,9 +463,10 @@ public sealed class SincronizacaoAdnService
             tomada.Manifestacao = e.Tipo switch
             {
                 TipoEventoFiscal.ConfirmacaoPrestador or TipoEventoFiscal.ConfirmacaoTomador
-                    => StatusManifestacao.Confirmada,
+                    or TipoEventoFiscal.ConfirmacaoIntermediario => StatusManifestacao.Confirmada,
                 TipoEventoFiscal.RejeicaoPrestador or TipoEventoFiscal.RejeicaoTomador
-                    => StatusManifestacao.Rejeitada,
+                    or TipoEventoFiscal.RejeicaoIntermediario => StatusManifestacao.Rejeitada,
+                TipoEventoFiscal.ConfirmacaoTacita => StatusManifestacao.ConfirmadaTacita,
                 TipoEventoFiscal.ManifestacaoDesconhecimento => StatusManifestacao.Desconhecida,
                 TipoEventoFiscal.CancelamentoManifestacao => StatusManifestacao.Pendente,
                 _ => tomada.Manifestacao

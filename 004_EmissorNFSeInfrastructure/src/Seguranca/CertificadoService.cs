@@ -182,11 +182,10 @@ public sealed partial class CertificadoService : ICertificadoService
             return DisponibilidadeCertificado.SenhaInvalida;
         }
 
-        // Only the store path can reach here with null. A missing entry is reported as
-        // SenhaInvalida too.
+        // Only the store path can reach here with null: the entry is not in the store.
         if (cert is null)
         {
-            return DisponibilidadeCertificado.SenhaInvalida;
+            return DisponibilidadeCertificado.NaoEncontrado;
         }
 
         using (cert)

@@ -40,4 +40,18 @@ public sealed record Cenario(Empresa Empresa, SerieDps Serie, ServicoFavorito Se
         await db.SaveChangesAsync();
         return new(empresa, serie, servico, tomador, certificado);
     }
+
+    /// <summary>Um CNPJ válido ao acaso: o substituto do SEFIN é um só para todos os testes.</summary>
+    public static string NovoCnpj()
+    {
+        var s = Random.Shared.NextInt64(10_000_000_000, 99_999_999_999).ToString() + "1";
+        for (int k = 0; k < 2; k++)
+        {
+            int soma = 0;
+            for (int i = s.Length - 1, peso = 2; i >= 0; i--, peso = peso == 9 ? 2 : peso + 1)
+                soma += (s[i] - '0') * peso;
+            s += soma % 11 < 2 ? 0 : 11 - soma % 11;
+        }
+        return s;
+    }
 }

@@ -29,7 +29,7 @@ public class EmissaoTests(SefinFixture sefin) : IDisposable
     [Fact]
     public async Task Previa_gera_pdf_sem_reservar_numero()
     {
-        var c = await Cenario.CriarAsync(_infra, "11222333000181");
+        var c = await Cenario.CriarAsync(_infra, Cenario.NovoCnpj());
         var previa = await _infra.Get<EmissaoService>().PreverAsync(Pedido(c));
         Assert.Null(previa.Mensagem);
         Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(previa.Pdf, 0, 4));
@@ -42,7 +42,7 @@ public class EmissaoTests(SefinFixture sefin) : IDisposable
     public async Task Emissao_autoriza_guarda_arquivos_audita_e_enfileira()
     {
         await HabilitarPastaNuvemAsync();
-        var c = await Cenario.CriarAsync(_infra, "11444777000161");
+        var c = await Cenario.CriarAsync(_infra, Cenario.NovoCnpj());
         var r = await _infra.Get<EmissaoService>().EmitirAsync(Pedido(c));
 
         Assert.True(r.Sucesso, r.Mensagem?.DetalheTecnico);
@@ -65,11 +65,12 @@ public class EmissaoTests(SefinFixture sefin) : IDisposable
     [Fact]
     public async Task Recusa_do_governo_deixa_a_nota_rejeitada_com_a_mensagem_traduzida()
     {
-        var c = await Cenario.CriarAsync(_infra, "12345678000195");
+        var cnpj = Cenario.NovoCnpj();
+        var c = await Cenario.CriarAsync(_infra, cnpj);
         Assert.True((await _infra.Get<EmissaoService>().EmitirAsync(Pedido(c))).Sucesso);
         // O programa reinstalado do zero numera de novo a partir do 1: a mesma DPS vai outra vez e o governo recusa.
         using var reinstalado = new InfraTeste();
-        var c2 = await Cenario.CriarAsync(reinstalado, "12345678000195");
+        var c2 = await Cenario.CriarAsync(reinstalado, cnpj);
 
         var r = await reinstalado.Get<EmissaoService>().EmitirAsync(Pedido(c2));
 
@@ -83,10 +84,11 @@ public class EmissaoTests(SefinFixture sefin) : IDisposable
     [Fact]
     public async Task Resposta_perdida_fica_pendente_e_e_resolvida_depois_sem_emitir_de_novo()
     {
-        var c = await Cenario.CriarAsync(_infra, "20123456000156");
+        var c = await Cenario.CriarAsync(_infra, Cenario.NovoCnpj());
         var opcoes = _infra.Get<FiscalEngineOptions>();
-        opcoes.TimeoutRequisicao = TimeSpan.FromSeconds(1);
-        using var lento = new ServidorLocal("SefinNacional", "--atraso-ms", "4000");
+        opcoes.TimeoutRequisicao = TimeSpan.FromSeconds(2);
+        using var lento = new ServidorLocal("SefinNacional", "--atraso-ms", "5000");
+        using (var aquecer = new HttpClient()) await aquecer.GetAsync(lento.Url + "/SefinNacional/dps/x");
         Environment.SetEnvironmentVariable("NFSE_NACIONAL_URL", lento.Url);
         try
         {
@@ -116,7 +118,7 @@ public class EmissaoTests(SefinFixture sefin) : IDisposable
     [Fact]
     public async Task Cancelamento_registra_o_evento_e_cancela_a_nota()
     {
-        var c = await Cenario.CriarAsync(_infra, "30303030000138");
+        var c = await Cenario.CriarAsync(_infra, Cenario.NovoCnpj());
         var nota = (await _infra.Get<EmissaoService>().EmitirAsync(Pedido(c))).Nota;
         var eventos = _infra.Get<EventosService>();
 
@@ -136,8 +138,8 @@ public class EmissaoTests(SefinFixture sefin) : IDisposable
     [Fact]
     public async Task Tomador_confirma_uma_nota_recebida_e_rejeita_outra()
     {
-        const string cnpjTomador = "40404040000113";
-        var prestador = await Cenario.CriarAsync(_infra, "50505050000107", cnpjTomador);
+        var cnpjTomador = Cenario.NovoCnpj();
+        var prestador = await Cenario.CriarAsync(_infra, Cenario.NovoCnpj(), cnpjTomador);
         var emissao = _infra.Get<EmissaoService>();
         var notas = new[] { (await emissao.EmitirAsync(Pedido(prestador))).Nota, (await emissao.EmitirAsync(Pedido(prestador))).Nota };
         var tomador = await Cenario.CriarAsync(_infra, cnpjTomador);

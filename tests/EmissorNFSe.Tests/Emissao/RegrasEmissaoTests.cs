@@ -15,7 +15,7 @@ public class RegrasEmissaoTests(SefinFixture _) : IDisposable
     [Fact]
     public async Task Pedido_invalido_e_recusado_antes_de_reservar_numero()
     {
-        var c = await Cenario.CriarAsync(_infra, "60606060000184", ajustar: e => e.OpcaoSimplesNacional = OpcaoSimplesNacional.MeEpp);
+        var c = await Cenario.CriarAsync(_infra, Cenario.NovoCnpj(), ajustar: e => e.OpcaoSimplesNacional = OpcaoSimplesNacional.MeEpp);
         var emissao = _infra.Get<EmissaoService>();
         PedidoEmissao Pedido(decimal valor, DateOnly? competencia = null) => new()
             { EmpresaId = c.Empresa.Id, ServicoFavoritoId = c.Servico.Id, Valor = valor, Competencia = competencia, Discriminacao = "", InformacoesComplementares = "" };
@@ -48,7 +48,7 @@ public class RegrasEmissaoTests(SefinFixture _) : IDisposable
     [Fact]
     public async Task Pendentes_retentadas_sao_as_sem_resposta_e_as_prontas_ha_mais_de_dois_minutos()
     {
-        var c = await Cenario.CriarAsync(_infra, "70707070000160");
+        var c = await Cenario.CriarAsync(_infra, Cenario.NovoCnpj());
         NotaEmitida Nota(StatusTransmissao status, long numero) => new()
         {
             EmpresaId = c.Empresa.Id, StatusTransmissao = status,
@@ -74,7 +74,7 @@ public class RegrasEmissaoTests(SefinFixture _) : IDisposable
     [Fact]
     public async Task Evento_exige_nota_autorizada_e_justificativa_na_rejeicao()
     {
-        var c = await Cenario.CriarAsync(_infra, "11222333000181");
+        var c = await Cenario.CriarAsync(_infra, Cenario.NovoCnpj());
         await using var db = _infra.Db();
         var semChave = new NotaEmitida { EmpresaId = c.Empresa.Id, IdDps = "DPS-sem-chave", StatusTransmissao = StatusTransmissao.PendenteComunicacao };
         var tomada = new NotaTomada { EmpresaId = c.Empresa.Id, ChaveAcesso = new string('1', 50), Nsu = 3 };
