@@ -9,8 +9,11 @@ namespace EmissorNFSe.DesktopUI;
 
 public partial class App : Application
 {
+    /// <summary>Azul usado quando a marca não traz cor válida.</summary>
+    internal static readonly Color CorPadrao = Color.FromRgb(0x0F, 0x6C, 0xBD);
+
     /// <summary>Cor da marca efetiva.</summary>
-    private Color _corPrincipal = Color.FromRgb(0x0F, 0x6C, 0xBD);
+    private Color _corPrincipal = CorPadrao;
 
     public App(IServiceProvider services) => Services = services;
 
@@ -83,7 +86,7 @@ public partial class App : Application
     }
 
     /// <summary>Cor "#RRGGBB"; valor inválido usa o padrão.</summary>
-    private static Color Cor(string? hex, Color padrao)
+    internal static Color Cor(string? hex, Color padrao)
     {
         try
         {

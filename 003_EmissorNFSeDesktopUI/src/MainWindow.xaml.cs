@@ -310,7 +310,7 @@ public partial class MainWindow : FluentWindow
         if (ico is not null) return ico;
 
         // Sem ícone: uma placa com a letra "N" na cor da marca.
-        var cor = (Color)ColorConverter.ConvertFromString(branding.CorPrincipal);
+        var cor = App.Cor(branding.CorPrincipal, App.CorPadrao);
         var visual = new System.Windows.Media.DrawingVisual();
         using (var dc = visual.RenderOpen())
         {

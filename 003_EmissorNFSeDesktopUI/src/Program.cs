@@ -117,7 +117,7 @@ public static class Program
                 // O login é a primeira janela: enquanto está aberto, o aplicativo não fecha nem
                 // abre a tela principal, e o login permite sair sem entrar.
                 app.ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;
-                var acesso = new Acesso.JanelaAcesso(host.Services, abrirPrincipalAoEntrar: false);
+                var acesso = new Acesso.JanelaAcesso(host.Services, somenteSenha: false);
                 // A false or null result (window closed) exits with code 0 before the host starts,
                 // so the updater never runs.
                 if (acesso.ShowDialog() != true)

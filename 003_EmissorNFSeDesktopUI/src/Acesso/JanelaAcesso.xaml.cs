@@ -88,9 +88,9 @@ public partial class JanelaAcesso : FluentWindow
 
         switch (resultado.Status)
         {
-            // Carencia lets the user in the same way as Ok.
-            case StatusLicenca.Ok:
-            case StatusLicenca.Carencia:
+            // AtivaSemConexao lets the user in the same way as Ativa.
+            case StatusLicenca.Ativa:
+            case StatusLicenca.AtivaSemConexao:
                 await MostrarSenhaAsync();
                 break;
 
@@ -98,7 +98,7 @@ public partial class JanelaAcesso : FluentWindow
                 Mostrar(PainelAtivar, "Ativar o programa", "Primeiro acesso neste computador");
                 break;
 
-            case StatusLicenca.Incoerencia:
+            case StatusLicenca.Revogada:
                 Mostrar(PainelAtivar, "Ativar o programa", "Este computador precisa ser ativado novamente");
                 Erro(resultado.Mensagem);
                 break;

@@ -345,6 +345,85 @@ public sealed partial class ClientesViewModel : ObservableObject
 
     partial void OnUfChanged(string value) => AtualizarIbge();
 
+    // --------------------------------------------------- consultas (BrasilAPI)
+
+    private const string BrasilApi = "https://brasilapi.com.br/api/";
+
+    /// <summary>
+    /// Fills name, contacts and address from the Receita registry. Only a lookup the user asked for
+    /// (manual) reports a failure in a dialog; a typed one just leaves a line in StatusConsulta.
+    /// </summary>
+    private async Task ConsultarCnpjAsync(string cnpj, bool manual)
+    {
+        _ultimoCnpjConsultado = cnpj;
+        Buscando = true;
+        StatusConsulta = "Consultando o CNPJ na Receita Federal…";
+        try
+        {
+            var r = await _http.CreateClient("brasilapi").GetFromJsonAsync<CnpjBrasilApi>(BrasilApi + "cnpj/v1/" + cnpj)
+                ?? throw new HttpRequestException("Resposta vazia.");
+            // The CEP filled below is the one just found, so it starts no CEP lookup of its own.
+            _ultimoCepConsultado = SoDigitos(r.Cep);
+            Nome = r.RazaoSocial ?? Nome;
+            if (!string.IsNullOrWhiteSpace(r.Email)) Email = r.Email.Trim().ToLowerInvariant();
+            if (!string.IsNullOrWhiteSpace(r.Telefone)) Telefone = FormatarTelefone(r.Telefone);
+            Cep = FormatarCep(r.Cep);
+            Logradouro = $"{r.TipoLogradouro} {r.Logradouro}".Trim();
+            Numero = r.Numero ?? string.Empty;
+            Complemento = r.Complemento ?? string.Empty;
+            Bairro = r.Bairro ?? string.Empty;
+            Municipio = r.Municipio ?? string.Empty;
+            Uf = r.Uf ?? string.Empty;
+            // The registry's own IBGE code wins over the one looked up by name.
+            if (r.CodigoMunicipioIbge is { } ibge and >= 1_000_000 and <= 9_999_999)
+                CodigoIbge = ibge.ToString(CultureInfo.InvariantCulture);
+            StatusConsulta = r.Situacao is { Length: > 0 } sit && !sit.Equals("ATIVA", StringComparison.OrdinalIgnoreCase)
+                ? $"Atenção: situação na Receita Federal: {sit}." : "Dados preenchidos pela Receita Federal.";
+        }
+        catch (Exception ex)
+        {
+            // A failed lookup may be repeated for the same CNPJ.
+            _ultimoCnpjConsultado = null;
+            StatusConsulta = "CNPJ não consultado: preencha os dados manualmente.";
+            if (manual) _dialogos.Aviso("Consulta do CNPJ indisponível", ex.Message);
+        }
+        finally
+        {
+            Buscando = false;
+        }
+    }
+
+    /// <summary>
+    /// Fills the street, district, town and UF of a CEP. Unless substituir is set, only blank
+    /// fields are filled, so a typed CEP does not overwrite an address already on the form.
+    /// </summary>
+    private async Task ConsultarCepAsync(string cep, bool manual, bool substituir)
+    {
+        _ultimoCepConsultado = cep;
+        Buscando = true;
+        StatusConsulta = "Consultando o CEP…";
+        try
+        {
+            var r = await _http.CreateClient("brasilapi").GetFromJsonAsync<CepBrasilApi>(BrasilApi + "cep/v1/" + cep)
+                ?? throw new HttpRequestException("Resposta vazia.");
+            if (substituir || string.IsNullOrWhiteSpace(Logradouro)) Logradouro = r.Rua ?? string.Empty;
+            if (substituir || string.IsNullOrWhiteSpace(Bairro)) Bairro = r.Bairro ?? string.Empty;
+            if (substituir || string.IsNullOrWhiteSpace(Municipio)) Municipio = r.Cidade ?? string.Empty;
+            if (substituir || string.IsNullOrWhiteSpace(Uf)) Uf = r.Uf ?? string.Empty;
+            StatusConsulta = "Endereço preenchido pelo CEP.";
+        }
+        catch (Exception ex)
+        {
+            _ultimoCepConsultado = null;
+            StatusConsulta = "CEP não consultado: preencha o endereço manualmente.";
+            if (manual) _dialogos.Aviso("Consulta do CEP indisponível", ex.Message);
+        }
+        finally
+        {
+            Buscando = false;
+        }
+    }
+
     // --------------------------------------------------- respostas das consultas
 
     private sealed record CnpjBrasilApi(

@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using EmissorNFSe.DesktopUI.ViewModels;
+using EmissorNFSe.DesktopUI.Servicos;
 
 namespace EmissorNFSe.DesktopUI.Paginas;
 
@@ -29,7 +29,7 @@ public partial class EmitirPage : Page
         // second subscription.
         vm.Estado.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName == nameof(EstadoAplicacao.TemEmpresa))
+            if (e.PropertyName == nameof(AppState.TemEmpresa))
             {
                 AtualizarVisibilidade(vm);
             }

@@ -171,14 +171,14 @@ public sealed partial class EmitirViewModel : ObservableObject
         ArgumentNullException.ThrowIfNull(n);
         await CarregarAsync();   // garante listas e padrões frescos por empresa
 
-        // Keeps the current service when the note's service is not in the active list.
-        Servico = Servicos.FirstOrDefault(s => s.Id == n.ServicoFavoritoId) ?? Servico;
-
-        // Tomador is set after Servico, so OnTomadorChanged may replace the note's service with
-        // the client's default service. If neither the ID nor the document matches, Tomador
-        // becomes null.
+        // Tomador is set before Servico, so the client's default service that OnTomadorChanged
+        // picks is replaced by the note's own. If neither the ID nor the document matches,
+        // Tomador becomes null.
         Tomador = Tomadores.FirstOrDefault(t => t.Id == n.TomadorId)
                   ?? Tomadores.FirstOrDefault(t => t.Documento == n.TomadorDocumento);
+
+        // Keeps the current service when the note's service is not in the active list.
+        Servico = Servicos.FirstOrDefault(s => s.Id == n.ServicoFavoritoId) ?? Servico;
 
         // Written in the same pt-BR format that Valor parses back. For example, 1234.5 becomes
         // "1.234,50".

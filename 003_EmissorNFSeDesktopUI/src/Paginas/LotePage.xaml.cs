@@ -19,7 +19,7 @@ public partial class LotePage : Page
         // are ignored.
         vm.Estado.PropertyChanged += async (_, e) =>
         {
-            if (e.PropertyName == nameof(EstadoDesktop.EmpresaAtual))
+            if (e.PropertyName == nameof(AppState.EmpresaAtual))
                 await vm.CarregarAsync();
         };
     }

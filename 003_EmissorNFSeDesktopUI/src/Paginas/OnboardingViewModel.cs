@@ -9,7 +9,6 @@ using EmissorNFSe.Domain.Onboarding;
 using EmissorNFSe.Domain.ValueObjects;
 using EmissorNFSe.Infrastructure.Persistence;
 using EmissorNFSe.Infrastructure.Seguranca;
-using EmissorNFSe.Infrastructure.Xml;
 using Microsoft.EntityFrameworkCore;
 
 namespace EmissorNFSe.DesktopUI.Paginas;

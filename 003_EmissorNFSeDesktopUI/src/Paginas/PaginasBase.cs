@@ -12,9 +12,6 @@ using Microsoft.Win32;
 
 namespace EmissorNFSe.DesktopUI.Paginas;
 
-/// <summary>Uma competência (mês) selecionável, já formatada para exibição.</summary>
-public record OpcaoCompetencia(DateOnly Valor, string Texto);
-
 /// <summary>
 /// Comportamento comum das telas de notas escrituradas (emitidas e tomadas): recarrega a lista ao
 /// trocar empresa ou competência, filtra pelo que é evidência de imposto e abre o documento da nota
@@ -303,21 +300,18 @@ public abstract partial class NotasViewModelBase : ObservableObject
     internal static async Task<string?> GarantirDanfseAsync(NotaFiscalBase nota, ArmazenamentoDocumentos armazenamento, IDbContextFactory<EmissorDbContext> fabrica)
     {
         // A stored PDF is returned as is and never regenerated.
-        var existente = armazenamento.Absoluto(nota.CaminhoPdf);
-        if (existente is not null) return existente;
+        if (armazenamento.Existe(nota.CaminhoPdf!)) return armazenamento.Absoluto(nota.CaminhoPdf!);
 
         string? caminho = null;
-        var xml = armazenamento.Absoluto(nota.CaminhoXml);
-        if (xml is not null)
+        if (armazenamento.Existe(nota.CaminhoXml!) && nota.ChaveAcesso is not null)
         {
-            // When no copy path can be obtained, null is returned before anything is written or
-            // saved.
-            try { caminho = armazenamento.CaminhoParaCopia(nota.NumeroNFSe, "pdf"); }
-            catch (InvalidOperationException) { return null; }
             try
             {
-                var pdf = Infrastructure.Documentos.DanfseGenerator.GerarDoXml(await File.ReadAllBytesAsync(xml), $"Nota número {nota.NumeroNFSe}");
-                await File.WriteAllBytesAsync(caminho, pdf);
+                // The PDF goes beside its XML, named by the access key, as the other DANFSe writers do.
+                var pdf = Infrastructure.Documentos.DanfseLocal.GerarDoArquivo(armazenamento.Absoluto(nota.CaminhoXml!), nota.Situacao);
+                if (pdf is not null)
+                    caminho = await armazenamento.SalvarBytesAsync(Path.GetDirectoryName(nota.CaminhoXml) ?? string.Empty,
+                        ArmazenamentoDocumentos.NomeArquivoNota(nota.ChaveAcesso, "pdf"), pdf);
             }
             catch (Exception)
             {
@@ -334,7 +328,7 @@ public abstract partial class NotasViewModelBase : ObservableObject
             await db.NotasEmitidas.Where(n => n.Id == nota.Id).ExecuteUpdateAsync(s => s.SetProperty(n => n.CaminhoPdf, caminho));
         else
             await db.NotasTomadas.Where(n => n.Id == nota.Id).ExecuteUpdateAsync(s => s.SetProperty(n => n.CaminhoPdf, caminho));
-        return caminho;
+        return armazenamento.Absoluto(caminho);
     }
 
     [RelayCommand(CanExecute = nameof(TemXml))]

@@ -28,7 +28,7 @@ public partial class ServicosPage : Page
         // A company change reloads the list directly, without passing through the guard again.
         vm.Estado.PropertyChanged += async (_, e) =>
         {
-            if (e.PropertyName == nameof(EstadoDesktop.EmpresaAtual)) await vm.CarregarAsync();
+            if (e.PropertyName == nameof(AppState.EmpresaAtual)) await vm.CarregarAsync();
         };
     }
 }

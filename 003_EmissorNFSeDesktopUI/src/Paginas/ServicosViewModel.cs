@@ -177,17 +177,20 @@ public sealed partial class ServicosViewModel : ObservableObject
         var s = await db.ServicosFavoritos.SingleAsync(x => x.Id == sel.Servico.Id);
         // The stored rule is the base, so fields this screen does not edit, such as VersaoOrigem,
         // are kept.
-        var regra = RegraTributaria.FromJson(s.RegraTributariaJson) with { AliquotaIss = aliquota };
-        // With no retention selected, the code is saved as 1.
-        regra.TipoRetencaoIssqn = RetencaoIss?.Codigo ?? 1;
-        regra.PercentualTotalTributosSimples = percentualSimples;
-        // Leaving the three fields blank removes any IBS/CBS group that was saved before.
-        regra.IbsCbs = semIbsCbs ? null : new RegraIbsCbs
+        var regra = RegraTributaria.FromJson(s.RegraTributariaJson) with
         {
-            Cst = CstIbsCbs.Trim(),
-            ClassificacaoTributaria = ClassTrib.Trim(),
-            CodigoIndicadorOperacao = IndicadorOperacao.Trim(),
-            IndicadorFinal = ConsumidorFinal ? 1 : 0
+            AliquotaIss = aliquota,
+            // With no retention selected, the code is saved as 1.
+            TipoRetencaoIssqn = RetencaoIss?.Codigo ?? 1,
+            PercentualTotalTributosSimples = percentualSimples,
+            // Leaving the three fields blank removes any IBS/CBS group that was saved before.
+            IbsCbs = semIbsCbs ? null : new RegraIbsCbs
+            {
+                Cst = CstIbsCbs.Trim(),
+                ClassificacaoTributaria = ClassTrib.Trim(),
+                CodigoIndicadorOperacao = IndicadorOperacao.Trim(),
+                IndicadorFinal = ConsumidorFinal ? 1 : 0
+            }
         };
 
         s.Apelido = Apelido.Trim();

@@ -70,10 +70,10 @@ public sealed class AcoesNota
         // PdfAsync has already shown its warning if this is null; sharing still proceeds with the
         // result.
         var pdf = await PdfAsync(nota);
-        var resultado = await _compartilhamento.CompartilharAsync(nota, pdf, Xml(nota), pedido.Value.Destino, pedido.Value.Assunto);
+        var resultado = await _compartilhamento.CompartilharAsync(nota, pdf, Xml(nota), pedido.Value.Destinos, pedido.Value.Mensagem);
         if (resultado.Sucesso)
         {
-            _dialogos.Sucesso("E-mail enviado", $"NFS-e nº {nota.NumeroNFSe} enviada para {pedido.Value.Destino} com PDF e XML anexos.");
+            _dialogos.Sucesso("E-mail enviado", $"NFS-e nº {nota.NumeroNFSe} enviada para {pedido.Value.Destinos} com PDF e XML anexos.");
         }
         else
         {
