@@ -19,10 +19,10 @@ public sealed record OnboardingConfirmacao {
     public AmbienteFiscal Ambiente { get; init; } = AmbienteFiscal.Homologacao;
     /// <summary>Modo (padrao 'cliente' - 'proprio' so por admin).</summary>
     public ModoOperacao Modo { get; init; } = ModoOperacao.Cliente;
-    /// <summary>Senha do certificado (nunca gravada no banco; so usada para criptografar).</summary>
-    public string SenhaContador { get; init; } = null!;
+    /// <summary>Senha do contador (trava fiscal); nula ou vazia mantém a atual. Só o hash vai para o banco.</summary>
+    public string? SenhaContador { get; init; }
     /// <summary>Empresa editada pelo usuario na confirmacao (pre-preenchida pelo modelo). Quando presente, substitui a extraida da planilha.</summary>
-    public EmpresaProposta EmpresaEditada { get; init; } = null!;
+    public EmpresaProposta? EmpresaEditada { get; init; }
 }
 
 /// <summary>Resultado da ativacao, aplicada na mesma transacao do repo.</summary>
