@@ -47,7 +47,7 @@ public static class MaloteEnfileirador
         var canais = await CanaisAtivosAsync(db, empresaId, ct).ConfigureAwait(false);
         foreach (var c in canais)
         {
-            // Email channels in daily or monthly summary mode get no per-document entry. They are
+            // Email channels in weekly or monthly package mode get no per-document entry. They are
             // queued through EnfileirarPeriodoAsync instead.
             if (c.Canal == CanalEntrega.Email && c.ModoEmail is (ModoEnvioEmail.EmailMaloteSemanal or ModoEnvioEmail.EmailMaloteMensal))
                 continue;

@@ -49,11 +49,11 @@ public sealed class MaloteProcessador
         await AgendarPeriodicosAsync(ct).ConfigureAwait(false);
         var agora = _relogio.UtcAgora;
 
-        // Reserva os itens elegíveis em uma transação curta (Pendente/Falhou maduro ou Processando expirado).
+        // Reserva os itens elegíveis em uma transação curta (Pendente/FalhaTemporaria maduro ou Processando expirado).
         var ids = new List<Guid>();
         {
             await using var db = await _fabrica.CreateDbContextAsync(ct).ConfigureAwait(false);
-            // Besides due Pendente/Falhou items, this reclaims Processando items whose lease ran
+            // Besides due Pendente/FalhaTemporaria items, this reclaims Processando items whose lease ran
             // out, such as those left by a pass that was cancelled or stopped. At most 20 are
             // taken, oldest due first.
             var elegiveis = await db.AccountingSyncQueue
