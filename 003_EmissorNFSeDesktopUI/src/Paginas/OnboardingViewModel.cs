@@ -350,7 +350,8 @@ public sealed partial class OnboardingViewModel : ObservableObject
     // Invalid, refused and unreadable files are all counted as ignored.
     ArquivosResumo = $"{analise.Arquivos.Count(x => x.Status == StatusArquivoOnboarding.Importado)} aceito(s) · " +
         $"{analise.Arquivos.Count(x => x.Status == StatusArquivoOnboarding.Duplicado)} duplicado(s) · " +
-        $"{analise.Arquivos.Count(x => x.Status is StatusArquivoOnboarding.Inválido or StatusArquivoOnboarding.OutroEmitente or StatusArquivoOnboarding.NaoReconhecido)} ignorado(s) · " +
+        $"{analise.Arquivos.Count(x => x.Status is StatusArquivoOnboarding.Inválido or StatusArquivoOnboarding.OutroEmitente or StatusArquivoOnboarding.NaoReconhecido
+        or StatusArquivoOnboarding.Ignorado)} ignorado(s) · " +
         $"{analise.Tomadores.Count} cliente(s) encontrado(s)";
   }
 

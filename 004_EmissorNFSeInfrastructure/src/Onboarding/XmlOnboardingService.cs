@@ -262,7 +262,6 @@ public sealed partial class XmlOnboardingService : IXmlOnboardingService
         // count in the sample uses them; cancelled notes still feed the services.
         HashSet<string?> canceladas = eventos
             .Where(e => e.Nota.TipoEvento is TipoEventoFiscal.Cancelamento
-                or TipoEventoFiscal.CancelamentoPorSubstituicao
                 or TipoEventoFiscal.CancelamentoPorSubstituicao)
             .Select(e => e.Nota.ChaveAcesso).ToHashSet();
         int canceladasNaAmostra = doEmitente.Count(i => i.Nota.ChaveAcesso is not null && canceladas.Contains(i.Nota.ChaveAcesso));
