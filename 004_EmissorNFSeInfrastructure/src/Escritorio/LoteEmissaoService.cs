@@ -127,7 +127,10 @@ public sealed class LoteEmissaoService(
             string? Col(params string[] nomes) => nomes.Select(n => campos.GetValueOrDefault(n))
                 .FirstOrDefault(v => !string.IsNullOrWhiteSpace(v))?.Trim();
 
-            if (!DocumentoFederal.TryParse(Col("cnpjcpf", "cnpj", "cpf", "documento"), out var doc))
+            // A document typed as a number lost its leading zeros: it is read again as a CPF, then as a CNPJ.
+            var docTexto = Col("cpfcnpj", "cnpjcpf", "cnpj", "cpf", "documento");
+            if (!DocumentoFederal.TryParse(docTexto, out var doc) && !(docTexto?.All(char.IsAsciiDigit) == true
+                    && (DocumentoFederal.TryParse(docTexto.PadLeft(11, '0'), out doc) || DocumentoFederal.TryParse(docTexto.PadLeft(14, '0'), out doc))))
             { erros.Add(new ErroImportacao(linha, "CPF/CNPJ inválido ou ausente.")); continue; }
             // "R$ 1.234,56" loses "R$" and parses under pt-BR rules as 1234.56. Zero and negative
             // values are rejected.
@@ -372,7 +375,7 @@ public sealed class LoteEmissaoService(
     }
 
     /// <summary>Lê a primeira planilha da pasta de trabalho, linha 1 = cabeçalho. Células
-    /// numéricas saem com duas casas decimais no formato brasileiro.</summary>
+    /// numéricas saem no formato brasileiro, as inteiras sem casas decimais.</summary>
     private static List<(int Linha, Dictionary<string, string> Campos)> LerXlsx(string caminho)
     {
         using var wb = new XLWorkbook(caminho);
@@ -387,11 +390,15 @@ public sealed class LoteEmissaoService(
             for (var c = 0; c < cabecalho.Count; c++)
             {
                 var cell = row.Cell(c + 1);
-                // Numbers are rendered with two decimals in pt-BR, e.g. 1234.5 becomes "1234,50",
-                // which the value parser reads back.
-                campos[cabecalho[c]] = cell.DataType == XLDataType.Number
-                    ? cell.GetDouble().ToString("0.00", PtBr)
-                    : cell.GetFormattedString();
+                // Numbers are rendered in pt-BR, e.g. 1234.5 becomes "1234,5", which the value parser
+                // reads back; a whole number keeps all its digits, so a CNPJ typed as a number stays one.
+                // A date (Excel turns "03/2026" into one) is rendered as the competência it names.
+                campos[cabecalho[c]] = cell.DataType switch
+                {
+                    XLDataType.Number => cell.GetDouble().ToString("0.##", PtBr),
+                    XLDataType.DateTime => cell.GetDateTime().ToString("MM/yyyy", PtBr),
+                    _ => cell.GetFormattedString(),
+                };
             }
             resultado.Add((row.RowNumber(), campos));
         }

@@ -59,10 +59,10 @@ public sealed class PainelCarteiraService
             // Only the control for the company's current Ambiente counts. If there are several,
             // the most recent query wins.
             var ctrl = nsu.Where(c => c.EmpresaId == e.Id && c.Ambiente == e.Ambiente).OrderByDescending(c => c.UltimaConsultaUtc).FirstOrDefault();
-            // Red when there is no control row, or it was never synced, is paused or has a
-            // warning. Green only if the last success is under 24 hours before agora. Otherwise
-            // amber, including when there has never been a success.
-            var farolSefaz = ctrl is null || ctrl.UltimoStatus == StatusSincronizacao.NuncaSincronizado || ctrl.UltimoStatus == StatusSincronizacao.Pausado || ctrl.UltimoStatus == StatusSincronizacao.AvisoSefaz
+            // Red when there is no control row, or it was never synced, or the last sync stopped
+            // for want of a certificate or failed. Green only if the last success is under 24 hours
+            // before agora. Otherwise amber, including when there has never been a success.
+            var farolSefaz = ctrl is null || ctrl.UltimoStatus == StatusSincronizacao.NuncaSincronizado || ctrl.UltimoStatus == StatusSincronizacao.CertificadoIndisponivel || ctrl.UltimoStatus == StatusSincronizacao.Erro
                 ? Farol.Vermelho : ctrl.UltimoSucessoUtc is { } s && agora - s < TimeSpan.FromDays(1) ? Farol.Verde : Farol.Amarelo;
             var em = emitidas.FirstOrDefault(x => x.Key == e.Id);
             var tom = tomadas.Where(t => t.EmpresaId == e.Id).ToList();
