@@ -58,7 +58,6 @@ public enum StatusManifestacao { Pendente, Confirmada, Rejeitada, Desconhecida, 
 public enum StatusSincronizacao
 {
     NuncaSincronizado, Sucesso, SemNovosDocumentos, Erro, BloqueadoPorLimiteDiario, CertificadoIndisponivel,
-    Pausado, AvisoSefaz,
 }
 
 public enum StatusTransmissao { ProntaParaEnvio, PendenteComunicacao, Autorizada, Rejeitada }
