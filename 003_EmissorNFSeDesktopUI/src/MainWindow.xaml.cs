@@ -67,6 +67,21 @@ public partial class MainWindow : FluentWindow
         // Lets NavigationView create pages from the service container when it navigates by type.
         RootNavigation.SetServiceProvider(services);
 
+        // Menu das páginas; o modo Escritório põe as suas duas acima destas (AtualizarMenuEscritorio).
+        foreach (var item in new NavigationViewItem[]
+        {
+            new("Emitir Nota", SymbolRegular.DocumentAdd24, typeof(EmitirPage)),
+            new("Minhas Notas Emitidas", SymbolRegular.DocumentArrowRight24, typeof(EmitidasPage)),
+            new("Notas Tomadas", SymbolRegular.DocumentArrowLeft24, typeof(TomadasPage)),
+            new("Clientes", SymbolRegular.People24, typeof(ClientesPage)),
+            new("Serviços favoritos", SymbolRegular.Briefcase24, typeof(ServicosPage)),
+            new("Envio ao escritório", SymbolRegular.Send24, typeof(CanaisPage)),
+            new("Cadastro da empresa", SymbolRegular.Building24, typeof(OnboardingPage)),
+        })
+        {
+            RootNavigation.MenuItems.Add(item);
+        }
+
         dialogos.SetDialogHost(HostDialogos);
         snackbar.SetSnackbarPresenter(Notificacoes);
 

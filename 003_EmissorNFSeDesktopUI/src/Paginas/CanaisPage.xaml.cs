@@ -14,6 +14,9 @@ public partial class CanaisPage : Page
         ArgumentNullException.ThrowIfNull(vm);
         InitializeComponent();
         DataContext = vm;
+        // A senha não tem binding no WPF: a caixa e SmtpSenha se copiam nos dois sentidos.
+        SenhaSmtp.AddHandler(PasswordBox.PasswordChangedEvent, new RoutedEventHandler((_, _) => vm.SmtpSenha = SenhaSmtp.Password));
+        vm.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(vm.SmtpSenha) && SenhaSmtp.Password != vm.SmtpSenha) SenhaSmtp.Password = vm.SmtpSenha; };
         // Data loads only after GuardaContador allows it. Otherwise the page stays without data.
         Loaded += async (_, _) =>
         {
