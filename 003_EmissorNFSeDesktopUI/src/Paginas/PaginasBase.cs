@@ -124,12 +124,14 @@ public abstract partial class NotasViewModelBase : ObservableObject
         // Marks, the summary and the export commands' enabled state follow the rebuilt list.
         AtualizarMarcadas();
 
-        // Totals count only notes where Escrituravel is true. With 5 notes and 1 not escriturável,
-        // the text reads "4 nota(s) válida(s)" and "1 cancelada(s)/substituída(s)".
-        var validas = notas.Where(n => n.Escrituravel).ToList();
+        // Totals count only notes that have an access key and are escrituráveis; an issuing attempt
+        // (no key yet) counts in none. With 5 such notes and 1 not escriturável, the text reads
+        // "4 nota(s) válida(s)" and "1 cancelada(s)/substituída(s)".
+        var comChave = notas.Where(n => n.ChaveAcesso != null).ToList();
+        var validas = comChave.Where(n => n.Escrituravel).ToList();
         Totais = $"{validas.Count} nota(s) válida(s) · {validas.Sum(n => n.ValorServico).ToString("C", PtBr)}" +
             (validas.Any(n => n.PossuiRetencao) ? $" · Retenções: {validas.Sum(n => n.TotalRetido).ToString("C", PtBr)}" : string.Empty) +
-            (notas.Count > validas.Count ? $" · {notas.Count - validas.Count} cancelada(s)/substituída(s)" : string.Empty);
+            (comChave.Count > validas.Count ? $" · {comChave.Count - validas.Count} cancelada(s)/substituída(s)" : string.Empty);
     }
 
     [ObservableProperty] public partial string Busca { get; set; } = string.Empty;
@@ -152,11 +154,11 @@ public abstract partial class NotasViewModelBase : ObservableObject
     {
         var marcadas = Linhas.Where(l => l.Marcada).Select(l => l.Nota).ToList();
         QuantidadeMarcadas = marcadas.Count;
-        // The count includes every marked row, but the value sums only the escrituráveis among
-        // them.
+        // The count includes every marked row, but the value sums only the escrituráveis with an
+        // access key among them.
         ResumoMarcadas = marcadas.Count == 0
             ? "Nenhuma nota marcada"
-            : $"{marcadas.Count} marcada(s) · {marcadas.Where(n => n.Escrituravel).Sum(n => n.ValorServico).ToString("C", PtBr)}";
+            : $"{marcadas.Count} marcada(s) · {marcadas.Where(n => n.Escrituravel && n.ChaveAcesso != null).Sum(n => n.ValorServico).ToString("C", PtBr)}";
         // Both export commands use TemMarcadas, which reads QuantidadeMarcadas, so they must be
         // re-queried after each change.
         ExportarExcelCommand.NotifyCanExecuteChanged();

@@ -48,16 +48,16 @@ public static class ExportacaoNotas
             // time.
             if (n.PossuiRetencao)
                 ws.Range(linha, 1, linha, cab.Length).Style.Fill.BackgroundColor = XLColor.LightYellow;
-            if (!n.Escrituravel)
+            if (!n.Escrituravel || n.ChaveAcesso == null)
                 ws.Range(linha, 1, linha, cab.Length).Style.Font.Strikethrough = true;
             if (n.Situacao is SituacaoNFSe.Cancelada)
                 ws.Range(linha, 1, linha, cab.Length).Style.Font.FontColor = XLColor.FromHtml("#C00000");
             linha++;
         }
 
-        // Only notes with Escrituravel set are summed. Struck-through rows appear above but are
-        // left out, so the total can differ from the sum of the visible rows.
-        var validas = notas.Where(n => n.Escrituravel).ToList();
+        // Only escrituráveis notes with an access key are summed. Struck-through rows appear above
+        // but are left out, so the total can differ from the sum of the visible rows.
+        var validas = notas.Where(n => n.Escrituravel && n.ChaveAcesso != null).ToList();
         ws.Cell(linha, 1).Value = "TOTAL (válidas)";
         ws.Cell(linha, 3).Value = validas.Count;
         ws.Cell(linha, 12).Value = validas.Sum(n => n.ValorServico);

@@ -1,6 +1,8 @@
+using ClosedXML.Excel;
 using EmissorNFSe.Domain.Entities;
 using EmissorNFSe.Domain.Enums;
 using EmissorNFSe.FiscalEngine;
+using EmissorNFSe.Infrastructure.Documentos;
 using EmissorNFSe.Infrastructure.Emissao;
 using EmissorNFSe.Tests.Apoio;
 using Microsoft.EntityFrameworkCore;
@@ -79,6 +81,24 @@ public class EmissaoTests(SefinFixture sefin) : IDisposable
         Assert.Equal(StatusTransmissao.Rejeitada, r.Nota.StatusTransmissao);
         Assert.Equal("E0014", r.Nota.UltimoCodigoRejeicao);
         Assert.Contains("E0014: ", r.Nota.UltimaMensagemRejeicao);
+    }
+
+    [Fact]
+    public async Task Tentativa_rejeitada_fica_fora_do_total_da_planilha()
+    {
+        var c = await Cenario.CriarAsync(_infra, Cenario.NovoCnpj());
+        var emissao = _infra.Get<EmissaoService>();
+        Assert.True((await emissao.EmitirAsync(Pedido(c, 1500m))).Sucesso);
+        await using var db = _infra.Db();
+        await db.ServicosFavoritos.ExecuteUpdateAsync(s => s.SetProperty(x => x.DescricaoModelo, ""));
+        Assert.Equal(StatusTransmissao.Rejeitada, (await emissao.EmitirAsync(Pedido(c, 800m))).Nota.StatusTransmissao);
+
+        var notas = await db.NotasEmitidas.OrderBy(n => n.NumeroDps).ToListAsync<NotaFiscalBase>();
+        using var xlsx = new XLWorkbook(new MemoryStream(ExportacaoNotas.GerarPlanilha("Notas", notas)));
+
+        var ws = xlsx.Worksheet("Notas");
+        Assert.True(ws.Cell(6, 1).Style.Font.Strikethrough);
+        Assert.Equal(("TOTAL (válidas)", 1, 1500m), (ws.Cell(7, 1).GetString(), ws.Cell(7, 3).GetValue<int>(), ws.Cell(7, 12).GetValue<decimal>()));
     }
 
     [Fact]
