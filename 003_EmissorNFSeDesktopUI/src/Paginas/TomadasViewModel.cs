@@ -30,6 +30,9 @@ public sealed partial class TomadasViewModel : NotasViewModelBase
     {
         _eventos = eventos;
         _adn = adn;
+        // Each sync cycle, the on-demand one included, may bring new notes: reload on the UI
+        // thread, since the cycle event is raised off it.
+        _adn.CicloConcluido += (_, _) => System.Windows.Application.Current.Dispatcher.Invoke(CarregarAsync);
     }
 
     protected override string NomeLista => "Tomadas";
