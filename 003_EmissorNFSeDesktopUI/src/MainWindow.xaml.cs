@@ -132,6 +132,11 @@ public partial class MainWindow : FluentWindow
             if (novas > 0 && !IsVisible)
                 IconeBandeja.TooltipText = $"{branding.NomeAplicativo} — {novas} nota(s) tomada(s) nova(s)";
         });
+
+        // Versão nova baixada (o evento vem de uma thread do pool): avisa que entra ao reabrir o programa.
+        services.GetRequiredService<AtualizadorService>().AtualizacaoPronta += (_, versao) => Dispatcher.Invoke(() =>
+            snackbar.Show("Atualização baixada", $"A versão {versao} foi baixada e será aplicada quando o programa for fechado e aberto de novo.",
+                ControlAppearance.Success, new SymbolIcon(SymbolRegular.ArrowDownload24), TimeSpan.FromSeconds(15)));
     }
 
     public AppState Estado { get; }

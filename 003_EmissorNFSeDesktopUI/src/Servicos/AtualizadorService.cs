@@ -20,7 +20,7 @@ public sealed class AtualizadorService : BackgroundService
         _log = log;
     }
 
-    /// <summary>Versão baixada; a janela oferece reiniciar para aplicar.</summary>
+    /// <summary>Versão baixada; a janela avisa que ela é aplicada ao fechar e abrir o programa de novo.</summary>
     public event EventHandler<string>? AtualizacaoPronta;
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
