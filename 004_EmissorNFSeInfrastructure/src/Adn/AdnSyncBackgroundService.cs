@@ -46,8 +46,9 @@ public sealed class AdnSyncBackgroundService : BackgroundService
     {
         _forcar = true;
         // Release is only attempted while no wake-up is pending, because exceeding the maximum
-        // count throws.
-        if (_sinal.CurrentCount == 0) _sinal.Release();
+        // count throws; a release racing another one between the check and the call is ignored.
+        if (_sinal.CurrentCount == 0)
+            try { _sinal.Release(); } catch (SemaphoreFullException) { }
     }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
@@ -78,13 +79,23 @@ public sealed class AdnSyncBackgroundService : BackgroundService
                     // from a handler is caught and logged below, like a failed cycle.
                     CicloConcluido?.Invoke(this, resultados);
                 }
-                catch (Exception ex) when (ex is not OperationCanceledException)
+                catch (Exception ex) when (!stoppingToken.IsCancellationRequested)
                 {
                     _log.LogError(ex, "Falha no ciclo do robô ADN");
                 }
 
                 // Espera até o próximo ciclo (ou um "sincronizar agora").
-                var intervalo = await IntervaloAsync(stoppingToken).ConfigureAwait(false);
+                TimeSpan intervalo;
+                try
+                {
+                    intervalo = await IntervaloAsync(stoppingToken).ConfigureAwait(false);
+                }
+                catch (Exception ex) when (!stoppingToken.IsCancellationRequested)
+                {
+                    // A failed read (a locked database, say) waits as long as a missing configuration row.
+                    _log.LogError(ex, "Falha ao ler o intervalo do robô ADN");
+                    intervalo = TimeSpan.FromMinutes(15);
+                }
                 // A timeout and a signal are treated alike: both start the next cycle.
                 await _sinal.WaitAsync(intervalo, stoppingToken).ConfigureAwait(false);
             }

@@ -71,7 +71,7 @@ public sealed class SincronizacaoAdnService
             {
                 resultados.Add(await SincronizarEmpresaAsync(id, forcar, ct).ConfigureAwait(false));
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex) when (!ct.IsCancellationRequested)
             {
                 _log.LogError(ex, "Falha ao sincronizar empresa {Empresa}", id);
                 resultados.Add(new ResultadoSincronizacao(id, StatusSincronizacao.Erro, 0, 0, 0, 0,
@@ -154,13 +154,14 @@ public sealed class SincronizacaoAdnService
             var (status, erro) = await VarrerNsuAsync(db, empresa, controle, contexto, cont, ct)
                 .ConfigureAwait(false);
             // An error or daily-limit block from any control becomes the overall result with its
-            // message. A later success does not replace an Erro.
+            // message. A later success does not replace an Erro or a daily-limit block.
             if (status is StatusSincronizacao.Erro or StatusSincronizacao.BloqueadoPorLimiteDiario)
             {
                 statusGeral = status;
                 ultimoErro = erro;
             }
-            else if (status == StatusSincronizacao.Sucesso && statusGeral != StatusSincronizacao.Erro)
+            else if (status == StatusSincronizacao.Sucesso
+                     && statusGeral is not (StatusSincronizacao.Erro or StatusSincronizacao.BloqueadoPorLimiteDiario))
             {
                 statusGeral = status;
             }

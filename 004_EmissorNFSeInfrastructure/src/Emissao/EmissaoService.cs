@@ -317,9 +317,10 @@ public sealed class EmissaoService
                 return new ResultadoEmissao(true, false, nota, null);
             }
 
-            // The second flag is true only on this path. It separates "outcome unknown, still
-            // pending" from a rejection.
-            return new ResultadoEmissao(false, true, nota, _tradutor.Traduzir(resultado.Falha, resultado.Mensagens));
+            // The second flag is true only on this path, while the note is still pending. It
+            // separates "outcome unknown" from a rejection, which the lookup may have just recorded.
+            return new ResultadoEmissao(false, nota.StatusTransmissao == StatusTransmissao.PendenteComunicacao, nota,
+                _tradutor.Traduzir(resultado.Falha, resultado.Mensagens));
         }
 
         nota.StatusTransmissao = StatusTransmissao.Rejeitada;

@@ -50,10 +50,10 @@ public sealed class AccountingSyncService : BackgroundService
     public void Acordar()
     {
         // Release on a full semaphore throws SemaphoreFullException, so a signal is added only
-        // when none is pending.
+        // when none is pending, and a release racing another one after the check is ignored.
         if (_sinal.CurrentCount == 0)
         {
-            _sinal.Release();
+            try { _sinal.Release(); } catch (SemaphoreFullException) { }
         }
     }
 
@@ -115,10 +115,10 @@ public sealed class AccountingSyncService : BackgroundService
                         processados = await _processador.ProcessarAsync(stoppingToken).ConfigureAwait(false);
                     } while (processados == 20 && !stoppingToken.IsCancellationRequested);
                 }
-                catch (Exception ex) when (ex is not OperationCanceledException)
+                catch (Exception ex) when (!stoppingToken.IsCancellationRequested)
                 {
-                    // Other failures are only logged, so the loop goes on to the wait and retries
-                    // in a minute.
+                    // Failures, a timeout's cancellation included, are only logged, so the loop goes
+                    // on to the wait and retries in a minute.
                     _log.LogError(ex, "Falha no ciclo do malote");
                 }
 

@@ -108,8 +108,9 @@ public sealed class MaloteProcessador
             var agora = _relogio.UtcAgora;
             item.RegistrarSucesso(comprovante, agora);
             // ExecuteUpdateAsync writes immediately, ahead of the SaveChanges that persists the
-            // item's success.
-            await MarcarOrigemEnviadaAsync(db, item, agora, ct).ConfigureAwait(false);
+            // item's success. Both ignore cancellation: the package is already delivered, and an
+            // item left Processando would be sent again when its lease expires.
+            await MarcarOrigemEnviadaAsync(db, item, agora, CancellationToken.None).ConfigureAwait(false);
             db.Auditoria.Add(new RegistroAuditoria
             {
                 EmpresaId = item.EmpresaId, MomentoUtc = agora, Categoria = "Malote",
@@ -118,7 +119,7 @@ public sealed class MaloteProcessador
                 Referencia = item.ChaveAcesso ?? item.ChaveIdempotencia,
                 UsuarioWindows = Environment.UserName
             });
-            await db.SaveChangesAsync(ct).ConfigureAwait(false);
+            await db.SaveChangesAsync(CancellationToken.None).ConfigureAwait(false);
             return true;
         }
         catch (EntregaAdiadaException ea)

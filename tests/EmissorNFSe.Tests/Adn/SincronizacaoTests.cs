@@ -149,6 +149,8 @@ public class SincronizacaoTests(SefinFixture sefin) : IDisposable
         var primeiro = new TaskCompletionSource();
         var segundo = new TaskCompletionSource();
         robo.CicloConcluido += (_, r) => { lock (ciclos) { ciclos.Add(r); (ciclos.Count == 1 ? primeiro : segundo).TrySetResult(); } };
+        // Um cancelamento que não vem do encerramento (como um tempo esgotado) não pode parar o robô.
+        robo.CicloConcluido += (_, _) => { if (ciclos.Count == 1) throw new TaskCanceledException(); };
         await robo.StartAsync(default);
         try
         {

@@ -1,3 +1,4 @@
+using System.Net;
 using ClosedXML.Excel;
 using EmissorNFSe.Domain.Entities;
 using EmissorNFSe.Domain.Enums;
@@ -128,6 +129,36 @@ public class EmissaoTests(SefinFixture sefin) : IDisposable
             Assert.Equal(StatusTransmissao.Autorizada, nota.StatusTransmissao);
             Assert.Equal("1", nota.NumeroNFSe);
             Assert.Equal(1, (await db.SeriesDps.SingleAsync()).UltimoNumero);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("NFSE_NACIONAL_URL", sefin.Servidor.Url);
+        }
+    }
+
+    [Fact]
+    public async Task Envio_sem_resposta_de_dps_que_o_governo_nao_registrou_nao_fica_pendente()
+    {
+        var c = await Cenario.CriarAsync(_infra, Cenario.NovoCnpj());
+        // O envio volta 503 sem conteúdo e a consulta pelo Id da DPS, 404: a DPS não chegou ao governo.
+        using var fora = new HttpListener();
+        var url = $"http://127.0.0.1:{ServidorLocal.PortaLivre()}";
+        fora.Prefixes.Add(url + "/");
+        fora.Start();
+        _ = Task.Run(async () =>
+        {
+            while (fora.IsListening)
+            {
+                var contexto = await fora.GetContextAsync();
+                contexto.Response.StatusCode = contexto.Request.HttpMethod == "POST" ? 503 : 404;
+                contexto.Response.Close();
+            }
+        });
+        Environment.SetEnvironmentVariable("NFSE_NACIONAL_URL", url);
+        try
+        {
+            var r = await _infra.Get<EmissaoService>().EmitirAsync(Pedido(c));
+            Assert.Equal((false, false, StatusTransmissao.Rejeitada), (r.Sucesso, r.Pendente, r.Nota.StatusTransmissao));
         }
         finally
         {

@@ -1,5 +1,7 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO.Compression;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using ClosedXML.Excel;
@@ -9,8 +11,10 @@ using EmissorNFSe.Domain.Enums;
 using EmissorNFSe.Infrastructure.Armazenamento;
 using EmissorNFSe.Infrastructure.Emissao;
 using EmissorNFSe.Infrastructure.Malote;
+using EmissorNFSe.Infrastructure.Malote.Canais;
 using EmissorNFSe.Tests.Apoio;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using MimeKit;
 
 namespace EmissorNFSe.Tests.Malote;
@@ -158,6 +162,75 @@ public partial class MaloteTests(SefinFixture _) : IDisposable
         Assert.EndsWith("(parte 1/2)", partes[0].Subject);
         Assert.Equal("contador@escritorio.test", partes[0].To.Mailboxes.Single().Address);
         Assert.Equal([nota.ChaveAcesso + ".xml", nota.ChaveAcesso + ".pdf"], partes.Select(m => m.Attachments.Single().ContentDisposition.FileName));
+    }
+
+    [Fact]
+    public async Task Email_com_usuario_nao_manda_a_senha_sem_TLS()
+    {
+        // Um servidor SMTP que não oferece STARTTLS e aceita AUTH em texto puro.
+        var escuta = new TcpListener(IPAddress.Loopback, 0);
+        escuta.Start();
+        var comandos = new ConcurrentQueue<string>();
+        var servidor = Task.Run(async () =>
+        {
+            while (true)
+            {
+                using var conexao = await escuta.AcceptTcpClientAsync();
+                using var leitor = new StreamReader(conexao.GetStream());
+                await using var escritor = new StreamWriter(conexao.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
+                await escritor.WriteLineAsync("220 smtp.test");
+                while (await leitor.ReadLineAsync() is { } linha)
+                {
+                    comandos.Enqueue(linha);
+                    await escritor.WriteLineAsync(linha.StartsWith("EHLO") ? "250-smtp.test\r\n250 AUTH PLAIN LOGIN" : "535 recusado");
+                }
+            }
+        });
+        var c = await EmpresaAsync(Cenario.NovoCnpj());
+        await CanalAsync(c.Empresa.Id, CanalEntrega.Email, new ConfigEmail
+        {
+            Host = "127.0.0.1", Porta = ((IPEndPoint)escuta.LocalEndpoint).Port, Usuario = "emissor@empresa.test",
+            Remetente = "emissor@empresa.test", Destinatarios = ["contador@escritorio.test"],
+        }, new SegredosEmail { Senha = "senha-do-email" }, ModoEnvioEmail.Imediato);
+        await NotaAsync<NotaTomada>(c.Empresa, MesAtual(), 40m, "8");
+        await using (var db = _infra.Db())
+            await MaloteEnfileirador.EnfileirarPendentesAsync(db);
+
+        await ProcessarAsync();
+        escuta.Stop();
+
+        Assert.NotEqual(StatusFila.Enviado, (await ItemAsync(TipoItemMalote.NotaTomada)).Status);
+        Assert.DoesNotContain(comandos, l => l.StartsWith("AUTH"));
+    }
+
+    /// <summary>Um canal que entrega e, logo depois, vê o serviço parar.</summary>
+    private sealed class CanalQueParaAoEntregar(CancellationTokenSource parar) : ICanalEntrega
+    {
+        public CanalEntrega Canal => CanalEntrega.Nuvem;
+        public Task<string> EnviarAsync(PacoteEntrega pacote, CanalEntregaConfig config, CancellationToken ct)
+        {
+            parar.Cancel();
+            return Task.FromResult("entregue");
+        }
+    }
+
+    [Fact]
+    public async Task Entrega_feita_fica_gravada_mesmo_com_o_servico_parando()
+    {
+        var c = await EmpresaAsync(Cenario.NovoCnpj());
+        await CanalAsync(c.Empresa.Id, CanalEntrega.Nuvem, new ConfigPastaNuvem { PastaDestino = _destino });
+        await NotaAsync<NotaTomada>(c.Empresa, MesAtual(), 70m, "9");
+        await using (var db = _infra.Db())
+            await MaloteEnfileirador.EnfileirarPendentesAsync(db);
+        using var parar = new CancellationTokenSource();
+        var processador = ActivatorUtilities.CreateInstance<MaloteProcessador>(_infra.Servicos,
+            (IEnumerable<ICanalEntrega>)[new CanalQueParaAoEntregar(parar)]);
+
+        // Os itens reservados que ainda não foram entregues ficam para depois.
+        try { await processador.ProcessarAsync(parar.Token); } catch (OperationCanceledException) { }
+
+        await using var fila = _infra.Db();
+        Assert.Single(await fila.AccountingSyncQueue.Where(i => i.Status == StatusFila.Enviado && i.ComprovanteEntrega == "entregue").ToListAsync());
     }
 
     [Fact]

@@ -34,10 +34,11 @@ public sealed class EmailCanal : ICanalEntrega
         using var smtp = new SmtpClient { Timeout = 120_000 };
         try
         {
-            // With implicit SSL, TLS starts on connect. Otherwise STARTTLS is used only if the
-            // server offers it.
+            // With implicit SSL, TLS starts on connect. Otherwise STARTTLS is required when a user
+            // will log in, so credentials never go in plain text, and used if offered when not.
             await smtp.ConnectAsync(cfg.Host, cfg.Porta,
-                cfg.SslImplicito ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTlsWhenAvailable, ct)
+                cfg.SslImplicito ? SecureSocketOptions.SslOnConnect
+                : string.IsNullOrEmpty(cfg.Usuario) ? SecureSocketOptions.StartTlsWhenAvailable : SecureSocketOptions.StartTls, ct)
                 .ConfigureAwait(false);
             // Login happens only when a user is set. A missing password goes as an empty string.
             if (!string.IsNullOrEmpty(cfg.Usuario))
