@@ -58,7 +58,7 @@ public sealed class OpenAcNfseNacionalGateway : INfseNacionalGateway
 
         // The emission date is passed so the schema folder matches the document's date. Queries
         // pass null.
-        return await Executar(contexto, dpsOpenAc.Informacoes.DhEmissao.Date, async cliente =>
+        return await Executar(contexto, dpsOpenAc.Informacoes.DhEmissao.Date, async (cliente, ct) =>
         {
             NFSeResponse<RespostaEnvioDps> resp = await cliente
                 .EnviarAsync(dpsOpenAc, ct)
@@ -94,7 +94,7 @@ public sealed class OpenAcNfseNacionalGateway : INfseNacionalGateway
     /// </summary>
     public Task<ResultadoFiscal<string>> ConsultarChavePorIdDpsAsync(
         ContextoFiscal contexto, string idDps, CancellationToken ct = default) =>
-        Executar<string>(contexto, async cliente =>
+        Executar<string>(contexto, async (cliente, ct) =>
         {
             NFSeResponse<RespostaConsultaChaveDps> resp =
                 await cliente.ConsultaChaveDpsAsync(idDps, ct).ConfigureAwait(false);
@@ -118,7 +118,7 @@ public sealed class OpenAcNfseNacionalGateway : INfseNacionalGateway
     /// <summary>Verifica se uma DPS já está na base do ADN, autorizada ou não.</summary>
     public Task<ResultadoFiscal<bool>> ExisteDpsAsync(
         ContextoFiscal contexto, string idDps, CancellationToken ct = default) =>
-        Executar<bool>(contexto, async cliente =>
+        Executar<bool>(contexto, async (cliente, ct) =>
         {
             bool existe = await cliente.ConsultaExisteDpsAsync(idDps, ct)
                 .ConfigureAwait(false);
@@ -131,7 +131,7 @@ public sealed class OpenAcNfseNacionalGateway : INfseNacionalGateway
     // ---------------------------------------------------------------------
     public Task<ResultadoFiscal<DocumentoDistribuido?>> ConsultarPorChaveAsync(
         ContextoFiscal contexto, string chaveAcesso, CancellationToken ct = default) =>
-        Executar<DocumentoDistribuido?>(contexto, async cliente =>
+        Executar<DocumentoDistribuido?>(contexto, async (cliente, ct) =>
         {
             NFSeResponse<RespostaConsultaDFe> resp =
                 await cliente.ConsultaChaveAsync(chaveAcesso, ct).ConfigureAwait(false);
@@ -159,7 +159,7 @@ public sealed class OpenAcNfseNacionalGateway : INfseNacionalGateway
     public Task<ResultadoFiscal<LoteDistribuicao>> DistribuirPorNsuAsync(
         ContextoFiscal contexto, long ultimoNsu, string? documentoConsulta,
         CancellationToken ct = default) =>
-        Executar<LoteDistribuicao>(contexto, async cliente =>
+        Executar<LoteDistribuicao>(contexto, async (cliente, ct) =>
         {
             // A cursor above int.MaxValue throws OverflowException inside the operation, and
             // Executar's catch-all reports it as ServicoIndisponivel.
@@ -213,7 +213,7 @@ public sealed class OpenAcNfseNacionalGateway : INfseNacionalGateway
 
     public Task<ResultadoFiscal<IReadOnlyList<EventoDistribuido>>> ConsultarEventosAsync(
         ContextoFiscal contexto, string chaveAcesso, CancellationToken ct = default) =>
-        Executar<IReadOnlyList<EventoDistribuido>>(contexto, async cliente =>
+        Executar<IReadOnlyList<EventoDistribuido>>(contexto, async (cliente, ct) =>
         {
             NFSeResponse<RespostaConsultaDFe> resp = await cliente
                 .ConsultaChaveAsync(chaveAcesso, ct).ConfigureAwait(false);
@@ -307,7 +307,7 @@ public sealed class OpenAcNfseNacionalGateway : INfseNacionalGateway
         };
 
         // The date of DhEvento picks the schema folder, as the emission date does in EmitirAsync.
-        return await Executar(contexto, info.DhEvento.Date, async cliente =>
+        return await Executar(contexto, info.DhEvento.Date, async (cliente, ct) =>
         {
             NFSeResponse<RespostaEnvioEvento> resp = await cliente
                 .EnviarEventoAsync(pedidoOpenAc, ct).ConfigureAwait(false);
@@ -332,7 +332,7 @@ public sealed class OpenAcNfseNacionalGateway : INfseNacionalGateway
     // ---------------------------------------------------------------------
     public Task<ResultadoFiscal<byte[]?>> BaixarDanfseAsync(
         ContextoFiscal contexto, string chaveAcesso, CancellationToken ct = default) =>
-        Executar<byte[]?>(contexto, async cliente =>
+        Executar<byte[]?>(contexto, async (cliente, ct) =>
         {
             byte[]? pdf = await cliente.DownloadDANFSeAsync(chaveAcesso, ct).ConfigureAwait(false);
             // This requires the "%PDF" header and more than four bytes. A null result or anything
@@ -430,13 +430,13 @@ public sealed class OpenAcNfseNacionalGateway : INfseNacionalGateway
     /// Queries carry no document date.
     /// </summary>
     private Task<ResultadoFiscal<T>> Executar<T>(
-        ContextoFiscal contexto, Func<OpenNFSeNacional, Task<ResultadoFiscal<T>>> operacao,
+        ContextoFiscal contexto, Func<OpenNFSeNacional, CancellationToken, Task<ResultadoFiscal<T>>> operacao,
         CancellationToken ct) =>
         Executar(contexto, null, operacao, ct);
 
     private async Task<ResultadoFiscal<T>> Executar<T>(
         ContextoFiscal contexto, DateTime? dataDocumento,
-        Func<OpenNFSeNacional, Task<ResultadoFiscal<T>>> operacao, CancellationToken ct)
+        Func<OpenNFSeNacional, CancellationToken, Task<ResultadoFiscal<T>>> operacao, CancellationToken ct)
     {
         // This stays null for thumbprint certificates, so only A1 bytes are zeroed in finally.
         byte[]? pfx = null;
@@ -448,7 +448,9 @@ public sealed class OpenAcNfseNacionalGateway : INfseNacionalGateway
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
             timeout.CancelAfter(_opcoes.TimeoutRequisicao);
 
-            return await operacao(cliente).WaitAsync(timeout.Token).ConfigureAwait(false);
+            // The operation's requests take the timeout too, so a request that runs past it is
+            // abandoned, not left running after the failure is reported and the bytes are zeroed.
+            return await operacao(cliente, timeout.Token).WaitAsync(timeout.Token).ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {

@@ -184,6 +184,19 @@ public class GatewayTests(SefinFixture _)
     }
 
     [Fact]
+    public async Task Envio_que_passa_do_tempo_limite_e_abandonado_e_nao_gera_nota_depois()
+    {
+        var contexto = Contexto(Exemplos.Empresa());
+        var dps = Exemplos.Dps();
+        var semTempo = new OpenAcNfseNacionalGateway(Certificados, new FiscalEngineOptions { TimeoutRequisicao = TimeSpan.Zero });
+        Assert.Equal("TIMEOUT", Assert.Single((await semTempo.EmitirAsync(contexto, dps)).Mensagens).Codigo);
+        await Task.Delay(1000);
+
+        var r = await _gateway.EmitirAsync(contexto, dps);
+        Assert.True(r.Sucesso, string.Join("; ", r.Mensagens));
+    }
+
+    [Fact]
     public async Task Baixa_o_danfse_em_pdf()
     {
         var (contexto, nota) = await Emitir();
