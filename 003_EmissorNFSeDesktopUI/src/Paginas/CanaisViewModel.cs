@@ -246,8 +246,14 @@ public sealed partial class CanaisViewModel(
         if (config is null)
         {
             // New rows always belong to the current company, so a shared row seen at load time
-            // stays unchanged and this company's copy takes precedence from then on.
-            config = new CanalEntregaConfig { EmpresaId = empresa.Id, Canal = canal };
+            // stays unchanged and this company's copy takes precedence from then on. The copy starts
+            // with the shared row's password or token, which the form never shows.
+            config = new CanalEntregaConfig
+            {
+                EmpresaId = empresa.Id, Canal = canal,
+                ConfiguracaoProtegida = (await db.CanaisEntrega.AsNoTracking()
+                    .FirstOrDefaultAsync(x => x.EmpresaId == null && x.Canal == canal))?.ConfiguracaoProtegida,
+            };
             db.CanaisEntrega.Add(config);
         }
         return config;

@@ -92,19 +92,26 @@ public sealed partial class CarteiraViewModel : ObservableObject
     [ObservableProperty] private LinhaCarteiraUi? selecionada;
 
     /// <summary>
-    /// Picking another month reloads the grid without awaiting the load.
+    /// Picking another month reloads the grid; a failed load reaches the app's error handler.
     /// </summary>
-    partial void OnCompetenciaChanged(OpcaoCompetencia? value) => _ = CarregarAsync();
+    async partial void OnCompetenciaChanged(OpcaoCompetencia? value) => await CarregarAsync();
+
+    /// <summary>Counts the loads, so only the latest one fills the grid.</summary>
+    private int _carga;
 
     [RelayCommand]
     public async Task CarregarAsync()
     {
         // With no month chosen yet, the current month is used.
         Competencia ??= Competencias[0];
+        var carga = ++_carga;
         // Cleared before the await so rows from the previous month are not shown while the new
         // month loads.
         Linhas.Clear();
         var itens = await painel.CarregarAsync(Competencia.Valor);
+        // A load started while this one awaited (the first month being set, another month
+        // picked) fills the grid instead.
+        if (carga != _carga) return;
         foreach (var l in itens)
         {
             Linhas.Add(new LinhaCarteiraUi(l));

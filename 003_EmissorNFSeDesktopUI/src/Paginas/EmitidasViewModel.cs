@@ -140,8 +140,10 @@ public sealed partial class EmitidasViewModel : NotasViewModelBase
 			return;
 		}
 
-		await RemoverAsync(nota, "Tentativa rejeitada excluída");
-		Dialogos.Sucesso("Excluída", "A tentativa rejeitada foi removida da lista.");
+		if (await RemoverAsync(nota, "Tentativa rejeitada excluída"))
+			Dialogos.Sucesso("Excluída", "A tentativa rejeitada foi removida da lista.");
+		else
+			Dialogos.Aviso("Excluir", MudouDeSituacao);
 		await CarregarAsync();
 	}
 
@@ -155,34 +157,42 @@ public sealed partial class EmitidasViewModel : NotasViewModelBase
 			return;
 		}
 
-		// Os dados vão para a tela de emissão e a tentativa sai desta lista (o lugar certo do
-		// reenvio é a própria emissão).
+		// A tentativa sai desta lista e os dados vão para a tela de emissão (o lugar certo do
+		// reenvio é a própria emissão); se ela não está mais rejeitada, nada é reaberto.
+		if (!await RemoverAsync(nota, "Tentativa rejeitada reaberta para correção"))
+		{
+			Dialogos.Aviso("Corrigir e reenviar", MudouDeSituacao);
+			await CarregarAsync();
+			return;
+		}
 		await _emitir.PreencherDeAsync(nota);
-		await RemoverAsync(nota, "Tentativa rejeitada reaberta para correção");
 
 		Estado.Navegar(typeof(EmitirPage));
 		Dialogos.Sucesso("Corrija e emita", "Os dados da tentativa foram carregados em \"Emitir Nota\". Ajuste o que for preciso e clique em Emitir.");
 	}
 
+	private const string MudouDeSituacao = "Esta tentativa mudou de situação desde que a lista foi carregada (o governo pode tê-la autorizado). A lista foi atualizada.";
+
 	/// <summary>
 	/// Remove a tentativa — só se continuar rejeitada e sem nota. O filtro entra na consulta para
-	/// que nunca seja apagada uma nota autorizada (defesa em profundidade). Grava auditoria.
+	/// que nunca seja apagada uma nota autorizada (defesa em profundidade). Grava auditoria e
+	/// devolve true só quando apagou.
 	/// </summary>
-	private async Task RemoverAsync(NotaEmitida nota, string acao)
+	private async Task<bool> RemoverAsync(NotaEmitida nota, string acao)
 	{
 		await using EmissorDbContext db = await Fabrica.CreateDbContextAsync();
 		// ExecuteDeleteAsync runs at once in the database, outside SaveChanges. The filter repeats
 		// the editable-state rules against the stored row, so a note authorised since the list was
-		// loaded matches nothing and is left in place.
-		await db.NotasEmitidas
+		// loaded matches nothing, is left in place and is neither audited nor reported as removed.
+		if (await db.NotasEmitidas
 			.Where(x => x.Id == nota.Id
 				&& x.StatusTransmissao == StatusTransmissao.Rejeitada
 				&& x.ChaveAcesso == null && x.NumeroNFSe == null
 				&& x.Situacao != SituacaoNFSe.Cancelada && x.Situacao != SituacaoNFSe.Substituida)
-			.ExecuteDeleteAsync();
+			.ExecuteDeleteAsync() == 0)
+			return false;
 
-		// The audit record is saved separately after the delete, and the delete's row count is not
-		// checked.
+		// The audit record is saved separately after the delete.
 		db.Auditoria.Add(new RegistroAuditoria
 		{
 			EmpresaId = nota.EmpresaId,
@@ -193,6 +203,7 @@ public sealed partial class EmitidasViewModel : NotasViewModelBase
 			UsuarioWindows = Environment.UserName
 		});
 		await db.SaveChangesAsync();
+		return true;
 	}
 
 	// ---- Carga e transmissão ----

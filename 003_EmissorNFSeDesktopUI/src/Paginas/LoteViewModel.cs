@@ -32,8 +32,12 @@ public sealed partial class LoteViewModel(
     [ObservableProperty] public partial string Progresso { get; set; } = string.Empty;
     [ObservableProperty] public partial LinhaContrato? ContratoSelecionado { get; set; }
 
+    /// <summary>Counts the loads, so only the latest one fills the lists.</summary>
+    private int _carga;
+
     public async Task CarregarAsync()
     {
+        var carga = ++_carga;
         // Clearing before the company check means that with no company selected the screen is left
         // empty rather than showing the previous company's data.
         Itens.Clear(); Contratos.Clear(); Tomadores.Clear(); Servicos.Clear();
@@ -43,18 +47,24 @@ public sealed partial class LoteViewModel(
 
         var tomadores = await db.Tomadores.AsNoTracking().Where(t => t.EmpresaId == e.Id).OrderBy(t => t.Nome).ToListAsync();
         var servicos = await db.ServicosFavoritos.AsNoTracking().Where(s => s.EmpresaId == e.Id && s.Ativo).OrderBy(s => s.Ordem).ToListAsync();
+        // After each query: a load started while this one awaited has cleared the lists and fills them instead.
+        if (carga != _carga) return;
         tomadores.ForEach(Tomadores.Add);
         servicos.ForEach(Servicos.Add);
 
         // Names come from the lists already loaded. Only active services are in that list, so a
         // contract whose client or service is missing from them shows "?".
-        foreach (var c in await db.ContratosRecorrentes.AsNoTracking().Where(c => c.EmpresaId == e.Id).ToListAsync())
+        var contratos = await db.ContratosRecorrentes.AsNoTracking().Where(c => c.EmpresaId == e.Id).ToListAsync();
+        if (carga != _carga) return;
+        foreach (var c in contratos)
             Contratos.Add(new LinhaContrato(c, tomadores.FirstOrDefault(t => t.Id == c.TomadorId)?.Nome ?? "?",
                 servicos.FirstOrDefault(s => s.Id == c.ServicoFavoritoId)?.Apelido ?? "?"));
 
         // Only the 500 most recent items are loaded.
-        foreach (var i in await db.LoteEmissao.AsNoTracking().Where(i => i.EmpresaId == e.Id)
-                     .OrderByDescending(i => i.CriadoEmUtc).Take(500).ToListAsync())
+        var itens = await db.LoteEmissao.AsNoTracking().Where(i => i.EmpresaId == e.Id)
+                     .OrderByDescending(i => i.CriadoEmUtc).Take(500).ToListAsync();
+        if (carga != _carga) return;
+        foreach (var i in itens)
             Itens.Add(i);
 
         // Keeps the user's current choice and otherwise defaults to the first active service.

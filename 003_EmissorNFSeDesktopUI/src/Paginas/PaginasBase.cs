@@ -89,9 +89,13 @@ public abstract partial class NotasViewModelBase : ObservableObject
     partial void OnOcultarCanceladasChanged(bool value) => _ = CarregarAsync();
     partial void OnSelecionadaChanged(LinhaNota? value) => AoMudarSelecao();
 
+    /// <summary>Counts the loads, so only the latest one fills the list.</summary>
+    private int _carga;
+
     [RelayCommand]
     public async Task CarregarAsync()
     {
+        var carga = ++_carga;
         // With no company or no month there is nothing to query, so the list is emptied.
         if (Estado.EmpresaAtual is not { } empresa || Competencia is null)
         {
@@ -110,6 +114,8 @@ public abstract partial class NotasViewModelBase : ObservableObject
                     .Contains(Busca.Trim(), StringComparison.OrdinalIgnoreCase))
             .OrderByDescending(n => n.DataEmissaoUtc)
             .ToList();
+        // A load started while this one awaited (other filters, month or company) fills the list instead.
+        if (carga != _carga) return;
 
         // Detach the old rows first so discarded rows stop calling AtualizarMarcadas. Ticks do not
         // survive a reload.

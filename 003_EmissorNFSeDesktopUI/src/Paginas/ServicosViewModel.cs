@@ -158,8 +158,8 @@ public sealed partial class ServicosViewModel : ObservableObject
         // Lengths are checked on the trimmed values, so " 000 " counts as a 3-digit CST.
         if (preenchidos is > 0 and < 3 ||
             (preenchidos == 3 && (CstIbsCbs.Trim().Length != 3 || ClassTrib.Trim().Length != 6 ||
-             IndicadorOperacao.Trim().Length != 6 || !(CstIbsCbs + ClassTrib + IndicadorOperacao)
-                 .Trim().All(c => char.IsAsciiDigit(c) || c == ' '))))
+             IndicadorOperacao.Trim().Length != 6 || !(CstIbsCbs.Trim() + ClassTrib.Trim() + IndicadorOperacao.Trim())
+                 .All(char.IsAsciiDigit))))
         {
             _dialogos.Aviso("IBS/CBS incompleto", "Preencha CST (3 dígitos), cClassTrib (6 dígitos) e indicador de operação (6 dígitos), ou deixe os três em branco.");
             return;

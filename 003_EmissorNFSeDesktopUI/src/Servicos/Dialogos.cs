@@ -108,6 +108,8 @@ public sealed class Dialogos
         // error. Only Cancel or closing the dialog leaves the loop.
         while (true)
         {
+            // The closed dialog still holds the panel as its content; it lets go before the next one.
+            if (LogicalTreeHelper.GetParent(painel) is ContentControl anterior) anterior.Content = null;
             ContentDialogResult resultado = await dialogos.ShowSimpleDialogAsync(new SimpleContentDialogCreateOptions
             {
                 Title = titulo,

@@ -154,7 +154,9 @@ public static class MascaraMoeda
 
         // Dinheiro colado de um XML, de um e-mail ou de uma planilha vem em formatos mistos;
         // se não for reconhecido, o que foi colado é ignorado.
-        if (ConverterColado(colado) is { } valor)
+        // Like typing, a value past 14 digits (cents included) is ignored, so the conversion to
+        // long cannot overflow.
+        if (ConverterColado(colado) is { } valor && valor < 1_000_000_000_000m)
         {
             // Rounded to cents, half away from zero: 12.345 becomes 1235, shown as "12,35".
             Aplicar(tb, ((long)Math.Round(valor * 100, MidpointRounding.AwayFromZero))
@@ -182,7 +184,8 @@ public static class MascaraMoeda
         if (Regex.Match(t, @"^\d{1,3}(\.\d{3})*$|^\d+$").Success)
         {
             // "1.234" sem vírgula, o ponto é milhar; "1234" é só dígitos. Valor inteiro.
-            return decimal.Parse(t.Replace(".", "", StringComparison.Ordinal), CultureInfo.InvariantCulture);
+            // A run of digits too long for a decimal is not recognized.
+            return decimal.TryParse(t.Replace(".", "", StringComparison.Ordinal), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal inteiro) ? inteiro : null;
         }
 
         // "1234.56", o ponto é decimal, não milhar.
