@@ -4,8 +4,7 @@ namespace EmissorNFSe.Domain.Entities;
 
 /// <summary>
 /// Item pendente de envio ao AccountingSync. A chave de idempotência é obrigatória
-/// e única, e o item nunca é removido até confirmação de a sincronização ter lido
-/// (DOCUMENTACAO_FINAL.md, 19.10; ESCOPO_DESKTOP_MVP.md, 3.4).
+/// e única, e o item nunca é removido até confirmação de a sincronização ter lido.
 /// </summary>
 public sealed class AccountingSyncQueueItem : EntidadeDaEmpresa
 {
@@ -44,8 +43,8 @@ public sealed class AccountingSyncQueueItem : EntidadeDaEmpresa
     public string? ComprovanteEntrega { get; set; }
 
     /// <summary>
-    /// Registra uma falha e calcula o próximo horário com backoff exponencial
-    /// (DOCUMENTACAO_FINAL.md, 20.6). Falha temporária reentra na fila; após o
+    /// Registra uma falha e calcula o próximo horário com backoff exponencial.
+    /// Falha temporária reentra na fila; após o
     /// limite vira FalhaDefinitiva, recuperável com "Reenviar".
     /// </summary>
     public void RegistrarFalha(string erro, DateTime agoraUtc)
@@ -66,7 +65,7 @@ public sealed class AccountingSyncQueueItem : EntidadeDaEmpresa
         }
 
         Status = StatusFila.FalhaTemporaria;
-        // 20.6: 1 min, 2, 4, 8 ... limitado a seis horas.
+        // 1 min, 2, 4, 8 ... limitado a seis horas.
         var minutos = Math.Min(Math.Pow(2, Tentativas - 1), 360);
         ProximaTentativaUtc = agoraUtc.AddMinutes(minutos);
     }

@@ -5,7 +5,7 @@ namespace EmissorNFSe.Domain.Entities;
 /// <summary>
 /// Metadados de um certificado ICP-Brasil. O material privado (PFX) é guardado
 /// protegido pelo sistema operacional; aqui só ficam as referências e a senha
-/// cifrada localmente. (DOCUMENTACAO_FINAL.md, 12.1.)
+/// cifrada localmente.
 /// </summary>
 public sealed class CertificadoDigital : EntidadeDaEmpresa
 {

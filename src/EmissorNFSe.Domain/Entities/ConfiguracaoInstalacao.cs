@@ -3,9 +3,9 @@ using EmissorNFSe.Domain.Enums;
 namespace EmissorNFSe.Domain.Entities;
 
 /// <summary>
-/// Configuração única desta instalação. No MVP existe uma linha só
+/// Configuração única desta instalação. Existe uma linha só
 /// (<see cref="IdUnico"/>); o campo <c>EmpresaSelecionadaId</c> guarda a empresa que
-/// o operador escolheu, para as telas lembrarem (DOCUMENTACAO_FINAL.md, 13.3).
+/// o operador escolheu, para as telas lembrarem.
 /// </summary>
 public sealed class ConfiguracaoInstalacao : Entidade
 {

@@ -4,7 +4,7 @@ namespace EmissorNFSe.Domain.Entities;
 
 /// <summary>
 /// NSU do ADN por empresa e ambiente: last-write-wins com bloqueio otimista pelo
-/// campo <c>Versao</c> (DOCUMENTACAO_FINAL.md, modelo de dados e 20.4).
+/// campo <c>Versao</c>.
 /// </summary>
 public sealed class ControleNsu : EntidadeDaEmpresa
 {

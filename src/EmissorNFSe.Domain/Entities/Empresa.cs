@@ -4,7 +4,7 @@ using EmissorNFSe.Domain.ValueObjects;
 namespace EmissorNFSe.Domain.Entities;
 
 /// <summary>
-/// Empresa gerenciada (DOCUMENTACAO_FINAL.md, 12.2).
+/// Empresa gerenciada.
 /// </summary>
 public sealed class Empresa : Entidade
 {

@@ -18,7 +18,7 @@ public abstract class Entidade
 
 /// <summary>
 /// Entidade sempre pertencente a uma empresa. Nenhuma consulta de negócio ignora
-/// <see cref="EmpresaId"/> — é a fronteira de isolamento do MVP.
+/// <see cref="EmpresaId"/> — é a fronteira de isolamento entre empresas.
 /// </summary>
 public abstract class EntidadeDaEmpresa : Entidade
 {

@@ -2,7 +2,7 @@ namespace EmissorNFSe.Domain.Entities;
 
 /// <summary>
 /// Documento de um lote de emissão. Cada item carrega sua chave de idempotência e seu
-/// próprio status, e pode falhar sozinho sem parar os demais (DOCUMENTACAO_FINAL.md, 20.8).
+/// próprio status, e pode falhar sozinho sem parar os demais.
 /// </summary>
 public sealed class ItemLoteEmissao : EntidadeDaEmpresa
 {

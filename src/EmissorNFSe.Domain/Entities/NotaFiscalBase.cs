@@ -5,8 +5,8 @@ namespace EmissorNFSe.Domain.Entities;
 
 /// <summary>
 /// Estado fiscal comum a uma NFS-e emitida ou arbitrada. Não carrega estado de
-/// processo: assinatura, transmissão e auditoria ficam nas bordas
-/// (ARQUITETURA_DESKTOP_MVP.md, 5.3). <see cref="ChaveAcesso"/> é a identidade
+/// processo: assinatura, transmissão e auditoria ficam nas bordas.
+/// <see cref="ChaveAcesso"/> é a identidade
 /// verdadeira e imutável da nota.
 /// </summary>
 public abstract class NotaFiscalBase : EntidadeDaEmpresa

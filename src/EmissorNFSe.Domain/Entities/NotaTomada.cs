@@ -4,8 +4,8 @@ using EmissorNFSe.Domain.ValueObjects;
 namespace EmissorNFSe.Domain.Entities;
 
 /// <summary>
-/// Documento distribuído pelo ADN, inclusive notas em que a empresa é tomador
-/// (DOCUMENTACAO_FINAL.md, 20.3). O NSU representa a ordem de recebimento e não a
+/// Documento distribuído pelo ADN, inclusive notas em que a empresa é tomador.
+/// O NSU representa a ordem de recebimento e não a
 /// ordem de emissão, daí a ordenação explícita por NSU nas consultas.
 /// </summary>
 public sealed class NotaTomada : NotaFiscalBase

@@ -1,7 +1,7 @@
 namespace EmissorNFSe.Domain.Entities;
 
 /// <summary>
-/// Linha do diário de auditoria (DOCUMENTACAO_FINAL.md, mod. 16 e 17). Só cresce:
+/// Linha do diário de auditoria. Só cresce:
 /// o repositório não oferece update/delete. Nunca carrega senha, certificado ou
 /// chave privada.
 /// </summary>

@@ -2,7 +2,7 @@ namespace EmissorNFSe.Domain.Entities;
 
 /// <summary>
 /// Série do DPS da empresa. O número é incrementado de forma atômica sob
-/// bloqueio (ver <c>IRepositorioNotas.ProximoNumeroDpsAsync</c>).
+/// bloqueio (ver <c>NumeracaoDpsRepository.ReservarProximoNumeroAsync</c>).
 /// </summary>
 public sealed class SerieDps : EntidadeDaEmpresa
 {

@@ -3,7 +3,7 @@ namespace EmissorNFSe.Domain.Entities;
 /// <summary>
 /// Atalho operacional de um serviço já parametrizado para a empresa. <c>cTribNac</c>
 /// (6 dígitos) nunca é o único campo tributário: municipalidades capitais usam
-/// subitens municipais nos itens 14.05 e 16.01 (DOCUMENTACAO_FINAL.md, 6.3 e 6.4).
+/// subitens municipais nos itens 14.05 e 16.01.
 /// </summary>
 public sealed class ServicoFavorito : EntidadeDaEmpresa
 {

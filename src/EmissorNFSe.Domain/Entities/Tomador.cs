@@ -5,7 +5,7 @@ namespace EmissorNFSe.Domain.Entities;
 
 /// <summary>
 /// Tomador local da empresa, com preferências de exibição para reduzir cliques
-/// operacionais e riscos de escolher o cliente errado (ESCOPO_DESKTOP_MVP.md, 8.3).
+/// operacionais e riscos de escolher o cliente errado.
 /// </summary>
 public sealed class Tomador : EntidadeDaEmpresa
 {

@@ -114,7 +114,7 @@ public sealed class FiscalErrorTranslator
                 tecnico, true);
         }
 
-        // This applies only to ValidacaoSchema. Other failure types with similar text go on to the
+        // This applies only to DadosInvalidos. Other failure types with similar text go on to the
         // keyword rules.
         if (falha == TipoFalhaFiscal.DadosInvalidos
             && (texto.Contains("validar schema", StringComparison.Ordinal)

@@ -3,7 +3,7 @@ using EmissorNFSe.Domain.Enums;
 namespace EmissorNFSe.Domain.Onboarding;
 
 /// <summary>
-/// O que o usuario escolheu na confirmacao do OnboardingAwaitingConfirmation.
+/// O que o usuario escolheu na confirmacao do onboarding.
 /// Imutavel, com objet “with” para copiar e alterar.
 /// </summary>
 public sealed record OnboardingConfirmacao {
