@@ -8,7 +8,7 @@ namespace EmissorNFSe.FiscalEngine.Xml;
 /// <summary>
 /// DTO de aquisição: representa, já desacoplado do OpenAC, os campos relevantes de um
 /// XML de NFS-e Nacional (DPS, NFSe, evento de cancelamento ou substituição) lido por
-/// <see cref="FiscalEngine.AdquirirDocumento"/>.
+/// <see cref="NfseXmlReader.Ler"/>.
 /// </summary>
 public sealed record NfseLida
 {
