@@ -88,7 +88,7 @@ public static class NfseXmlReader
         var valores = inf.Filho("valores");
         // vIBSTot and vCBS are taken from any depth under IBSCBS; when they are absent, the DPS
         // values remain.
-        var pais = inf.Filho("IBSCBS");
+        var blocoIbsCbs = inf.Filho("IBSCBS");
 
         // The flag passed here is overwritten below by the NFS-e result.
         var leitura = dps is null ? new NfseLida { Tipo = TipoDocumentoXml.Nfse } : LerDps(dps, false);
@@ -112,11 +112,11 @@ public static class NfseXmlReader
             AliquotaIss = Dec(valores.Valor("pAliqAplic")) ?? leitura.AliquotaIss,
             ValorLiquido = Dec(valores.Valor("vLiq")) ?? leitura.ValorLiquido,
             ValorIssRetido = leitura.IssRetido ? valorIssNfse ?? leitura.ValorIssRetido : 0m,
-            ValorIbs = Dec(pais?.Descendants().FirstOrDefault(e => e.Name.LocalName == "vIBSTot")?.Value)
+            ValorIbs = Dec(blocoIbsCbs?.Descendants().FirstOrDefault(e => e.Name.LocalName == "vIBSTot")?.Value)
                 ?? leitura.ValorIbs,
-            ValorCbs = Dec(pais?.Descendants().FirstOrDefault(e => e.Name.LocalName == "vCBS")?.Value)
+            ValorCbs = Dec(blocoIbsCbs?.Descendants().FirstOrDefault(e => e.Name.LocalName == "vCBS")?.Value)
                 ?? leitura.ValorCbs,
-            PossuiIbsCbs = leitura.PossuiIbsCbs || pais is not null
+            PossuiIbsCbs = leitura.PossuiIbsCbs || blocoIbsCbs is not null
         };
     }
 
@@ -133,7 +133,7 @@ public static class NfseXmlReader
         var tribMun = trib.Filho("tribMun");
         var tribFed = trib.Filho("tribFed");
         var pisCofins = tribFed.Filho("piscofins");
-        var pais = inf.Filho("IBSCBS");
+        var blocoIbsCbs = inf.Filho("IBSCBS");
 
         var servico = Dec(valores.Filho("vServPrest").Valor("vServ")) ?? 0m;
         // An absent or unreadable tpRetISSQN counts as 1; only 2 and 3 mark the ISS as retained.
@@ -147,17 +147,17 @@ public static class NfseXmlReader
         var retemCsll = Dec(tribFed.Valor("vRetCSLL")) ?? 0m;
 
         RegraIbsCbs? regraIbsCbs = null;
-        if (pais is not null)
+        if (blocoIbsCbs is not null)
         {
             // May be null; Valor then returns null for CST and cClassTrib.
-            var ibsCbs = pais.Descendants().FirstOrDefault(e => e.Name.LocalName == "gIBSCBS");
+            var ibsCbs = blocoIbsCbs.Descendants().FirstOrDefault(e => e.Name.LocalName == "gIBSCBS");
             regraIbsCbs = new RegraIbsCbs
             {
                 Cst = ibsCbs.Valor("CST"),
                 ClassificacaoTributaria = ibsCbs.Valor("cClassTrib"),
-                CodigoIndicadorOperacao = pais.Valor("cIndOp"),
-                IndicadorFinal = Int(pais.Valor("indFinal")) ?? 0,
-                TipoOperacao = Int(pais.Valor("tpOper"))
+                CodigoIndicadorOperacao = blocoIbsCbs.Valor("cIndOp"),
+                IndicadorFinal = Int(blocoIbsCbs.Valor("indFinal")) ?? 0,
+                TipoOperacao = Int(blocoIbsCbs.Valor("tpOper"))
             };
         }
 
@@ -231,7 +231,7 @@ public static class NfseXmlReader
             ValorCofinsRetido = retemCofins ? Dec(pisCofins.Valor("vCofins")) ?? 0m : 0m,
             ValorCsllRetido = retemCsll,
             ValorInssRetido = retemCp,
-            PossuiIbsCbs = pais is not null,
+            PossuiIbsCbs = blocoIbsCbs is not null,
             Regra = regra
         };
     }
