@@ -142,9 +142,9 @@ public static class NfseXmlReader
         var issRetido = retencaoIssqn is 2 or 3;
         // `3` é retenção por PIS/COFINS, não apenas COFINS. `5` e `9` retêm só PIS.
         var (retemPis, retemCofins) = RetencaoPisCofins(Int(pisCofins.Valor("tpRetPisCofins")));
-        var retemIrrf = Dec(tribFed.Valor("vRetIRRF")) ?? 0m;
-        var retemCp = Dec(tribFed.Valor("vRetCP")) ?? 0m;
-        var retemCsll = Dec(tribFed.Valor("vRetCSLL")) ?? 0m;
+        var valorIrrfRetido = Dec(tribFed.Valor("vRetIRRF")) ?? 0m;
+        var valorCpRetido = Dec(tribFed.Valor("vRetCP")) ?? 0m;
+        var valorCsllRetido = Dec(tribFed.Valor("vRetCSLL")) ?? 0m;
 
         RegraIbsCbs? regraIbsCbs = null;
         if (blocoIbsCbs is not null)
@@ -173,9 +173,9 @@ public static class NfseXmlReader
             AliquotaPis = Dec(pisCofins.Valor("pAliqPis")),
             AliquotaCofins = Dec(pisCofins.Valor("pAliqCofins")),
             TipoRetencaoPisCofins = Int(pisCofins.Valor("tpRetPisCofins")),
-            PercentualRetencaoIrrf = Percentual(retemIrrf, servico),
-            PercentualRetencaoCp = Percentual(retemCp, servico),
-            PercentualRetencaoCsll = Percentual(retemCsll, servico),
+            PercentualRetencaoIrrf = Percentual(valorIrrfRetido, servico),
+            PercentualRetencaoCp = Percentual(valorCpRetido, servico),
+            PercentualRetencaoCsll = Percentual(valorCsllRetido, servico),
             PercentualTotalTributosSimples = Dec(trib.Filho("totTrib").Valor("pTotTribSN")),
             IbsCbs = regraIbsCbs
         };
@@ -226,11 +226,11 @@ public static class NfseXmlReader
             IssRetido = issRetido,
             ValorIssRetido = issRetido && aliquotaIss is decimal b
                 ? decimal.Round(servico * b / 100m, 2, MidpointRounding.AwayFromZero) : 0m,
-            ValorIrrfRetido = retemIrrf,
+            ValorIrrfRetido = valorIrrfRetido,
             ValorPisRetido = retemPis ? Dec(pisCofins.Valor("vPis")) ?? 0m : 0m,
             ValorCofinsRetido = retemCofins ? Dec(pisCofins.Valor("vCofins")) ?? 0m : 0m,
-            ValorCsllRetido = retemCsll,
-            ValorInssRetido = retemCp,
+            ValorCsllRetido = valorCsllRetido,
+            ValorInssRetido = valorCpRetido,
             PossuiIbsCbs = blocoIbsCbs is not null,
             Regra = regra
         };
