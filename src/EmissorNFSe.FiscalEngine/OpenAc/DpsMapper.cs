@@ -25,7 +25,7 @@ internal static class DpsMapper
         ArgumentNullException.ThrowIfNull(pedido);
 
         var regra = RegraTributaria.FromJson(pedido.Servico.RegraTributariaJson);
-        var cnpj = empresa.DocumentoFederal;
+        var documento = empresa.DocumentoFederal;
 
         // All later amounts start from this rounded value. Example: 10.005 becomes 10.01.
         var valorServico = decimal.Round(
@@ -50,13 +50,13 @@ internal static class DpsMapper
         };
 
         // The document goes into exactly one of CNPJ or CPF, chosen by IsCnpj.
-        if (cnpj.IsCnpj)
+        if (documento.IsCnpj)
         {
-            prestador.CNPJ = cnpj.Valor;
+            prestador.CNPJ = documento.Valor;
         }
         else
         {
-            prestador.CPF = cnpj.Valor;
+            prestador.CPF = documento.Valor;
         }
 
         // A alíquota do ISSQN só vai para o não optante, quando há retenção
