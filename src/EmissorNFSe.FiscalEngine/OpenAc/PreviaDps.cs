@@ -16,7 +16,7 @@ public static class PreviaDps
         ArgumentNullException.ThrowIfNull(empresa);
         ArgumentNullException.ThrowIfNull(dps);
 
-        var documento = DpsMapper.Montar(empresa, ambiente, dps, "EmissorNFSe/0.2");
+        var documento = DpsMapper.Montar(empresa, ambiente, dps, OpenAcNfseNacionalGateway.VersaoAplicacao);
         // Accents and repeated spaces are stripped from the XML text, which is then encoded as
         // UTF-8.
         return documento.GetXml(DFeSaveOptions.RemoveAccents | DFeSaveOptions.RemoveSpaces, Encoding.UTF8);
