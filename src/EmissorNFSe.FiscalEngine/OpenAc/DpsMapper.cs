@@ -267,12 +267,11 @@ internal static class DpsMapper
     /// </summary>
     internal static DateTimeOffset HoraEmissao(DateTime agoraUtc, DateOnly competencia)
     {
-        var fuso = Brasilia;
         // SpecifyKind makes the constructor read agoraUtc as UTC. A Local or Unspecified kind
         // would instead take the server's local offset before the conversion.
         var agora = TimeZoneInfo.ConvertTime(
             new DateTimeOffset(DateTime.SpecifyKind(agoraUtc, DateTimeKind.Utc)),
-            fuso);
+            Brasilia);
         // Example: an issue at 10:00:45.300 in Brasília time gives a stamp of 09:58:45.
         var carimbo = agora - MargemDhEmi;
 
