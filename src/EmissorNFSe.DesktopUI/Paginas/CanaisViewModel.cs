@@ -122,7 +122,7 @@ public sealed partial class CanaisViewModel(
             .Select(g => new { Status = g.Key, N = g.Count() })
             .ToListAsync();
 
-        // A status with no rows counts as 0. "Na fila" adds Pendente and Enviando.
+        // A status with no rows counts as 0. "Na fila" adds Pendente and Processando.
         int Cont(StatusFila s) => porStatus.FirstOrDefault(x => x.Status == s)?.N ?? 0;
         FilaResumo = $"Enviados: {Cont(StatusFila.Enviado)} · Na fila: {Cont(StatusFila.Pendente) + Cont(StatusFila.Processando)} · Tentando de novo: {Cont(StatusFila.FalhaTemporaria)} · Precisam de ação: {Cont(StatusFila.FalhaDefinitiva)}";
 
@@ -226,8 +226,8 @@ public sealed partial class CanaisViewModel(
         if (empresa is null) return;
 
         await using var db = await fabrica.CreateDbContextAsync();
-        // ExecuteUpdateAsync goes straight to the database without the change tracker. Only Erro
-        // items are reset. Falhou items keep their own retry schedule.
+        // ExecuteUpdateAsync goes straight to the database without the change tracker. Only FalhaDefinitiva
+        // items are reset. FalhaTemporaria items keep their own retry schedule.
         await db.AccountingSyncQueue
             .Where(i => i.EmpresaId == empresa.Id && i.Status == StatusFila.FalhaDefinitiva)
             .ExecuteUpdateAsync(s => s

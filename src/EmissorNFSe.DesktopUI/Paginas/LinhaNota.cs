@@ -8,7 +8,7 @@ namespace EmissorNFSe.DesktopUI.Paginas;
 
 /// <summary>
 /// Linha da listagem de notas fiscais (emitidas na aba Saída, tomadas na aba Entrada). Campos
-/// pré-formatados em pt-BR para a vinculação da tabela em <see cref="NotasFiscaisPage"/>.
+/// pré-formatados em pt-BR para a vinculação da tabela em <see cref="EmitidasPage"/> e <see cref="TomadasPage"/>.
 /// </summary>
 public sealed partial class LinhaNota(NotaFiscalBase n) : ObservableObject
 {

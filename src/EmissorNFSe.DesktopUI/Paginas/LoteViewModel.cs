@@ -149,7 +149,7 @@ public sealed partial class LoteViewModel(
     {
         var empresa = Estado.EmpresaAtual;
         if (empresa is null) return;
-        // Items in Erro count as pending alongside Pendente. The count covers only the items
+        // Items in Falhou count as pending alongside Rascunho. The count covers only the items
         // loaded on screen.
         var pendentes = Itens.Count(i => i.Status is StatusItemLote.Rascunho or StatusItemLote.Falhou);
         if (pendentes == 0 || !await dialogos.ConfirmarAsync("Emitir lote",

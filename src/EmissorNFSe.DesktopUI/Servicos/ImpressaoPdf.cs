@@ -61,7 +61,7 @@ public static class ImpressaoPdf
         return true;
     }
 
-    /// <summary>O PdfKit devolve stream do WinRT; vira BitmapSource no stream do .NET.</summary>
+    /// <summary>O Windows.Data.Pdf devolve stream do WinRT; vira BitmapSource no stream do .NET.</summary>
     private static async Task<List<BitmapSource>> RenderizarAsync(string caminhoPdf)
     {
         StorageFile arquivo = await StorageFile.GetFileFromPathAsync(Path.GetFullPath(caminhoPdf));
