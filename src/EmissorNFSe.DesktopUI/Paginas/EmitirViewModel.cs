@@ -65,7 +65,7 @@ public sealed partial class EmitirViewModel : ObservableObject
     /// <summary>
     /// Display only. The length is not limited here.
     /// </summary>
-    public string ContadorObservacoes => $"{Observacoes.Length} / {2000}";
+    public string ContadorObservacoes => $"{Observacoes.Length} / {EmissaoService.MaximoObservacoes}";
 
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(EmitirCommand), nameof(PreVisualizarCommand))]

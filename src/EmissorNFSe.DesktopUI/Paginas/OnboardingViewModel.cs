@@ -411,7 +411,7 @@ public sealed partial class OnboardingViewModel : ObservableObject
     // Passwords of 1 to 5 characters are rejected, while an empty one means no accountant lock is
     // set.
     if (senhaContador is not null
-        && senhaContador.Length is > 0 and < 6)
+        && senhaContador.Length is > 0 and < SenhaContadorHasher.TamanhoMinimoSenha)
     {
       await dialogos.AlertaAsync("Senha curta", "A senha do contador precisa ter pelo menos 6 caracteres.");
       return;
