@@ -10,39 +10,39 @@ namespace EmissorNFSe.DesktopUI.Paginas;
 
 public sealed class LinhaCarteiraUi
 {
-    private readonly LinhaCarteira l;
-    public LinhaCarteiraUi(LinhaCarteira l) => this.l = l;
-    public LinhaCarteira Dados => l;
-    public string Empresa => l.RazaoSocial;
-    public string Documento => l.Documento;
+    private readonly LinhaCarteira linha;
+    public LinhaCarteiraUi(LinhaCarteira linha) => this.linha = linha;
+    public LinhaCarteira Dados => linha;
+    public string Empresa => linha.RazaoSocial;
+    public string Documento => linha.Documento;
     /// <summary>
     /// Any environment other than Producao is shown as "Homologação".
     /// </summary>
-    public string Ambiente => l.Ambiente == Domain.Enums.AmbienteFiscal.Producao ? "Produção" : "Homologação";
-    public string Certificado => l.Certificado;
-    public string FarolCert => Cor(l.FarolCertificado);
+    public string Ambiente => linha.Ambiente == Domain.Enums.AmbienteFiscal.Producao ? "Produção" : "Homologação";
+    public string Certificado => linha.Certificado;
+    public string FarolCert => Cor(linha.FarolCertificado);
     /// <summary>
     /// Shows "Nunca" when there has never been a sync; the UTC timestamp is converted to local time
     /// before formatting.
     /// </summary>
-    public string Sincronizacao => l.UltimaSincronizacaoUtc is { } d
-        ? $"{d.ToLocalTime():dd/MM HH:mm} · {l.StatusSincronizacao}" : "Nunca";
-    public string FarolSync => Cor(l.FarolSincronizacao);
-    public int Emitidas => l.Emitidas;
-    public int Tomadas => l.Tomadas;
-    public int Canceladas => l.Canceladas;
+    public string Sincronizacao => linha.UltimaSincronizacaoUtc is { } d
+        ? $"{d.ToLocalTime():dd/MM HH:mm} · {linha.StatusSincronizacao}" : "Nunca";
+    public string FarolSync => Cor(linha.FarolSincronizacao);
+    public int Emitidas => linha.Emitidas;
+    public int Tomadas => linha.Tomadas;
+    public int Canceladas => linha.Canceladas;
     /// <summary>
     /// Zero or negative withheld amounts leave the cell blank instead of showing a currency zero.
     /// </summary>
-    public string Retencoes => l.RetencoesTomadas > 0
-        ? l.RetencoesTomadas.ToString("C", PtBr) : "";
+    public string Retencoes => linha.RetencoesTomadas > 0
+        ? linha.RetencoesTomadas.ToString("C", PtBr) : "";
     /// <summary>
     /// Empty when there are no failed sends and nothing in the batch; otherwise the present parts
     /// are joined by " · ".
     /// </summary>
     public string Pendencias => string.Join(" · ",
-        new[] { l.FalhasMalote > 0 ? $"{l.FalhasMalote} envio(s) com falha" : null,
-                l.PendentesLote > 0 ? $"{l.PendentesLote} no lote" : null }.Where(x => x is not null));
+        new[] { linha.FalhasMalote > 0 ? $"{linha.FalhasMalote} envio(s) com falha" : null,
+                linha.PendentesLote > 0 ? $"{linha.PendentesLote} no lote" : null }.Where(x => x is not null));
 
     /// <summary>
     /// Only Verde and Amarelo have their own colour; every other value falls through to red.
