@@ -66,12 +66,12 @@ public sealed partial class CanaisViewModel(
             .ToListAsync();
         // Each channel prefers this company's own row and falls back to a shared row (null
         // EmpresaId). Saving never edits the shared row; it creates a company row instead.
-        var empresaCanais = todos.Where(x => x.Canal == CanalEntrega.Nuvem).FirstOrDefault(x => x.EmpresaId == empresa.Id)
+        var nuvem = todos.Where(x => x.Canal == CanalEntrega.Nuvem).FirstOrDefault(x => x.EmpresaId == empresa.Id)
             ?? todos.FirstOrDefault(x => x.Canal == CanalEntrega.Nuvem);
-        if (empresaCanais is not null)
+        if (nuvem is not null)
         {
-            NuvemHabilitada = empresaCanais.Habilitado;
-            PastaNuvem = CanalConfigSerializer.Ler<ConfigPastaNuvem>(empresaCanais).PastaDestino;
+            NuvemHabilitada = nuvem.Habilitado;
+            PastaNuvem = CanalConfigSerializer.Ler<ConfigPastaNuvem>(nuvem).PastaDestino;
         }
 
         // Set before the lookup so the first option is shown when no e-mail row exists.

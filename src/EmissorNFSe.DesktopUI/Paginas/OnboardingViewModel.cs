@@ -391,8 +391,8 @@ public sealed partial class OnboardingViewModel : ObservableObject
 
     // NumberStyles.None allows digits only, so signs, spaces and separators fail. For example
     // "0012" gives 12, but "-5" and "1.000" are rejected. The series must be 1 to 5 ASCII digits.
-    if (!long.TryParse(ProximoNumero, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var codigoPersonalizado)
-        || codigoPersonalizado < 1
+    if (!long.TryParse(ProximoNumero, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var proximoNumero)
+        || proximoNumero < 1
         || Serie.Length is 0 or > 5
         || !Serie.All(char.IsAsciiDigit))
     {
@@ -436,7 +436,7 @@ public sealed partial class OnboardingViewModel : ObservableObject
             ServicosSelecionados = new HashSet<string>(Servicos.Where(s => s.Selecionado).Select(s => s.Servico.HashDeduplicacao)),
             ImportarTomadores = ImportarTomadores,
             Serie = Serie,
-            ProximoNumeroDps = codigoPersonalizado,
+            ProximoNumeroDps = proximoNumero,
             Ambiente = Producao ? AmbienteFiscal.Producao : AmbienteFiscal.Homologacao,
             Modo = ModoEscritorio ? ModoOperacao.Escritorio : ModoOperacao.Cliente,
             SenhaContador = string.IsNullOrEmpty(senhaContador) ? null : senhaContador
