@@ -217,12 +217,12 @@ public sealed partial class EmitidasViewModel : NotasViewModelBase
 			.ToListAsync();
 		// The items are copied because List<NotaEmitida> cannot be returned as
 		// List<NotaFiscalBase>.
-		var l = new List<NotaFiscalBase>(emitidas.Count);
+		var resultado = new List<NotaFiscalBase>(emitidas.Count);
 		foreach (NotaEmitida n in emitidas)
 		{
-			l.Add(n);
+			resultado.Add(n);
 		}
-		return l;
+		return resultado;
 	}
 
 	[RelayCommand(CanExecute = nameof(PodeCancelar))]

@@ -189,6 +189,6 @@ public static class MascaraMoeda
         }
 
         // "1234.56", o ponto é decimal, não milhar.
-        return decimal.TryParse(t, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal v2) && v2 >= 0 ? v2 : null;
+        return decimal.TryParse(t, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal valor) && valor >= 0 ? valor : null;
     }
 }
