@@ -11,7 +11,7 @@ namespace EmissorNFSe.Infrastructure.Persistence.Migrations
     /// <inheritdoc />
     [DbContext(typeof(EmissorDbContext))]
     [Migration("20261128153904_Fase5LoteRecorrencia")]
-    public class Fase5LoteRecorrencia : Migration
+    public class LoteRecorrencia : Migration
     {
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)
