@@ -67,7 +67,7 @@ public static class DependencyInjection
         services.AddSingleton<INfseNacionalGateway, OpenAcNfseNacionalGateway>();
         services.AddSingleton<IXmlOnboardingService, XmlOnboardingService>();
         // Code that uses this client must ask IHttpClientFactory for this exact name.
-        services.AddHttpClient("malote-webhook");
+        services.AddHttpClient(WebhookCanal.NomeHttpClient);
         services.AddSingleton<ArmazenamentoDocumentos>();
         services.AddSingleton<ResumoCompetenciaService>();
         // All three channels resolve together through IEnumerable<ICanalEntrega>, in this order. A
