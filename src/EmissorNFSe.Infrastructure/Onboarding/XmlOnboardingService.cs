@@ -447,8 +447,8 @@ public sealed partial class XmlOnboardingService : IXmlOnboardingService
         string normalizada = EspacosRegex().Replace(descricao.Trim(), " ");
         if (competencia is { } c)
         {
-            string mercadoria = c.ToString("MM/yyyy", System.Globalization.CultureInfo.InvariantCulture);
-            normalizada = normalizada.Replace(mercadoria, "{COMPETENCIA}", StringComparison.Ordinal);
+            string mesAno = c.ToString("MM/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+            normalizada = normalizada.Replace(mesAno, "{COMPETENCIA}", StringComparison.Ordinal);
             // Only months below 10 also have an unpadded form. For month 3, both "03/" and "3/"
             // with the year are replaced. The lookarounds keep "13/" with that year from matching.
             if (c.Month < 10)
