@@ -542,8 +542,7 @@ public sealed partial class XmlOnboardingService : IXmlOnboardingService
 
                 if (extensao == ".xml")
                 {
-                    string caminhoXml = arquivo;
-                    yield return (caminhoXml, () => File.OpenRead(caminhoXml));
+                    yield return (arquivo, () => File.OpenRead(arquivo));
                     continue;
                 }
 
