@@ -3,7 +3,7 @@ using Microsoft.EntityFrameworkCore.Design;
 
 namespace EmissorNFSe.Infrastructure.Persistence;
 
-/// <summary>Permite `dotnet ef migrations add` sem subir a Web API.</summary>
+/// <summary>Permite `dotnet ef migrations add` sem subir o aplicativo.</summary>
 internal sealed class DesignTimeDbContextFactory : IDesignTimeDbContextFactory<EmissorDbContext>
 {
     public EmissorDbContext CreateDbContext(string[] args)
