@@ -21,8 +21,8 @@ public static partial class DanfseLocal
             // Only the first column is shaded. Most blocks start their fields in column 1, so the
             // title does not overlap them.
             LinhaDivisoria(_y);
-            cal.DrawRectangle(Sombra, Cm(Xs[0]), Cm(_y), Cm(Col), Cm(alt));
-            cal.DrawString(texto, TituloBloco, XBrushes.Black,
+            _g.DrawRectangle(Sombra, Cm(Xs[0]), Cm(_y), Cm(Col), Cm(alt));
+            _g.DrawString(texto, TituloBloco, XBrushes.Black,
                 new XRect(Cm(Xs[0] + 0.05), Cm(_y + 0.08), Cm(Col - 0.1), Cm(X0)), XStringFormats.TopLeft);
         }
 
@@ -30,7 +30,7 @@ public static partial class DanfseLocal
         private void Suprimido(string texto)
         {
             LinhaDivisoria(_y);
-            cal.DrawString(texto, TituloBloco, XBrushes.Black,
+            _g.DrawString(texto, TituloBloco, XBrushes.Black,
                 new XRect(Cm(X0), Cm(_y + 0.06), Cm(Larg), Cm(0.26)), XStringFormats.TopCenter);
             // A notice takes 0.34 cm of page but credits 1.57 cm to _economia, the height a full
             // section would have used.
@@ -44,10 +44,10 @@ public static partial class DanfseLocal
         private void ProximaLinha() => _y += 0.64;
 
         private void LinhaDivisoria(double y)
-            => cal.DrawLine(Linha, Cm(X0), Cm(y), Cm(X0 + Larg), Cm(y));
+            => _g.DrawLine(Linha, Cm(X0), Cm(y), Cm(X0 + Larg), Cm(y));
 
         private void Rotulo(double x, double y, string rotulo, bool identificacao = false)
-            => cal.DrawString(rotulo, identificacao ? RotuloIdent : RotuloCampo, XBrushes.Black,
+            => _g.DrawString(rotulo, identificacao ? RotuloIdent : RotuloCampo, XBrushes.Black,
                 new XRect(Cm(x + 0.05), Cm(y + 0.05), Cm(Larg), Cm(0.25)), XStringFormats.TopLeft);
 
         private void Campo(double x, double y, double larg, double alt, string rotulo, string? valor,
@@ -78,7 +78,7 @@ public static partial class DanfseLocal
                     {
                         // Each module is 0.05 pt larger so adjacent black modules overlap and
                         // leave no hairline gaps.
-                        cal.DrawRectangle(XBrushes.Black, Cm(x) + coluna * m, Cm(y) + linha * m, m + 0.05, m + 0.05);
+                        _g.DrawRectangle(XBrushes.Black, Cm(x) + coluna * m, Cm(y) + linha * m, m + 0.05, m + 0.05);
                     }
                 }
             }

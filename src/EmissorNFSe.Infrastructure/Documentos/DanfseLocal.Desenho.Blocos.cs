@@ -183,7 +183,7 @@ public static partial class DanfseLocal
             // Lines are estimated as measured width over the usable width minus 6 pt, plus
             // explicit newlines, with at least 1. For example, 1500 pt / 572.3 pt rounds up to 3
             // lines.
-            var linhasDiscriminacao = Math.Max(1, (int)Math.Ceiling(cal.MeasureString(discriminacao, fonteCorrida).Width / (Cm(Larg) - 6)) +
+            var linhasDiscriminacao = Math.Max(1, (int)Math.Ceiling(_g.MeasureString(discriminacao, fonteCorrida).Width / (Cm(Larg) - 6)) +
                 discriminacao.Count(ch => ch == '\n'));
             // X0 (0.30 cm) is reused as the per-line height: 3 lines give 0.30 + 0.90 = 1.20 cm.
             var altDiscriminacao = X0 + linhasDiscriminacao * X0;
@@ -442,7 +442,7 @@ public static partial class DanfseLocal
             // 88.70 gives R$ 101,00.
             Campo(Xs[2], _y, Col, IdentAlt, "Total do IBS/CBS", vIbsTot is null && vCbs is null ? null : Moeda((vIbsTot ?? 0) + (vCbs ?? 0)));
             // Shading is drawn before the field so the text stays on top.
-            cal.DrawRectangle(Sombra, Cm(Xs[3]), Cm(_y), Cm(Col), Cm(IdentAlt)); // coluna 4 da última linha, em sombreado
+            _g.DrawRectangle(Sombra, Cm(Xs[3]), Cm(_y), Cm(Col), Cm(IdentAlt)); // coluna 4 da última linha, em sombreado
             Campo(Xs[3], _y, Col, IdentAlt, "VALOR LÍQUIDO DA NFS-e + IBS/CBS", Moeda(Dados.D(_d.IbsNfse, "vTotNF")), destaque: true);
             _y += 0.69;
         }
@@ -453,8 +453,8 @@ public static partial class DanfseLocal
         {
             // The heading shading covers only the first column, as in the other titles.
             LinhaDivisoria(_y);
-            cal.DrawRectangle(Sombra, Cm(Xs[0]), Cm(_y), Cm(Col), Cm(0.39));
-            cal.DrawString("INFORMAÇÕES COMPLEMENTARES", TituloBloco, XBrushes.Black,
+            _g.DrawRectangle(Sombra, Cm(Xs[0]), Cm(_y), Cm(Col), Cm(0.39));
+            _g.DrawString("INFORMAÇÕES COMPLEMENTARES", TituloBloco, XBrushes.Black,
                 new XRect(Cm(Xs[0] + 0.05), Cm(_y + 0.08), Cm(Larg), Cm(X0)), XStringFormats.TopLeft);
             _y += 0.41;
             var serv = _d.Serv;
@@ -534,10 +534,10 @@ public static partial class DanfseLocal
             var tracejado = new XPen(XColors.Black, 0.5) { DashStyle = XDashStyle.Dash };
             // The stub sits at fixed page positions that ignore _y. Everything above must end
             // before 27.95 cm.
-            cal.DrawLine(tracejado, Cm(X0), Cm(28.02), Cm(20.7), Cm(28.02));
-            cal.DrawRectangle(Linha, Cm(Xs[0]), Cm(28.1), Cm(Larg), Cm(0.67));
-            cal.DrawLine(Linha, Cm(Xs[1]), Cm(28.1), Cm(Xs[1]), Cm(28.77));
-            cal.DrawLine(Linha, Cm(Xs[2]), Cm(28.1), Cm(Xs[2]), Cm(28.77));
+            _g.DrawLine(tracejado, Cm(X0), Cm(28.02), Cm(20.7), Cm(28.02));
+            _g.DrawRectangle(Linha, Cm(Xs[0]), Cm(28.1), Cm(Larg), Cm(0.67));
+            _g.DrawLine(Linha, Cm(Xs[1]), Cm(28.1), Cm(Xs[1]), Cm(28.77));
+            _g.DrawLine(Linha, Cm(Xs[2]), Cm(28.1), Cm(Xs[2]), Cm(28.77));
             Campo(Xs[0], 28.1, Col, IdentAlt, "DATA CIENTIFICAÇÃO", "", identificacao: true, semTraco: true);
             Campo(Xs[1], 28.1, Col, IdentAlt, "IDENTIFICAÇÃO E ASSINATURA", "", identificacao: true, semTraco: true);
             // Outside a preview, a missing nNFSe still prints " / " followed by the key.

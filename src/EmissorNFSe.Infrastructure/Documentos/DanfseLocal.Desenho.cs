@@ -18,14 +18,14 @@ public static partial class DanfseLocal
         /// </summary>
         public Desenho(XGraphics g, Dados d, SituacaoNFSe? situacao, bool previa = false)
         {
-            cal = g;
+            _g = g;
             _d = d;
             _situacao = situacao;
             _previa = previa;
-            _tf = new XTextFormatter(cal);
+            _tf = new XTextFormatter(_g);
         }
 
-        private readonly XGraphics cal;
+        private readonly XGraphics _g;
         private readonly Dados _d;
         private readonly SituacaoNFSe? _situacao;
         private readonly bool _previa;
@@ -74,7 +74,7 @@ public static partial class DanfseLocal
         public void Executar()
         {
             // 1. Borda do documento
-            cal.DrawRectangle(Borda, Cm(0.2), Cm(0.2), Cm(20.6), Cm(29.3));
+            _g.DrawRectangle(Borda, Cm(0.2), Cm(0.2), Cm(20.6), Cm(29.3));
 
             // 2. Cabeçalho
             BlocoCabecalho();
@@ -121,7 +121,7 @@ public static partial class DanfseLocal
 
         private void BlocoCabecalho()
         {
-            cal.DrawRectangle(Sombra, Cm(X0), Cm(X0), Cm(Larg), Cm(1.16));
+            _g.DrawRectangle(Sombra, Cm(X0), Cm(X0), Cm(Larg), Cm(1.16));
 
             // Logotipo institucional com 4 cm de largura, centrado verticalmente
             // na faixa do título.
@@ -133,20 +133,20 @@ public static partial class DanfseLocal
                 // The logo height follows its aspect ratio: 400 × 85 px at 4 cm wide gives 0.85
                 // cm, which exactly fills the band.
                 var alt = 4.0 * img.PixelHeight / img.PixelWidth;
-                cal.DrawImage(img, Cm(0.49), Cm(0.44 + (0.85 - alt) / 2), Cm(4.0), Cm(alt));
+                _g.DrawImage(img, Cm(0.49), Cm(0.44 + (0.85 - alt) / 2), Cm(4.0), Cm(alt));
             }
             var ambSemValor = _d.V(_d.Dps, "tpAmb") == "2";
             var cab = _previa ? "PRÉ-VISUALIZAÇÃO - SEM VALOR FISCAL" : ambSemValor ? "NFS-e SEM VALIDADE JURÍDICA" : null;
             // With a red third line, the title starts higher so all three lines fit in the shaded
             // band.
             var alt0 = cab is null ? 0.50 : 0.36;
-            cal.DrawString("DANFSe v2.0", Cabecalho, XBrushes.Black,
+            _g.DrawString("DANFSe v2.0", Cabecalho, XBrushes.Black,
                 new XRect(Cm(5.41), Cm(alt0), Cm(10.19), Cm(0.36)), XStringFormats.TopCenter);
-            cal.DrawString("Documento Auxiliar da NFS-e", Cabecalho, XBrushes.Black,
+            _g.DrawString("Documento Auxiliar da NFS-e", Cabecalho, XBrushes.Black,
                 new XRect(Cm(5.41), Cm(alt0 + 0.36), Cm(10.19), Cm(0.36)), XStringFormats.TopCenter);
             if (cab is not null)
             {
-                cal.DrawString(cab, Cabecalho, Vermelho,
+                _g.DrawString(cab, Cabecalho, Vermelho,
                     new XRect(Cm(5.41), Cm(alt0 + 0.72), Cm(10.19), Cm(0.36)), XStringFormats.TopCenter);
             }
             var cLoc = _d.V(_d.Dps, "cLocEmi");
@@ -154,13 +154,13 @@ public static partial class DanfseLocal
             var uf = _d.V(_d.Emit, "enderNac", "UF") ?? Mun(cLoc)?.Uf;
             _tf.DrawString(Truncar("Município: " + (nomeMun ?? "-") + (uf == null ? "" : " / " + uf), 47) ?? "-",
                 Municipio, XBrushes.Black, new XRect(Cm(15.62), Cm(0.32), Cm(Col), Cm(0.64)), XStringFormats.TopLeft);
-            cal.DrawString("Ambiente Gerador: " + _d.V(_d.Inf, "ambGer") switch
+            _g.DrawString("Ambiente Gerador: " + _d.V(_d.Inf, "ambGer") switch
             {
                 "1" => "Prefeitura",
                 "2" => "Sistema Nacional NFS-e",
                 var x => x ?? "-"
             }, Pequena, XBrushes.Black, new XRect(Cm(15.62), Cm(0.97), Cm(Col), Cm(0.24)), XStringFormats.TopLeft);
-            cal.DrawString("Tipo de Ambiente: " + _d.V(_d.Dps, "tpAmb") switch
+            _g.DrawString("Tipo de Ambiente: " + _d.V(_d.Dps, "tpAmb") switch
             {
                 "1" => "Produção",
                 "2" => "Homologação",
@@ -188,7 +188,7 @@ public static partial class DanfseLocal
             Campo(Xs[1], y3, Col, IdentAlt, "SÉRIE DA DPS", _d.V(_d.Dps, "serie"), true);
             Campo(Xs[2], y3, Col, IdentAlt, "DATA E HORA DA EMISSÃO DA DPS", DataHora(_d.V(_d.Dps, "dhEmi")), true);
             var y4 = y3 + 0.69;
-            cal.DrawRectangle(Sombra, Cm(Xs[0]), Cm(y4), Cm(Col), Cm(IdentAlt));
+            _g.DrawRectangle(Sombra, Cm(Xs[0]), Cm(y4), Cm(Col), Cm(IdentAlt));
             Campo(Xs[0], y4, Col, IdentAlt, "EMITENTE DA NFS-e", _d.TpEmit switch
             {
                 "1" => "Prestador",
@@ -209,7 +209,7 @@ public static partial class DanfseLocal
             if (_previa)
             {
                 var tracejado = new XPen(XColor.FromArgb(255, 0, 0), 0.8) { DashStyle = XDashStyle.Dash };
-                cal.DrawRectangle(tracejado, Cm(17.48), Cm(1.67), Cm(1.52), Cm(1.52));
+                _g.DrawRectangle(tracejado, Cm(17.48), Cm(1.67), Cm(1.52), Cm(1.52));
                 _tf.DrawString("QR Code após a emissão", Pequena, XBrushes.Black,
                     new XRect(Cm(17.55), Cm(2.05), Cm(1.4), Cm(1.0)), XStringFormats.TopLeft);
                 _tf.DrawString("Documento de conferência gerado antes da transmissão. Não tem validade fiscal e não substitui a NFS-e.", Pequena,
@@ -255,14 +255,14 @@ public static partial class DanfseLocal
             var fonte = new XFont("Arial", _previa ? 68 : 60, _previa ? XFontStyleEx.Bold : XFontStyleEx.Regular);
             // Save/Restore keeps the translation and rotation from affecting anything drawn
             // afterwards.
-            var estado = cal.Save();
-            cal.TranslateTransform(Cm(10.5), Cm(15.0));
-            cal.RotateTransform(-55.0);
+            var estado = _g.Save();
+            _g.TranslateTransform(Cm(10.5), Cm(15.0));
+            _g.RotateTransform(-55.0);
             // Previews use a translucent gray (alpha 90). Cancelled and substituted notes use an
             // opaque gray.
             var cor = _previa ? XColor.FromArgb(90, 166, 166, 166) : XColor.FromArgb(166, 166, 166);
-            cal.DrawString(texto, fonte, new XSolidBrush(cor), new XPoint(0, 0), XStringFormats.Center);
-            cal.Restore(estado);
+            _g.DrawString(texto, fonte, new XSolidBrush(cor), new XPoint(0, 0), XStringFormats.Center);
+            _g.Restore(estado);
         }
     }
 }
