@@ -91,9 +91,9 @@ public static partial class DanfseLocal
                 return null;
             }
 
-            var o = _d.V(p, "CNPJ") ?? _d.V(p, "CPF");
-            if (o is not null)
-                return DocumentoFederal.TryParse(o, out var d) ? d.Formatado() : o;
+            var cnpjCpf = _d.V(p, "CNPJ") ?? _d.V(p, "CPF");
+            if (cnpjCpf is not null)
+                return DocumentoFederal.TryParse(cnpjCpf, out var d) ? d.Formatado() : cnpjCpf;
 
             // For a foreign party, the NIF is shown, or a placeholder when cNaoNIF explains its
             // absence.

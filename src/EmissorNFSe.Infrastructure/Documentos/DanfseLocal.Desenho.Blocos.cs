@@ -24,20 +24,20 @@ public static partial class DanfseLocal
             var cMunPrest = _d.V(p, "end", "endNac", "cMun") ?? _d.V(emitProprio, "enderNac", "cMun");
 
             // Each field is looked up in the DPS prestador first, then in emit.
-            string? Cap(params string[] c) => _d.V(p, c) ?? _d.V(emitProprio, c);
+            string? ValorPrestador(params string[] c) => _d.V(p, c) ?? _d.V(emitProprio, c);
 
             Titulo("PRESTADOR / FORNECEDOR");
             Campo(Xs[1], _y, Col, RotuloAlt, "CNPJ / CPF / NIF", Documento(p) ?? Documento(emitProprio));
-            Campo(Xs[2], _y, Col, RotuloAlt, "Indicador Municipal (Inscrição)", Cap("IM"));
-            Campo(Xs[3], _y, Col, RotuloAlt, "Telefone", Telefone(Cap("fone")));
+            Campo(Xs[2], _y, Col, RotuloAlt, "Indicador Municipal (Inscrição)", ValorPrestador("IM"));
+            Campo(Xs[3], _y, Col, RotuloAlt, "Telefone", Telefone(ValorPrestador("fone")));
             ProximaLinha();
             // Width 10.19 spans two columns, which is why text is capped at 77 characters.
-            Campo(Xs[0], _y, 10.19, RotuloAlt, "Nome / Nome Empresarial", Truncar(Cap("xNome"), 77));
+            Campo(Xs[0], _y, 10.19, RotuloAlt, "Nome / Nome Empresarial", Truncar(ValorPrestador("xNome"), 77));
             Campo(Xs[2], _y, Col, RotuloAlt, "Município / Sigla UF", MunicipioUf(cMunPrest, _d.V(emitProprio, "enderNac", "UF")));
             Campo(Xs[3], _y, Col, RotuloAlt, "Código IBGE / CEP", IbgeCep(cMunPrest, _d.V(p, "end", "endNac", "CEP") ?? _d.V(emitProprio, "enderNac", "CEP")));
             ProximaLinha();
             Campo(Xs[0], _y, 10.19, RotuloAlt, "Endereço", Truncar(Endereco(Dados.Filho(p, "end") ?? Dados.Filho(emitProprio, "enderNac")), 77));
-            Campo(Xs[2], _y, 10.19, RotuloAlt, "E-mail", Truncar(Cap("email"), 77));
+            Campo(Xs[2], _y, 10.19, RotuloAlt, "E-mail", Truncar(ValorPrestador("email"), 77));
             ProximaLinha();
 
             var reg = Dados.Filho(p, "regTrib");
@@ -109,7 +109,7 @@ public static partial class DanfseLocal
 
             // A national address carries cMun. Without it, the foreign endExt fields fill the
             // municipality and postal-code columns.
-            var end = _d.V(p, "end", "endNac", "cMun");
+            var cMun = _d.V(p, "end", "endNac", "cMun");
             Titulo(titulo);
             Campo(Xs[1], _y, Col, RotuloAlt, "CNPJ / CPF / NIF", Documento(p));
             // Without IM, column 3 stays blank for the destinatário.
@@ -121,8 +121,8 @@ public static partial class DanfseLocal
             Campo(Xs[3], _y, Col, RotuloAlt, "Telefone", Telefone(_d.V(p, "fone")));
             ProximaLinha();
             Campo(Xs[0], _y, 10.19, RotuloAlt, "Nome / Nome Empresarial", Truncar(_d.V(p, "xNome"), 77));
-            Campo(Xs[2], _y, Col, RotuloAlt, "Município / Sigla UF", end is not null ? MunicipioUf(end, null) : Truncar(_d.V(p, "end", "endExt", "xCidade"), 37));
-            Campo(Xs[3], _y, Col, RotuloAlt, "Código IBGE / CEP", end is not null ? IbgeCep(end, _d.V(p, "end", "endNac", "CEP")) : _d.V(p, "end", "endExt", "cEndPost"));
+            Campo(Xs[2], _y, Col, RotuloAlt, "Município / Sigla UF", cMun is not null ? MunicipioUf(cMun, null) : Truncar(_d.V(p, "end", "endExt", "xCidade"), 37));
+            Campo(Xs[3], _y, Col, RotuloAlt, "Código IBGE / CEP", cMun is not null ? IbgeCep(cMun, _d.V(p, "end", "endNac", "CEP")) : _d.V(p, "end", "endExt", "cEndPost"));
             ProximaLinha();
             Campo(Xs[0], _y, 10.19, RotuloAlt, "Endereço", Truncar(Endereco(Dados.Filho(p, "end")), 77));
             Campo(Xs[2], _y, 10.19, RotuloAlt, "E-mail", Truncar(_d.V(p, "email"), 77));
@@ -492,11 +492,11 @@ public static partial class DanfseLocal
             // "Totais Aproximados dos Tributos": valores (vTotTrib), percentuais (pTotTrib),
             // total no Simples Nacional (pTotTribSN) ou não informados.
             var totais = $"Totais Aproximados dos Tributos cfe. Lei nº 12.741/2012: {TotaisTributos()}";
-            var textoRight = (string.IsNullOrEmpty(complementar) ? "" : complementar + "\n") + totais;
+            var textoInformacoes = (string.IsNullOrEmpty(complementar) ? "" : complementar + "\n") + totais;
             // The text gets whatever height remains down to 27.95 cm, just above the cut line at
             // 28.02, but never less than 0.4 cm.
             var altInfo = 27.95 - _y;
-            _tf.DrawString(textoRight, Conteudo, XBrushes.Black,
+            _tf.DrawString(textoInformacoes, Conteudo, XBrushes.Black,
                 new XRect(Cm(Xs[0] + 0.05), Cm(_y + 0.05), Cm(Larg - 0.1), Cm(Math.Max(altInfo, 0.4))), XStringFormats.TopLeft);
         }
 

@@ -194,7 +194,7 @@ public static partial class DanfseLocal
         var cPrestacao = ValorEm(inf, "serv", "locPrest", "cLocPrestacao");
         // The synthetic infNFSe has no nNFSe or key. The parsed DPS root is appended as is, and
         // Dados then looks for a DPS child holding infDPS.
-        var misInf = new XElement("infNFSe",
+        var infNfse = new XElement("infNFSe",
             new XAttribute("Id", "PREVIA"),
             new XElement("xLocEmi", NomeMunicipio(cMun)),
             new XElement("xLocPrestacao", NomeMunicipio(cPrestacao)),
@@ -209,7 +209,7 @@ public static partial class DanfseLocal
             dps);
 
         // situacao is null on purpose: the preview watermark comes from the previa flag alone.
-        return Desenhar(new Dados(new XElement("NFSe", misInf)), situacao: null, previa: true);
+        return Desenhar(new Dados(new XElement("NFSe", infNfse)), situacao: null, previa: true);
     }
 
     /// <summary>
