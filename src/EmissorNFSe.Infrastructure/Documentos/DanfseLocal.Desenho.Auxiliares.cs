@@ -97,8 +97,7 @@ public static partial class DanfseLocal
 
             // For a foreign party, the NIF is shown, or a placeholder when cNaoNIF explains its
             // absence.
-            var nif = _d.V(p, "NIF") ?? (_d.V(p, "cNaoNIF") is not null ? "NIF não informado" : null);
-            return nif;
+            return _d.V(p, "NIF") ?? (_d.V(p, "cNaoNIF") is not null ? "NIF não informado" : null);
         }
 
         /// <summary>
