@@ -371,7 +371,7 @@ public sealed class SincronizacaoAdnService
 
         var caminhoXml = (await _armazenamento.SalvarTextoAsync(
             pasta, ArmazenamentoDocumentos.NomeArquivoNota(chave, "xml"), xml, ct)
-            .ConfigureAwait(false)).Item1;
+            .ConfigureAwait(false)).Caminho;
 
         var nota = existente ?? criar();
         NotaFiscalPreenchimento.Preencher(nota, lida, competencia);
@@ -553,8 +553,8 @@ public sealed class SincronizacaoAdnService
     /// recorded one; any rewrite forces a recheck.
     /// </summary>
     private static bool PdfJaConferido(string caminho) =>
-        PdfsConferidos.TryGetValue(caminho, out var ms) && File.Exists(caminho)
-        && File.GetLastWriteTimeUtc(caminho) == ms;
+        PdfsConferidos.TryGetValue(caminho, out var gravadoEmUtc) && File.Exists(caminho)
+        && File.GetLastWriteTimeUtc(caminho) == gravadoEmUtc;
 
     private static void MarcarConferido(string caminho)
     {
