@@ -422,8 +422,8 @@ public sealed class EmissaoService
         var lido = NfseXmlReader.Ler(xml);
         // This is the fallback competence when the XML has none: the first day of the note's
         // current competence month.
-        DateOnly compXml = new DateOnly(nota.Competencia.Year, nota.Competencia.Month, 1);
-        NotaFiscalPreenchimento.Preencher(nota, lido, lido.Competencia ?? compXml);
+        DateOnly competenciaNota = new DateOnly(nota.Competencia.Year, nota.Competencia.Month, 1);
+        NotaFiscalPreenchimento.Preencher(nota, lido, lido.Competencia ?? competenciaNota);
         nota.StatusTransmissao = StatusTransmissao.Autorizada;
         nota.Situacao = SituacaoNFSe.Autorizada;
         nota.UltimoCodigoRejeicao = null;
