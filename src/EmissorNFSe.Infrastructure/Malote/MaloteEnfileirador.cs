@@ -181,11 +181,11 @@ public static class MaloteEnfileirador
         CancellationToken ct)
     {
         // Já rastreado nesta instância/contexto?
-        var local = db.AccountingSyncQueue.Local.Any(i => i.ChaveIdempotencia == item.ChaveIdempotencia);
-        if (!local)
-            local = await db.AccountingSyncQueue.AnyAsync(i => i.ChaveIdempotencia == item.ChaveIdempotencia, ct)
+        var existe = db.AccountingSyncQueue.Local.Any(i => i.ChaveIdempotencia == item.ChaveIdempotencia);
+        if (!existe)
+            existe = await db.AccountingSyncQueue.AnyAsync(i => i.ChaveIdempotencia == item.ChaveIdempotencia, ct)
                 .ConfigureAwait(false);
-        if (local)
+        if (existe)
             return false;
 
         db.AccountingSyncQueue.Add(item);
