@@ -105,29 +105,29 @@ public sealed class ResumoCompetenciaService
                 ws.Cell(1, i + 1).Value = Cabecalho[i];
             ws.Row(1).Style.Font.Bold = true;
 
-            var l0 = 2;
+            var linha = 2;
             foreach (var l in linhas.Where(filtro))
             {
                 var v = Valores(l);
                 for (var i = 0; i < v.Length; i++)
-                    ws.Cell(l0, i + 1).Value = ClosedXML.Excel.XLCellValue.FromObject(v[i]);
+                    ws.Cell(linha, i + 1).Value = ClosedXML.Excel.XLCellValue.FromObject(v[i]);
 
                 if (l.Nota.PossuiRetencao)
-                    ws.Range(l0, 1, l0, Cabecalho.Length).Style.Fill.BackgroundColor = XLColor.LightYellow;
+                    ws.Range(linha, 1, linha, Cabecalho.Length).Style.Fill.BackgroundColor = XLColor.LightYellow;
                 if (!l.Nota.Escrituravel)
-                    ws.Range(l0, 1, l0, Cabecalho.Length).Style.Font.Strikethrough = true;
-                l0++;
+                    ws.Range(linha, 1, linha, Cabecalho.Length).Style.Font.Strikethrough = true;
+                linha++;
             }
             // Columns 12 to 23 run from "Valor Serviço" to "CBS". Math.Max keeps the range valid
             // when the sheet has no data rows.
-            ws.Range(2, 12, Math.Max(2, l0), 23).Style.NumberFormat.Format = "#,##0.00";
+            ws.Range(2, 12, Math.Max(2, linha), 23).Style.NumberFormat.Format = "#,##0.00";
             ws.Column(4).Style.DateFormat.Format = "dd/MM/yyyy HH:mm";
             ws.Column(2).Style.NumberFormat.Format = "@";
             ws.SheetView.FreezeRows(1);
             // The autofilter is added only when there is at least one data row.
-            if (l0 > 2) ws.Range(1, 1, l0 - 1, Cabecalho.Length).SetAutoFilter();
+            if (linha > 2) ws.Range(1, 1, linha - 1, Cabecalho.Length).SetAutoFilter();
             // Column widths are measured on at most the first 200 rows.
-            ws.Columns().AdjustToContents(1, Math.Min(l0, 200));
+            ws.Columns().AdjustToContents(1, Math.Min(linha, 200));
         }
 
         using var ms = new MemoryStream();
