@@ -113,7 +113,7 @@ public sealed class AccountingSyncService : BackgroundService
                     do
                     {
                         processados = await _processador.ProcessarAsync(stoppingToken).ConfigureAwait(false);
-                    } while (processados == 20 && !stoppingToken.IsCancellationRequested);
+                    } while (processados == MaloteProcessador.TamanhoLote && !stoppingToken.IsCancellationRequested);
                 }
                 catch (Exception ex) when (!stoppingToken.IsCancellationRequested)
                 {
