@@ -164,7 +164,7 @@ public sealed class CompartilhamentoNotaService
 
         try
         {
-            using HttpClient http = _httpFactory.CreateClient("malote-webhook");
+            using HttpClient http = _httpFactory.CreateClient(WebhookCanal.NomeHttpClient);
             http.Timeout = TimeSpan.FromSeconds(90); // XML+PDF em Base64 podem ser grandes
             using HttpResponseMessage resp = await http.SendAsync(req, ct).ConfigureAwait(false);
             (string link, string erro) = LerResposta(await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false));
