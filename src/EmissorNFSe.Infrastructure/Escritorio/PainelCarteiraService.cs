@@ -9,7 +9,7 @@ using EmissorNFSe.Infrastructure.Persistence;
 namespace EmissorNFSe.Infrastructure.Escritorio;
 
 /// <summary>
-/// Painel da carteira da competência — o *ponto de partida diário* do escritório (CAP 11). Para
+/// Painel da carteira da competência — o *ponto de partida diário* do escritório. Para
 /// cada empresa responde, sem precisar abrir empresa nenhuma, às perguntas que tomam o dia:
 /// o certificado vence? A NFS-e parou? Quantas notas foram emitidas e tomadas no mês? Há
 /// pendências, retenções ou falhas na fila?
@@ -22,7 +22,7 @@ public sealed class PainelCarteiraService
     private readonly IDbContextFactory<EmissorDbContext> _fabrica; private readonly ArmazenamentoDocumentos _armazenamento; private readonly ResumoCompetenciaService _resumos; private readonly IRelogio _relogio;
     public PainelCarteiraService(IDbContextFactory<EmissorDbContext> fabrica, ArmazenamentoDocumentos armazenamento, ResumoCompetenciaService resumos, IRelogio relogio) { _fabrica = fabrica; _armazenamento = armazenamento; _resumos = resumos; _relogio = relogio; }
 
-    /// <summary>Farol do certificado (CAP 9.2): verde com 30 dias ou mais, amarelo a partir de
+    /// <summary>Farol do certificado: verde com 30 dias ou mais, amarelo a partir de
     /// 7 dias, vermelho abaixo disso ou sem certificado. Pura, testável sem banco.</summary>
     public static Farol FarolCertificado(int? dias) => dias is >= 30 ? Farol.Verde : dias is >= 7 ? Farol.Amarelo : Farol.Vermelho;
 
@@ -35,7 +35,7 @@ public sealed class PainelCarteiraService
         var agora = _relogio.UtcAgora;
         await using var db = await _fabrica.CreateDbContextAsync(ct).ConfigureAwait(false);
         var empresas = await db.Empresas.AsNoTracking().Where(e => e.Ativa).OrderBy(e => e.RazaoSocial).ToListAsync(ct).ConfigureAwait(false);
-        // Sinais por lote (consultas agrupadas), não N+1 — a performance é affordance (CAP 14.2).
+        // Sinais por lote (consultas agrupadas), não N+1 — a performance é affordance.
         var certs = await db.Certificados.AsNoTracking().Where(c => c.Principal).ToListAsync(ct).ConfigureAwait(false);
         var nsu = await db.ControlesNsu.AsNoTracking().ToListAsync(ct).ConfigureAwait(false);
         // Only notes with an access key are counted. Cancelled or replaced ones also go into Canc,
@@ -79,7 +79,7 @@ public sealed class PainelCarteiraService
         }).ToList();
     }
 
-    /// <summary>Exporta a carteira da competência para a pasta de destino do contador (CAP 12.2):
+    /// <summary>Exporta a carteira da competência para a pasta de destino do contador:
     /// gera o resumo de cada empresa ativa e copia os documentos dela, em pastas.</summary>
     public async Task<(int Empresas, int Arquivos)> ExportarCarteiraAsync(DateOnly competencia, string destino, CancellationToken ct = default)
     {
