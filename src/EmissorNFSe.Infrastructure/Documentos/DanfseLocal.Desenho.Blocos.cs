@@ -173,7 +173,7 @@ public static partial class DanfseLocal
             var xTrib = _d.V(_d.Inf, "xTribMun") ?? _d.V(_d.Inf, "xTribNac");
             // All running text in this block uses the same font, so the measured width matches
             // what gets drawn.
-            PdfSharp.Drawing.XFont fonteCorrida = Conteudo;
+            XFont fonteCorrida = Conteudo;
             // This is a single line of 0.36 cm capped at 170 characters; _y advances 0.4 cm past
             // it.
             _tf.DrawString(Truncar(xTrib, 170) ?? "-", fonteCorrida, XBrushes.Black,

@@ -35,7 +35,7 @@ public static partial class DanfseLocal
         private const double X0 = 0.30;     // margem à margem
         private const double Larg = 20.40;  // largura útil (21,0 − 2 × 0,3)
         private const double Col = 5.09;    // largura de uma das quatro colunas
-        private static readonly PdfSharp.Drawing.XBrush Vermelho = new XSolidBrush(XColor.FromArgb(255, 0, 0));
+        private static readonly XBrush Vermelho = new XSolidBrush(XColor.FromArgb(255, 0, 0));
         /// <summary>
         /// Column starts step about 5.1 cm from X0: 0.30 + 5.11 = 5.41.
         /// </summary>

@@ -110,7 +110,7 @@ public static class ExportacaoNotas
         var gravados = 0;
         // File.Create truncates any .tmp left behind by an earlier failed run.
         using (var fs = File.Create(tmp))
-        using (var zip = new System.IO.Compression.ZipArchive(fs, System.IO.Compression.ZipArchiveMode.Create))
+        using (var zip = new ZipArchive(fs, ZipArchiveMode.Create))
         {
             // Entry names are compared ignoring case, so "XML/a.xml" and "XML/A.XML" count as the
             // same name.
@@ -131,12 +131,12 @@ public static class ExportacaoNotas
                         nome = $"{pasta}/{Path.GetFileNameWithoutExtension(NomeArquivo(item.Nota, ""))}_{tentativa}{Path.GetExtension(caminho)}";
                         tentativa++;
                     }
-                    zip.CreateEntryFromFile(caminho, nome, System.IO.Compression.CompressionLevel.Optimal);
+                    zip.CreateEntryFromFile(caminho, nome, CompressionLevel.Optimal);
                     gravados++;
                 }
             // The spreadsheet goes in the root of the ZIP, after all note files.
             if (planilha is not null)
-                using (var s = zip.CreateEntry(nomePlanilha, System.IO.Compression.CompressionLevel.Optimal).Open())
+                using (var s = zip.CreateEntry(nomePlanilha, CompressionLevel.Optimal).Open())
                     s.Write(planilha);
         }
         // The move runs only after the archive is disposed and its central directory is written.

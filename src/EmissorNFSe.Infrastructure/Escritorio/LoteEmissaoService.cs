@@ -328,13 +328,13 @@ public sealed class LoteEmissaoService(
             // leaves it in Aguardando for a later consultation.
             switch (nota?.StatusTransmissao)
             {
-                case Domain.Enums.StatusTransmissao.Autorizada:
+                case StatusTransmissao.Autorizada:
                     item.Status = StatusItemLote.Emitida;
                     item.NumeroNFSe = nota.NumeroNFSe;
                     item.UltimoErro = null;
                     continue;
                 case null:
-                case Domain.Enums.StatusTransmissao.Rejeitada:
+                case StatusTransmissao.Rejeitada:
                     break;
                 default:
                     continue;

@@ -110,7 +110,7 @@ public sealed class ResumoCompetenciaService
             {
                 var v = Valores(l);
                 for (var i = 0; i < v.Length; i++)
-                    ws.Cell(linha, i + 1).Value = ClosedXML.Excel.XLCellValue.FromObject(v[i]);
+                    ws.Cell(linha, i + 1).Value = XLCellValue.FromObject(v[i]);
 
                 if (l.Nota.PossuiRetencao)
                     ws.Range(linha, 1, linha, Cabecalho.Length).Style.Fill.BackgroundColor = XLColor.LightYellow;
