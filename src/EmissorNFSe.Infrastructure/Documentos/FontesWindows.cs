@@ -24,7 +24,7 @@ internal sealed class FontesWindows : IFontResolver
     {
         // The family is kept when any of its styles is in the map. Otherwise every style falls
         // back to Arial.
-        var familia = Arquivos.Keys.Any(k => k.StartsWith(familyName + "#", StringComparison.OrdinalIgnoreCase)) ? familyName! : "Arial";
+        var familia = Arquivos.Keys.Any(k => k.StartsWith(familyName + "#", StringComparison.OrdinalIgnoreCase)) ? familyName : "Arial";
         var estilo = (bold ? "b" : "") + (italic ? "i" : "");
         var chave = familia + "#" + estilo;
         if (Arquivos.ContainsKey(chave) && File.Exists(Path.Combine(Pasta, Arquivos[chave])))
